@@ -1,0 +1,239 @@
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
+
+using Math = System.Math;
+
+public static class PositionRenderer
+{
+    /// <summary>
+    /// Must be called before the first draw, because the background builder enumerates these
+    /// entries and a null array throws there.
+    /// </summary>
+    public static void SetShapes(CountryMap[] gisEntries)
+    {
+        GISEntries = gisEntries;
+    }
+
+    public static void DrawTargets(Anchor where, System.Collections.Generic.IEnumerable<IDrawable> polyObjects)
+    {
+        // PointToReturn is set only while this call runs. The outer finally always clears it, even
+        // when drawing throws.
+        try
+        {
+            var gfx = where.gfx;
+            var c = where.upper_left_point;
+            var center = where.MyPlace;
+            var other = where.RemotePlace;
+            float dp = where.ppk;
+
+            // This is the inner rim rectangle. It also bounds the clip circle for objects, so they
+            // never spill past the ring.
+            Rectangle rect = new Rectangle(c.X + 1, c.Y + 1,147,147);
+
+            Bitmap z = GetMapBackgroundBitmap(center.Position.X, center.Position.Y, dp);
+
+            SolidBrush backgroundB = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
+
+            gfx.FillEllipse(backgroundB,c.X + 1, c.Y + 1,151,151);
+
+            gfx.DrawImage(z, c);
+
+            where.PointToReturn = GeometryExtensions.OffsetFrom(center.Position, c, dp);
+
+            var ListOfCat1 = polyObjects;
+
+            GraphicsPath mygp = new GraphicsPath();
+
+            // Clip returns a copy of the region. It is put back before the rim strokes so the
+            // circle clip does not cut them.
+            var cl = gfx.Clip;
+            try
+            {
+                mygp.AddEllipse(rect);
+                
+                gfx.SetClip(mygp);
+
+                foreach (var cat1 in ListOfCat1)
+                {
+                    if (GeometryExtensions.IsNear(cat1, center, dp))
+                    {
+                        ComponentAttacher.Attach(where, cat1);
+                    }
+                }
+
+                gfx.Clip = cl;
+                
+                using (Pen p = new Pen(Color.Gray, 1.6f))
+                    using (Pen pm = new Pen(Color.LightGray, 1.6f))
+                    {
+                        gfx.DrawEllipse(p, c.X - 1, c.Y - 1, 151, 151);
+
+                        gfx.DrawEllipse(pm, rect);
+
+                        gfx.DrawEllipse(Pens.White, c.X, c.Y, 149, 149);
+
+                        // The remote point is drawn after the clip is restored, so unlike the
+                        // objects it can extend past the rim.
+                        if (other != null)
+                            if (GeometryExtensions.IsNear(other, center, dp))
+                            {
+                                ComponentAttacher.Attach(where, other);
+                            }
+
+                    }
+            }
+            finally
+            {
+                mygp?.Dispose();
+            }
+            
+        }
+        finally
+        {
+            where.PointToReturn = PointF.Empty;
+        }
+    }
+    
+    /// <summary>
+    /// This is a single-entry cache holding the key and its bitmap. The bitmap is owned here and
+    /// disposed when replaced, so callers must not dispose it or keep it across calls.
+    /// </summary>
+    private static System.Tuple<string, Bitmap> tuple = new System.Tuple<string, Bitmap>(null, null);
+
+    public static void DrawBearing(Anchor where)
+    {
+
+        Graphics gfx = where.gfx;
+        Point left = where.upper_left_point;
+        IDrawable center = where.MyPlace;
+        float dp = where.ppk;
+
+        // This is the pixel distance from the lens centre (upper-left plus 75) to the scaled own
+        // position. At zero, the angle below becomes NaN.
+        double distance = Math.Sqrt(Math.Pow((left.X + 75 - center.Position.X * dp),2) + Math.Pow((left.Y + 75 - center.Position.Y * dp),2));
+
+        float sustmx = center.Position.X * dp - (left.X + 75);
+
+        double cos = sustmx / distance;
+
+        double angle = Math.Asin(cos) / Math.PI * 180;
+
+        // Asin only covers -90..90 degrees, so this folds in positions above the centre.
+        if (left.Y + 75 > center.Position.Y * dp)
+        {
+            angle -= 90;
+
+            if (left.X + 75 < center.Position.X * dp)
+                angle -= 180;
+        }
+
+        // Translating first makes the rotation turn about the lens centre, so the local point (0,
+        // distance) lands on the own position.
+        gfx.TranslateTransform(left.X + 75,left.Y + 75);
+
+        gfx.RotateTransform(-(float)angle);
+
+        Point plane_vertex = new Point(0,(int)distance);
+
+        var distance_from_center = distance / 2;
+
+        // The circle has the centre-to-vertex segment as its diameter, so its rim crossings are
+        // the tangent points from the own position to the 75-pixel rim. They are real only when
+        // distance exceeds 75; otherwise they are NaN.
+        Geometry.ComputeCircleIntersections(0, 0, (float)75, 0, (float)distance / 2, (float)distance_from_center, out PointF Left, out PointF Right);
+
+        gfx.DrawLine(Pens.LightGray, Left, plane_vertex);
+
+        gfx.DrawLine(Pens.LightGray, Right, plane_vertex);
+
+        PointF[] plane = new PointF[] { Left, Right, plane_vertex };
+
+        // Point type 1 is a line point, and FillPath closes the triangle.
+        byte[] types = new byte[] { 1, 1, 1 };
+
+        Brush mraw = new Pen(Color.FromArgb(50, 50, 50, 50)).Brush;
+
+        gfx.FillPath(mraw, new GraphicsPath(plane, types));
+
+        // This resets to identity, so a transform set before the call is not restored.
+        gfx.ResetTransform();
+    }
+
+    private static CountryMap[] GISEntries;
+
+
+    static Bitmap GetMapBackgroundBitmap(float Lat, float Lon, float zoom)
+    {
+        // {0:0} rounds, so the background is rebuilt only when the rounded position changes. For
+        // example, 12.4 and 7.6 with LensZoom 2 give "12-8-2".
+        string block_ID = string.Format("{0:0}-{1:0}-{2}", Lat, Lon, AppConstants.LensZoom);
+
+        if (tuple.Item1 != null && tuple.Item1 == block_ID)
+            return tuple.Item2;
+
+        // This is a 150-pixel square centred on the scaled position. For example, Lat 10, LensZoom
+        // 2 and zoom 5 give X = 100 - 75 = 25.
+        Rectangle rect = new Rectangle(
+            (int)(Lat * AppConstants.LensZoom * zoom) - 150 / 2,
+            (int)(Lon * AppConstants.LensZoom * zoom) - 150 / 2,
+            150,
+            150);
+
+        using (Bitmap bm = new Bitmap(rect.Width, rect.Height))
+        {
+            using (Pen p = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f))
+            using (Brush b = new Pen(Color.FromArgb(245, 245, 245)).Brush)
+            using (Graphics g = Graphics.FromImage(bm))
+            {
+
+                g.SmoothingMode = SmoothingMode.HighQuality;
+
+                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+
+                g.FillRectangle(Brushes.White,0,0,bm.Width,bm.Height);
+
+                foreach (var RElement in GISEntries)
+                foreach (double[][] DoubleArrayList in RElement.Shapes)
+                {
+                    // Subtracting the rect origin puts the own position at pixel (75, 75).
+                    PointF[] pointFs = DoubleArrayList
+                        .Select(element =>
+                            new PointF((float)element[0] * zoom * AppConstants.LensZoom - rect.X,
+                                (float)element[1] * zoom * AppConstants.LensZoom - rect.Y)).ToArray();
+
+                    GraphicsPath path = new GraphicsPath(pointFs, pointFs.Select(element => (byte)1).ToArray());
+
+                    // The outline is drawn before the fill, so the fill covers the stroke's inner
+                    // half.
+                    g.DrawPath(p, path);
+
+                    g.FillPath(b, path);
+
+
+                }
+
+            }
+
+            TextureBrush textureBrush = new TextureBrush(bm);
+
+            Bitmap result = new Bitmap(rect.Width, rect.Height);
+
+            
+            using (Graphics g = Graphics.FromImage(result))
+            {
+                // Filling an ellipse with the texture crops the square to the lens circle, and the
+                // corners stay transparent.
+                g.FillEllipse(textureBrush, 0, 0, rect.Width, rect.Height);
+
+                tuple?.Item2?.Dispose();
+
+                tuple = new System.Tuple<string, Bitmap>(block_ID, result);
+
+                return result;
+            }
+        }
+    }
+}
