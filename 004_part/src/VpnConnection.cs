@@ -19,7 +19,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
     private int txTimeOutSeconds;
     private int cycleWaitTimeInSeconds;
 
-    public event EventHandler<StateEventArgs> StateChanged
+    public event EventHandler<StateEventArgs> StateChange
     {
         add
         {
@@ -124,7 +124,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
     /// Must be called before Connect, which reads these values; until then they stay false and
     /// zero.
     /// </summary>
-    public void Configure(bool enableReconnect, int maxReconnects, int txTimeOutSeconds, int cycleWaitTimeInSeconds)
+    public void SetReconnect(bool enableReconnect, int maxReconnects, int txTimeOutSeconds, int cycleWaitTimeInSeconds)
     {
         this.reconnectIfDropped = enableReconnect;
         this.maxReconnects = maxReconnects;
