@@ -4,7 +4,7 @@
 - GET /api/internal/vpn?username=E&password=H: the servers of servers.json (JSON) for a user of
   users.txt whose H is HashUtil.HashString(password, lower-cased e-mail); 401 for anyone else.
 - GET /api/info: the caller's address and location, from addresses.json, as the XML GeoLocation reads.
-- GET /downloads/NetBalancerSetup.exe: the installer stand-in, setup-installer.sh.
+- GET /downloads/NetBalancerSetup.exe: the installer stand-in, built from installer/.
 Usage: python3 stubs/webservices.py [--port 8731] [--https-port 443 --cert C --key K]
 """
 import argparse, base64, hashlib, ipaddress, json, os, ssl, threading
@@ -65,7 +65,7 @@ class Handler(BaseHTTPRequestHandler):
                                                place["lat"], place["lon"]))
             return self.send(200, xml, "text/xml")
         if url.path == "/downloads/NetBalancerSetup.exe":
-            with open(os.path.join(HERE, "setup-installer.sh"), "rb") as f:
+            with open(os.path.join(HERE, "installer", "bin", "Debug", "net48", "SetupStandIn.exe"), "rb") as f:
                 return self.send(200, f.read(), "application/octet-stream")
         if url.path == "/":
             return self.send(200, "stand-in", "text/plain")
