@@ -136,10 +136,10 @@ internal static class CommandLineHost
                                 {
                                     // The run value is named "NetBalancer", not the exe name.
                                     if (Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").
-                                            GetValue("NetBalancer", "SeriousBit.NetBalancer.Tray.exe") != null)
+                                            GetValue("NetBalancer") != null)
                                     {
                                         Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").
-                                            DeleteValue("SeriousBit.NetBalancer.Tray.exe");
+                                            DeleteValue("NetBalancer");
                                     }
                                 }
                                 break;
@@ -182,7 +182,7 @@ internal static class CommandLineHost
                                 break;
                             case "reglocation":
                                 // The saved location is the folder of this helper's executable.
-                                SettingsStore.SetMachineValue("ProgramLocation", Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName);
+                                SettingsStore.SetAbsValue("ProgramLocation", Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName);
                                 break;
                             case "report":
                                 Run("nbcmd.exe", "ar \"\" \"\" \"Uninstall autoreport\" false", 1, 0);
@@ -381,9 +381,9 @@ internal static class CommandLineHost
             // is stored together with the user name.
             string code = RegistrationCodeGenerator.Generate(userName, serial, MachineIdentity.GetHardDriveId(), MachineIdentity.GetBiosSerial());
 
-            SettingsStore.SetValue("UserName", userName);
+            SettingsStore.SetAbsValue("UserName", userName);
 
-            SettingsStore.SetValue("RegistrationCode", code);
+            SettingsStore.SetAbsValue("RegistrationCode", code);
 
             return;
         }
@@ -391,7 +391,7 @@ internal static class CommandLineHost
         {
             string userName = GetValue(args, "/user_name");
 
-            SettingsStore.SetValue("UserName", userName);
+            SettingsStore.SetAbsValue("UserName", userName);
 
             return;
         }
@@ -408,23 +408,23 @@ internal static class CommandLineHost
 
     private static void SetPrioritiesFile(string value, string interval)
     {
-        SettingsStore.SetValue("GlobalPriorityFile", value);
-        SettingsStore.SetValue("UseGlobalPriorityFile", true);
+        SettingsStore.SetAbsValue("GlobalPriorityFile", value);
+        SettingsStore.SetAbsValue("UseGlobalPriorityFile", true);
         int intval;
         if (!string.IsNullOrEmpty(interval) && Int32.TryParse(interval, out intval))
         {
-            SettingsStore.SetValue("GlobalPriorityFileInterval", intval);
+            SettingsStore.SetAbsValue("GlobalPriorityFileInterval", intval);
         }
     }
 
     private static void SetRulesFile(string value, string interval)
     {
-        SettingsStore.SetValue("UseGlobalRulesFile", true);
-        SettingsStore.SetValue("GlobalRulesFile", value);
+        SettingsStore.SetAbsValue("UseGlobalRulesFile", true);
+        SettingsStore.SetAbsValue("GlobalRulesFile", value);
         int intval;
         if (!string.IsNullOrEmpty(interval) && Int32.TryParse(interval, out intval))
         {
-            SettingsStore.SetValue("GlobalRulesFileInterval", intval);
+            SettingsStore.SetAbsValue("GlobalRulesFileInterval", intval);
         }
     }
 
@@ -539,7 +539,7 @@ internal static class CommandLineHost
 
                     // The quotes are stripped only when both ends hold one, so a value of a single
                     // quote character comes back unchanged.
-                    if (value.Length > 0 && value[0] == '\"' && value[value.Length - 1] == '\"')
+                    if (value.Length > 1 && value[0] == '\"' && value[value.Length - 1] == '\"')
                         value = value.Substring(1, value.Length - 2);
 
                     return value;
