@@ -4,6 +4,7 @@
 - GET /api/internal/vpn?username=E&password=H: the servers of servers.json (JSON) for a user of
   users.txt whose H is HashUtil.HashString(password, lower-cased e-mail); 401 for anyone else.
 - GET /api/info: the caller's address and location, from addresses.json, as the XML GeoLocation reads.
+- GET /api/license: the licence service, which refuses every machine (403).
 - GET /downloads/NetBalancerSetup.exe: the installer stand-in, built from installer/.
 Usage: python3 stubs/webservices.py [--port 8731] [--https-port 443 --cert C --key K]
 """
@@ -64,6 +65,8 @@ class Handler(BaseHTTPRequestHandler):
                       escape(str(v)) for v in (address, place["countryCode"], place["country"], place["city"],
                                                place["lat"], place["lon"]))
             return self.send(200, xml, "text/xml")
+        if url.path == "/api/license":
+            return self.send(403, "refused", "text/plain")
         if url.path == "/downloads/NetBalancerSetup.exe":
             with open(os.path.join(HERE, "installer", "bin", "Debug", "net48", "SetupStandIn.exe"), "rb") as f:
                 return self.send(200, f.read(), "application/octet-stream")

@@ -14,7 +14,7 @@ public static class AppConstants
     public const string PricingUrl = "https://vendor-site.example/pricing";
     public const string SupportEmail = "support@vendor-site.example";
 
-    public static float LensZoom { get => SettingsStore.Get<float>("LensZoomPower", 6f, true); }
+    public static float LensZoom { get => SettingsStore.GetAbsValue<float>("LensZoomPower", 6f, true); }
 
     public static readonly Color InactiveColor = Color.FromArgb(170, 170, 170);
     public static readonly Color DefaultTextColor = Color.DimGray;

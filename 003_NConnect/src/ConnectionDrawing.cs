@@ -138,7 +138,7 @@ internal static class ConnectionDrawing
 
     internal static IPEndPoint GetEndPoint(NetworkConnection netCon)
     {
-        return netCon.GetEndPoint();
+        return netCon.RemoteEndPoint;
     }
 
     internal static IPAddress GetAddress(IPEndPoint endPoint)

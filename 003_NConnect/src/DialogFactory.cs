@@ -165,7 +165,7 @@ public static class DialogFactory
 
 	internal static bool FocusControl(Control control) => control.Focus();
 
-	internal static string Translate(string text, int id, object[] args) => Localizer.GetString(text, id, args);
+	internal static string Translate(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 
 	internal static string FormatWithArg(string format, object arg) => string.Format(format, arg);
 
@@ -253,7 +253,7 @@ public static class DialogFactory
 
 		internal static bool IsEmptyText(string text) => string.IsNullOrEmpty(text);
 
-		internal static string Translate(string text, int id, object[] args) => Localizer.GetString(text, id, args);
+		internal static string Translate(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 	}
 
 	private sealed class ConnectHandler
@@ -356,7 +356,7 @@ public static class DialogFactory
 
 		internal static bool QueueWork(WaitCallback callback) => ThreadPool.QueueUserWorkItem(callback);
 
-		internal static string TranslateText(string text, int id, object[] args) => Localizer.GetString(text, id, args);
+		internal static string TranslateText(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 
 		internal static void ApplyRepair(VpnService service) => service.RepairNetwork();
 	}
@@ -387,7 +387,7 @@ public static class DialogFactory
 
 		internal void ExitOnUi() => InvokeOnUi.Invoke(new MethodInvoker(OnExit.Invoke));
 
-		internal static string TranslateText(string text, int id, object[] args) => Localizer.GetString(text, id, args);
+		internal static string TranslateText(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 
 		internal static bool SignalWait(EventWaitHandle handle) => handle.Set();
 
@@ -421,7 +421,7 @@ public static class DialogFactory
 
 		internal static Process StartBrowser(string fileName, string arguments) => Process.Start(fileName, arguments);
 
-		internal static string TranslateText(string text, int id, object[] args) => Localizer.GetString(text, id, args);
+		internal static string TranslateText(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 	}
 
 	private sealed class ServiceStoppedHandler

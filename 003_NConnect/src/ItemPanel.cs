@@ -155,7 +155,7 @@ public class ItemPanel
     }
     public IDrawable FindEntryAt(Point point)
     {
-        return Entries.FirstOrDefault(entry => GeometryExtensions.Contains(point, entry.bqn, entry.bqo));
+        return Entries.FirstOrDefault(entry => GeometryExtensions.Contains(point, entry.Location, entry.Size));
     }
     /// <summary>
     /// Occurs if displayable needs redrawing
@@ -483,7 +483,7 @@ public class ItemPanel
         }
         // Only the first entry containing the point is considered. A marker that is neither
         // visible nor selected lets the release fall through to MouseUp.
-        var entry = Entries.FirstOrDefault(candidate => GeometryExtensions.Contains(e.Location, candidate.bqn, candidate.bqo));
+        var entry = Entries.FirstOrDefault(candidate => GeometryExtensions.Contains(e.Location, candidate.Location, candidate.Size));
         if (entry is Marker marker && (marker.Visible || marker.Selected))
         {
             (entry as Marker)?.RaiseClicked();
@@ -649,13 +649,13 @@ public class ItemPanel
         }
         // The entry check runs after the info rows, so a row rect overlapping an entry shows the
         // same cursor either way.
-        if (Entries.Any(entry => GeometryExtensions.Contains(point, entry.bqn, entry.bqo))) return AppConstants.LensCursor;
+        if (Entries.Any(entry => GeometryExtensions.Contains(point, entry.Location, entry.Size))) return AppConstants.LensCursor;
         return GetDefaultCursor();
     }
     public string GetTextAt(System.Drawing.Point point)
     {
-        var entry = Entries.FirstOrDefault(candidate => GeometryExtensions.Contains(point, candidate.bqn, candidate.bqo));
-        return entry?.bqp;
+        var entry = Entries.FirstOrDefault(candidate => GeometryExtensions.Contains(point, candidate.Location, candidate.Size));
+        return entry?.Text;
     }
     internal static System.Windows.Forms.Cursor GetDefaultCursor() => System.Windows.Forms.Cursors.Default;
     public System.Nullable<System.Drawing.RectangleF> GetRowLayout(ImageButton button)

@@ -10,16 +10,16 @@ public static class MenuCreator
 
         var preferredVPNItem = new ToolStripMenuItem("Preferred VPN Protocol");
 
-        var protoAsk = new ToolStripMenuItem("Ask me each time") { Checked = SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) == "" };
-        protoAsk.Click += (a, b) => SettingsStore.Set<string>("PreferredVPN", "");
-        var protoSSTP = new ToolStripMenuItem("SSTP") { Checked = SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) == "SSTP" };
-        protoSSTP.Click += (a, b) => SettingsStore.Set<string>("PreferredVPN", "SSTP");
-        var protoCisco = new ToolStripMenuItem("OpenVPN") { Checked = SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) == "OpenVPN" };
-        protoCisco.Click += (a, b) => SettingsStore.Set<string>("PreferredVPN", "OpenVPN");
-        var protoL2TP = new ToolStripMenuItem("L2TP") { Checked = SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) == "L2TP" };
-        protoL2TP.Click += (a, b) => SettingsStore.Set<string>("PreferredVPN", "L2TP");
-        var protoPPTP = new ToolStripMenuItem("PPTP") { Checked = SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) == "PPTP" };
-        protoPPTP.Click += (a, b) => SettingsStore.Set<string>("PreferredVPN", "PPTP");
+        var protoAsk = new ToolStripMenuItem("Ask me each time") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "" };
+        protoAsk.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "");
+        var protoSSTP = new ToolStripMenuItem("SSTP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "SSTP" };
+        protoSSTP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "SSTP");
+        var protoCisco = new ToolStripMenuItem("OpenVPN") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "OpenVPN" };
+        protoCisco.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "OpenVPN");
+        var protoL2TP = new ToolStripMenuItem("L2TP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "L2TP" };
+        protoL2TP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "L2TP");
+        var protoPPTP = new ToolStripMenuItem("PPTP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "PPTP" };
+        protoPPTP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "PPTP");
         preferredVPNItem.DropDownItems.Add(protoAsk);
         preferredVPNItem.DropDownItems.Add("-");
         preferredVPNItem.DropDownItems.AddRange(new ToolStripItem[] { protoSSTP, protoCisco, protoL2TP, protoPPTP });
@@ -27,8 +27,8 @@ public static class MenuCreator
 
         var preferredOvpnItem = new ToolStripMenuItem("Preferred OpenVPN Port");
 
-        var curopt = SettingsStore.Get<bool?>("PreferredOpenVPN_TCP", DefaultValues.PreferredOpenVpnTcp, true);
-        var port = SettingsStore.Get<int>("OpenVPNPort", -1, true);
+        var curopt = SettingsStore.GetAbsValue<bool?>("PreferredOpenVPN_TCP", DefaultValues.PreferredOpenVpnTcp, true);
+        var port = SettingsStore.GetAbsValue<int>("OpenVPNPort", -1, true);
 
         var opDefault = new ToolStripMenuItem("Default") { Checked = curopt == null && port < 0 };
         var opUDP443 = new ToolStripMenuItem("UDP 443 (fastest)") { Checked = curopt != true && port == 443 };
@@ -46,13 +46,13 @@ public static class MenuCreator
         ret.Items.Add(preferredOvpnItem);
 
         var opDNSleak = new ToolStripMenuItem("Enable DNS Leak Protection");
-        opDNSleak.Click += (x, y) => SettingsStore.Set<bool>("DnsLeak", !SettingsStore.Get<bool>("DnsLeak", false, true));
-        opDNSleak.Checked = SettingsStore.Get<bool>("DnsLeak", false, true);
+        opDNSleak.Click += (x, y) => SettingsStore.SetAbsValue<bool>("DnsLeak", !SettingsStore.GetAbsValue<bool>("DnsLeak", false, true));
+        opDNSleak.Checked = SettingsStore.GetAbsValue<bool>("DnsLeak", false, true);
         ret.Items.Add(opDNSleak);
 
         var opAutoConnect = new ToolStripMenuItem("Auto-Connect on Program Start");
         opAutoConnect.Click += (x, y) => setAutoConnect(showMessage);
-        opAutoConnect.Checked = SettingsStore.Get<bool>("AutoConnect", false, true);
+        opAutoConnect.Checked = SettingsStore.GetAbsValue<bool>("AutoConnect", false, true);
         ret.Items.Add(opAutoConnect);
 
         var opAutoStart = new ToolStripMenuItem("Auto-Start NConnect on Login");
@@ -62,8 +62,8 @@ public static class MenuCreator
         ret.Items.Add("-");
 
         var opTrayNotifications = new ToolStripMenuItem("Show Tray Notifications");
-        opTrayNotifications.Click += (x, y) => SettingsStore.Set<bool>("ShowBaloons", !SettingsStore.Get<bool>("ShowBaloons", true, true));
-        opTrayNotifications.Checked = SettingsStore.Get<bool>("ShowBaloons", true, true);
+        opTrayNotifications.Click += (x, y) => SettingsStore.SetAbsValue<bool>("ShowBaloons", !SettingsStore.GetAbsValue<bool>("ShowBaloons", true, true));
+        opTrayNotifications.Checked = SettingsStore.GetAbsValue<bool>("ShowBaloons", true, true);
         ret.Items.Add(opTrayNotifications);
 
         var opUIResetLayout = new ToolStripMenuItem("Reset UI Layout");
@@ -71,13 +71,13 @@ public static class MenuCreator
         ret.Items.Add(opUIResetLayout);
 
         var opLayoutAuto = new ToolStripMenuItem("Auto-Layout");
-        opLayoutAuto.Click += (x, y) => SettingsStore.Set<bool>("LayoutOnResize", !SettingsStore.Get<bool>("LayoutOnResize", true, true));
-        opLayoutAuto.Checked = SettingsStore.Get<bool>("LayoutOnResize", true, true);
+        opLayoutAuto.Click += (x, y) => SettingsStore.SetAbsValue<bool>("LayoutOnResize", !SettingsStore.GetAbsValue<bool>("LayoutOnResize", true, true));
+        opLayoutAuto.Checked = SettingsStore.GetAbsValue<bool>("LayoutOnResize", true, true);
         ret.Items.Add(opLayoutAuto);
 
         var opUIMinimizeOnConnect = new ToolStripMenuItem("Minimize on Connect");
-        opUIMinimizeOnConnect.Click += (x, y) => SettingsStore.Set<bool>("MinimizeOnConnect", !SettingsStore.Get<bool>("MinimizeOnConnect", false, true));
-        opUIMinimizeOnConnect.Checked = SettingsStore.Get<bool>("MinimizeOnConnect", false, true);
+        opUIMinimizeOnConnect.Click += (x, y) => SettingsStore.SetAbsValue<bool>("MinimizeOnConnect", !SettingsStore.GetAbsValue<bool>("MinimizeOnConnect", false, true));
+        opUIMinimizeOnConnect.Checked = SettingsStore.GetAbsValue<bool>("MinimizeOnConnect", false, true);
         ret.Items.Add(opUIMinimizeOnConnect);
         ret.Items.Add("-");
 
@@ -90,12 +90,12 @@ public static class MenuCreator
 
     static void SetOpenVpnOptions(bool? tcp, int? port, Action<string> showBalloon)
     {
-        SettingsStore.Set<bool?>("PreferredOpenVPN_TCP", tcp);
+        SettingsStore.SetAbsValue<bool?>("PreferredOpenVPN_TCP", tcp);
         if (port == null) port = -1;
-        SettingsStore.Set<int?>("OpenVPNPort", port);
-        if (SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) != "" && SettingsStore.Get<string>("PreferredVPN", "OpenVPN", true) != "OpenVPN")
+        SettingsStore.SetAbsValue<int?>("OpenVPNPort", port);
+        if (SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) != "" && SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) != "OpenVPN")
         {
-            SettingsStore.Set<string>("PreferredVPN", "OpenVPN");
+            SettingsStore.SetAbsValue<string>("PreferredVPN", "OpenVPN");
             showBalloon("Preferred VPN protocol changed to OpenVPN.");
         }
     }
@@ -146,9 +146,9 @@ public static class MenuCreator
 
     static void setAutoConnect(Action<ItemPanel> showMessage)
     {
-        if (SettingsStore.Get<bool>("AutoConnect", false, true))
+        if (SettingsStore.GetAbsValue<bool>("AutoConnect", false, true))
         {
-            SettingsStore.Set<bool>("AutoConnect", false);
+            SettingsStore.SetAbsValue<bool>("AutoConnect", false);
             return;
         }
 
@@ -158,7 +158,7 @@ public static class MenuCreator
             "Are you sure?",
             "AUTO-CONNECT",
             "CANCEL",
-            () => SettingsStore.Set<bool>("AutoConnect", true),
+            () => SettingsStore.SetAbsValue<bool>("AutoConnect", true),
             null
         );
         showMessage(q);

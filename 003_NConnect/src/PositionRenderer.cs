@@ -21,7 +21,7 @@ public static class PositionRenderer
         // when drawing throws.
         try
         {
-            var gfx = where.gfx;
+            var gfx = where.CanvasGraphics;
             var c = where.upper_left_point;
             var center = where.MyPlace;
             var other = where.RemotePlace;
@@ -31,7 +31,7 @@ public static class PositionRenderer
             // never spill past the ring.
             Rectangle rect = new Rectangle(c.X + 1, c.Y + 1,147,147);
 
-            Bitmap z = GetMapBackgroundBitmap(center.Position.X, center.Position.Y, dp);
+            Bitmap z = GetMapBackgroundBitmap(center.Location.X, center.Location.Y, dp);
 
             SolidBrush backgroundB = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
@@ -39,7 +39,7 @@ public static class PositionRenderer
 
             gfx.DrawImage(z, c);
 
-            where.PointToReturn = GeometryExtensions.OffsetFrom(center.Position, c, dp);
+            where.PointToReturn = GeometryExtensions.OffsetFrom(center.Location, c, dp);
 
             var ListOfCat1 = polyObjects;
 
@@ -104,27 +104,27 @@ public static class PositionRenderer
     public static void DrawBearing(Anchor where)
     {
 
-        Graphics gfx = where.gfx;
+        Graphics gfx = where.CanvasGraphics;
         Point left = where.upper_left_point;
         IDrawable center = where.MyPlace;
         float dp = where.ppk;
 
         // This is the pixel distance from the lens centre (upper-left plus 75) to the scaled own
         // position. At zero, the angle below becomes NaN.
-        double distance = Math.Sqrt(Math.Pow((left.X + 75 - center.Position.X * dp),2) + Math.Pow((left.Y + 75 - center.Position.Y * dp),2));
+        double distance = Math.Sqrt(Math.Pow((left.X + 75 - center.Location.X * dp),2) + Math.Pow((left.Y + 75 - center.Location.Y * dp),2));
 
-        float sustmx = center.Position.X * dp - (left.X + 75);
+        float sustmx = center.Location.X * dp - (left.X + 75);
 
         double cos = sustmx / distance;
 
         double angle = Math.Asin(cos) / Math.PI * 180;
 
         // Asin only covers -90..90 degrees, so this folds in positions above the centre.
-        if (left.Y + 75 > center.Position.Y * dp)
+        if (left.Y + 75 > center.Location.Y * dp)
         {
             angle -= 90;
 
-            if (left.X + 75 < center.Position.X * dp)
+            if (left.X + 75 < center.Location.X * dp)
                 angle -= 180;
         }
 

@@ -146,12 +146,37 @@ public class ServerListPanel : ItemPanel
     private readonly Marker firstMarker;
     private readonly Marker secondMarker;
 
+    /// <summary>
+    /// REFRESH reloads the list and PIN pins the selected server; the search filter and the
+    /// recent connects order the rows (see SetServers).
+    /// </summary>
+    public ServerListPanel() : base("VPN SERVERS")
+    {
+        this.Title = Localizer.Translate("VPN SERVERS");
+        this.TextAlignment = HorizontalAlignment.Left;
+        this.Size = new Size(AppConstants.LensSize, 300);
+        this.firstMarker = new Marker { Text = Localizer.Translate("REFRESH") };
+        this.secondMarker = new Marker { Text = Localizer.Translate("PIN") };
+        this.firstMarker.Clicked += this.OnRefreshClicked;
+        this.secondMarker.Clicked += this.OnPingClicked;
+        this.Entries = new[] { this.firstMarker, this.secondMarker };
+        this.LocationChanged += point => this.PlaceMarkers();
+        this.SizeChanged += size => this.PlaceMarkers();
+        this.PlaceMarkers();
+    }
+
+    private void PlaceMarkers()
+    {
+        this.firstMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 11, this.Location.Y + 5));
+        this.secondMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 4, this.Location.Y + 5));
+    }
+
     public void SetServers(
       VpnServerHolder[] servers,
       string filter,
       string[] order)
     {
-        if (Filters.__n35fb232ba6d98f57607da101(filter))
+        if (Filters.IsBlank(filter))
         {
             this.serverList = servers;
         }
@@ -364,9 +389,9 @@ public class ServerInfoPanel : ItemPanel
         this.stateChangeTimeStamp = DateTime.Now;
         int width = AppConstants.ExpandedLensSize;
         this.Size = new Size(width, 120);
-        this.Title = Localizer.__n28491915b4743f34d5b35fb5("VPN SERVER INFO", 501, new object[0]);
+        this.Title = Localizer.Translate("VPN SERVER INFO", 501, new object[0]);
         ImageButton connectButton = new ImageButton(null);
-        connectButton.Text = Localizer.__n28491915b4743f34d5b35fb5("CONNECT", 24, new object[0]);
+        connectButton.Text = Localizer.Translate("CONNECT", 24, new object[0]);
         this.connect = connectButton;
         this.Rows = new ImageButton[]
         {
@@ -416,19 +441,19 @@ public class ServerInfoPanel : ItemPanel
         switch (vpnConnectionState)
         {
             case VpnConnectionState.Connected:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("DISCONNECT", 25, new object[0]);
+                this.connect.Text = Localizer.Translate("DISCONNECT", 25, new object[0]);
                 this.connect.IsAlternate = true;
                 this.connect.IsDisabled = false;
                 this.connect.IsHighlighted = false;
                 return;
             case VpnConnectionState.Disconnected:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("CONNECT", 24, new object[0]);
+                this.connect.Text = Localizer.Translate("CONNECT", 24, new object[0]);
                 this.connect.IsAlternate = false;
                 this.connect.IsDisabled = false;
                 this.connect.IsHighlighted = false;
                 return;
             case VpnConnectionState.Connecting:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("CONNECTING", 26, new object[0]);
+                this.connect.Text = Localizer.Translate("CONNECTING", 26, new object[0]);
                 this.connect.IsAlternate = false;
                 // For the first 3 seconds of a transition the button is disabled; after that it
                 // becomes clickable and highlighted.
@@ -436,19 +461,19 @@ public class ServerInfoPanel : ItemPanel
                 this.connect.IsHighlighted = flag;
                 return;
             case VpnConnectionState.Disconnecting:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("DISCONNECTING", 27, new object[0]);
+                this.connect.Text = Localizer.Translate("DISCONNECTING", 27, new object[0]);
                 this.connect.IsAlternate = false;
                 this.connect.IsDisabled = !flag;
                 this.connect.IsHighlighted = flag;
                 return;
             case VpnConnectionState.Exteranl:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("CONNECT", 24, new object[0]);
+                this.connect.Text = Localizer.Translate("CONNECT", 24, new object[0]);
                 this.connect.IsAlternate = false;
                 this.connect.IsDisabled = false;
                 this.connect.IsHighlighted = false;
                 return;
             case VpnConnectionState.ExternalOnly:
-                this.connect.Text = Localizer.__n28491915b4743f34d5b35fb5("CONNECT", 24, new object[0]);
+                this.connect.Text = Localizer.Translate("CONNECT", 24, new object[0]);
                 this.connect.IsAlternate = false;
                 this.connect.IsDisabled = false;
                 this.connect.IsHighlighted = false;
@@ -487,19 +512,19 @@ public class ServerInfoPanel : ItemPanel
             // A negative ping marks a timeout; null means no result yet and shows "...".
             if (num.GetValueOrDefault() < num2 && num != null)
             {
-                text = Localizer.__n28491915b4743f34d5b35fb5("Timeout", 503, new object[0]);
+                text = Localizer.Translate("Timeout", 503, new object[0]);
             }
             else
             {
-                text = ping + " " + Localizer.__n28491915b4743f34d5b35fb5("ms", 69, new object[0]);
+                text = ping + " " + Localizer.Translate("ms", 69, new object[0]);
             }
         }
         // Finds the ping row by its localized label prefix; if no such row exists the update is
         // skipped.
-        InfoRow row = base.Buttons.FirstOrDefault((InfoRow o) => o.Label.StartsWith(Localizer.__n28491915b4743f34d5b35fb5("Ping", 502, new object[0])));
+        InfoRow row = base.Buttons.FirstOrDefault((InfoRow o) => o.Label.StartsWith(Localizer.Translate("Ping", 502, new object[0])));
         if (row != null)
         {
-            row.Label = Localizer.__n28491915b4743f34d5b35fb5("Ping", 502, new object[0]) + "\t" + text;
+            row.Label = Localizer.Translate("Ping", 502, new object[0]) + "\t" + text;
         }
     }
 
@@ -528,20 +553,20 @@ public class ServerInfoPanel : ItemPanel
                 where !string.IsNullOrEmpty(o)
                 select o).ToArray<string>());
             }
-            list.Add(this.serverHolder.IsCustom ? new InfoRow(this.serverHolder.Name + " (" + Localizer.__n28491915b4743f34d5b35fb5("custom", 505, new object[0]) + ")", StringAlignment.Center) : new InfoRow(this.serverHolder.Name + ".vpn.example", StringAlignment.Center));
-            list.Add(new InfoRow(Localizer.__n28491915b4743f34d5b35fb5("In", 506, new object[0]) + "\t" + text, Color.Empty, StringAlignment.Near)
+            list.Add(this.serverHolder.IsCustom ? new InfoRow(this.serverHolder.Name + " (" + Localizer.Translate("custom", 505, new object[0]) + ")", StringAlignment.Center) : new InfoRow(this.serverHolder.Name + ".vpn.example", StringAlignment.Center));
+            list.Add(new InfoRow(Localizer.Translate("In", 506, new object[0]) + "\t" + text, Color.Empty, StringAlignment.Near)
             {
                 IsEmphasized = true,
                 Alignment = StringAlignment.Center
             });
-            list.Add(new InfoRow(Localizer.__n28491915b4743f34d5b35fb5("IP", 50, new object[0]) + "\t" + this.serverHolder.IP, Color.Empty, StringAlignment.Near)
+            list.Add(new InfoRow(Localizer.Translate("IP", 50, new object[0]) + "\t" + this.serverHolder.IP, Color.Empty, StringAlignment.Near)
             {
                 IsEmphasized = true,
                 Alignment = StringAlignment.Center
             });
             // Empty rows act as spacers and count toward the height below.
             list.Add(new InfoRow("", Color.Empty, StringAlignment.Near));
-            list.Add(new InfoRow(Localizer.__n28491915b4743f34d5b35fb5("Ping", 502, new object[0]) + "\t...", Color.Empty, StringAlignment.Near)
+            list.Add(new InfoRow(Localizer.Translate("Ping", 502, new object[0]) + "\t...", Color.Empty, StringAlignment.Near)
             {
                 Alignment = StringAlignment.Center
             });
@@ -549,13 +574,13 @@ public class ServerInfoPanel : ItemPanel
             string[] protocols = this.serverHolder.Protocols;
             if (protocols != null)
             {
-                list.Add(new InfoRow(Localizer.__n28491915b4743f34d5b35fb5("Protocol", 507, new object[0]) + "\t" + string.Join(", ", this.serverHolder.Protocols), Color.Empty, StringAlignment.Near)
+                list.Add(new InfoRow(Localizer.Translate("Protocol", 507, new object[0]) + "\t" + string.Join(", ", this.serverHolder.Protocols), Color.Empty, StringAlignment.Near)
                 {
                     IsEmphasized = true,
                     Alignment = StringAlignment.Center
                 });
             }
-            list.Add(new InfoRow(Localizer.__n28491915b4743f34d5b35fb5("Capacity", 508, new object[0]) + "\t" + this.serverHolder.CapacityStr, Color.Empty, StringAlignment.Near)
+            list.Add(new InfoRow(Localizer.Translate("Capacity", 508, new object[0]) + "\t" + this.serverHolder.CapacityStr, Color.Empty, StringAlignment.Near)
             {
                 Alignment = StringAlignment.Center
             });

@@ -210,7 +210,7 @@ public class TrafficHistory
     /// </summary>
     public TrafficBucket[] GetSamples()
     {
-        var resolution = SettingsStore.GetValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
+        var resolution = SettingsStore.GetAbsValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
 
         if (resolution.Equals(TextMatcher.Resolution.GetSeconds()))
         {
@@ -257,7 +257,7 @@ public class TrafficHistory
                 if (waitTime < 0)
                     waitTime = 0;
 
-                var resolution = SettingsStore.GetValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
+                var resolution = SettingsStore.GetAbsValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
                 // While the hours backfill is still in progress, skip the wait so the chunks load
                 // back to back.
                 if (forTicks <= TICKS && resolution.Equals(TextMatcher.Resolution.GetHours()))
@@ -273,7 +273,7 @@ public class TrafficHistory
     {
         try
         {
-            var resolution = SettingsStore.GetValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
+            var resolution = SettingsStore.GetAbsValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
 
             if (resolution.Equals(TextMatcher.Resolution.GetSeconds()))
             {

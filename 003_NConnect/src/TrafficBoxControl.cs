@@ -53,16 +53,67 @@ public class TrafficBoxControl : ItemPanel
     readonly Marker linkScalesMarker;
     readonly Marker splitMarker;
 
+    /// <summary>
+    /// The markers in the header choose the resolution (S, M, H) and switch the graph, linked
+    /// scales, split view and info text; the mouse on the body selects a range of samples.
+    /// </summary>
+    public TrafficBoxControl() : base("TRAFFIC")
+    {
+        Title = Localizer.Translate("TRAFFIC");
+        TextAlignment = HorizontalAlignment.Left;
+        Size = new System.Drawing.Size(AppConstants.DoubleLensSize, AppConstants.PanelHeight);
+        trafficBoxResolutionSeconds = new Marker { Text = "S" };
+        trafficBoxResolutionMinutes = new Marker { Text = "M" };
+        trafficBoxResolutionHours = new Marker { Text = "H" };
+        enabledMarker = new Marker { Text = "ON" };
+        linkScalesMarker = new Marker { Text = "LINK" };
+        splitMarker = new Marker { Text = "SPLIT" };
+        trafficBoxInfoText = new Marker { Text = "INFO" };
+        trafficBoxResolutionSeconds.Clicked += () => { resetSeconds(); trafficBoxResolutionChanged("TrafficBoxResolution", this); };
+        trafficBoxResolutionMinutes.Clicked += () => { resetMinutes(); trafficBoxResolutionChanged("TrafficBoxResolution", this); };
+        trafficBoxResolutionHours.Clicked += () => { resetHours(); trafficBoxResolutionChanged("TrafficBoxResolution", this); };
+        enabledMarker.Clicked += () => { toggleTraffic(); enabledMarker.Highlighted = IsEnabled; };
+        linkScalesMarker.Clicked += () => { toggleScaling(); linkScalesMarker.Highlighted = SettingsStore.GetAbsValue("LinkScalesTrafficBox", false, true); };
+        splitMarker.Clicked += () => { toggleSplit(); splitMarker.Highlighted = SettingsStore.GetAbsValue("SplitTrafficBox", false, true); };
+        trafficBoxInfoText.Clicked += () => { toggleInfoTextVisible(); trafficBoxInfoTextVisibleChanged("TrafficBoxInfoTextVisible", this); };
+        Entries = new[] { trafficBoxResolutionSeconds, trafficBoxResolutionMinutes, trafficBoxResolutionHours, enabledMarker, linkScalesMarker, splitMarker, trafficBoxInfoText };
+        MouseDown += sliderHold;
+        MouseMove += sliderMoved;
+        MouseUp += sliderClicked;
+        LocationChanged += point => PlaceMarkers();
+        SizeChanged += size => PlaceMarkers();
+        UpdateTrafficBoxResolutionSeconds();
+        UpdateTrafficBoxInfoText();
+        linkScalesMarker.Highlighted = SettingsStore.GetAbsValue("LinkScalesTrafficBox", false, true);
+        splitMarker.Highlighted = SettingsStore.GetAbsValue("SplitTrafficBox", false, true);
+        Samples = new TrafficBucket[0];
+        Selection = new List<TrafficBucket>();
+        PlaceMarkers();
+    }
+
+    /// <summary>
+    /// Lines the markers up in the header, right to left from the close cross.
+    /// </summary>
+    void PlaceMarkers()
+    {
+        var x = Location.X + Size.Width - 26f;
+        foreach (var marker in Entries.Cast<Marker>().Reverse())
+        {
+            x -= marker.Text.Length * 8 + 8;
+            marker.SetLocation(new System.Drawing.PointF(x, Location.Y + 5));
+        }
+    }
+
     void UpdateTrafficBoxResolutionSeconds()
     {
-        trafficBoxResolutionSeconds.Highlighted = SettingsStore.Get<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Second);
-        trafficBoxResolutionMinutes.Highlighted = SettingsStore.Get<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Minute);
-        trafficBoxResolutionHours.Highlighted = SettingsStore.Get<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Hour);
+        trafficBoxResolutionSeconds.Highlighted = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Second);
+        trafficBoxResolutionMinutes.Highlighted = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Minute);
+        trafficBoxResolutionHours.Highlighted = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Hour);
     }
 
     void UpdateTrafficBoxInfoText()
     {
-        trafficBoxInfoText.Highlighted = SettingsStore.Get<bool>("TrafficBoxInfoTextVisible", false, true);
+        trafficBoxInfoText.Highlighted = SettingsStore.GetAbsValue<bool>("TrafficBoxInfoTextVisible", false, true);
     }
 
     private void SetTrafficBoxData(List<TrafficBucket> stats)
@@ -83,7 +134,7 @@ public class TrafficBoxControl : ItemPanel
             SelectionStart = null;
         }
 
-        if (SelectionChanged != null) SelectionChanged(stats, SettingsStore.Get<Resolution>("TrafficBoxResolution", Resolution.Second, true));
+        if (SelectionChanged != null) SelectionChanged(stats, SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true));
     }
 
     public List<TrafficBucket> Selection { get; private set; }
@@ -96,7 +147,7 @@ public class TrafficBoxControl : ItemPanel
     {
         get
         {
-            var resolution = SettingsStore.Get<Resolution>("TrafficBoxResolution", Resolution.Second, true);
+            var resolution = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true);
             if (resolution.Equals(Resolution.Second))
             {
                 return TimeSpan.FromSeconds(Selection.Count);
@@ -260,19 +311,19 @@ public class TrafficBoxControl : ItemPanel
     /// </summary>
     private void resetSeconds()
     {
-        SettingsStore.Set<Resolution>("TrafficBoxResolution", Resolution.Second);
+        SettingsStore.SetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second);
         SetTrafficBoxData(null);
     }
 
     private void resetMinutes()
     {
-        SettingsStore.Set<Resolution>("TrafficBoxResolution", Resolution.Minute);
+        SettingsStore.SetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Minute);
         SetTrafficBoxData(null);
     }
 
     private void resetHours()
     {
-        SettingsStore.Set<Resolution>("TrafficBoxResolution", Resolution.Hour);
+        SettingsStore.SetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Hour);
         SetTrafficBoxData(null);
     }
 
@@ -300,8 +351,8 @@ public class TrafficBoxControl : ItemPanel
     {
         // The inverted setting is stored before the event is raised, so handlers that read the
         // store see the new value.
-        var to = !SettingsStore.Get<bool>("LinkScalesTrafficBox", false, true);
-        SettingsStore.Set<bool>("LinkScalesTrafficBox", to);
+        var to = !SettingsStore.GetAbsValue<bool>("LinkScalesTrafficBox", false, true);
+        SettingsStore.SetAbsValue<bool>("LinkScalesTrafficBox", to);
 
         if (LinkScalesChanged != null)
         {
@@ -311,13 +362,13 @@ public class TrafficBoxControl : ItemPanel
 
     private void toggleInfoTextVisible()
     {
-        SettingsStore.Set<bool>("TrafficBoxInfoTextVisible", !SettingsStore.Get<bool>("TrafficBoxInfoTextVisible", false, true));
+        SettingsStore.SetAbsValue<bool>("TrafficBoxInfoTextVisible", !SettingsStore.GetAbsValue<bool>("TrafficBoxInfoTextVisible", false, true));
     }
 
     private void toggleSplit()
     {
-        var new_value = !SettingsStore.Get<bool>("SplitTrafficBox", false, true);
-        SettingsStore.Set<bool>("SplitTrafficBox", new_value);
+        var new_value = !SettingsStore.GetAbsValue<bool>("SplitTrafficBox", false, true);
+        SettingsStore.SetAbsValue<bool>("SplitTrafficBox", new_value);
 
         if (SplitChanged != null)
         {

@@ -20,14 +20,14 @@ internal static class TrafficBoxRenderer
 
       // While hovering with no selection started, the cursor and info box follow the mouse.
       // Otherwise, if the setting is on, they are pinned to the newest column.
-      if (GeometryExtensions.Contains(anchor.box, control.BodyBounds) && !control.SelectionStart.HasValue)
+      if (GeometryExtensions.Contains(anchor.MouseLocation, control.BodyBounds) && !control.SelectionStart.HasValue)
       {
-        var mouseX = anchor.box.X;
+        var mouseX = anchor.MouseLocation.X;
         DrawCursorLine(anchor, control, mouseX);                 
         var ips = control.GetSelectionAtX(mouseX);
         DrawInfoBox(anchor, control, ips, mouseX);                             
       }
-      else if (!selectionStart.HasValue && SettingsStore.__ndaf7c3842e9dad3d6986d4fe<bool>("TrafficBoxInfoTextVisible", false, true))
+      else if (!selectionStart.HasValue && SettingsStore.GetAbsValue<bool>("TrafficBoxInfoTextVisible", false, true))
       {
         var mouseX = control.Location.X + control.Size.Width - 1;
         DrawCursorLine(anchor, control, mouseX);
@@ -42,12 +42,12 @@ internal static class TrafficBoxRenderer
       var selectionEnd = control.SelectionEnd;
       if (!selectionEnd.HasValue)
       {
-        if (GeometryExtensions.Contains(anchor.box, control.BodyBounds))
+        if (GeometryExtensions.Contains(anchor.MouseLocation, control.BodyBounds))
         {
           // While a drag is in progress and the pointer is over the body, the live pointer
           // position becomes the selection end, measured in columns from the right edge. If the
           // pointer is outside, nothing more is drawn.
-          selectionEnd = control.BodyBounds.X + control.BodyBounds.Width - anchor.box.X - 1;
+          selectionEnd = control.BodyBounds.X + control.BodyBounds.Width - anchor.MouseLocation.X - 1;
         }
         else
         {
@@ -73,14 +73,14 @@ internal static class TrafficBoxRenderer
       // repeated repaints.
       if (DateTime.Now.Millisecond < 500)
       {
-        anchor.bot.DrawLine(Pens.DodgerBlue, lineMouseX, control.BodyBounds.Y, lineMouseX, control.BodyBounds.Y + control.BodyBounds.Height);
-        anchor.bot.DrawLine(Pens.DodgerBlue, lineScaleX, control.BodyBounds.Y, lineScaleX, control.BodyBounds.Y + control.BodyBounds.Height);
+        anchor.CanvasGraphics.DrawLine(Pens.DodgerBlue, lineMouseX, control.BodyBounds.Y, lineMouseX, control.BodyBounds.Y + control.BodyBounds.Height);
+        anchor.CanvasGraphics.DrawLine(Pens.DodgerBlue, lineScaleX, control.BodyBounds.Y, lineScaleX, control.BodyBounds.Y + control.BodyBounds.Height);
       }
 
       const int alphaChannel = 50;
       using (var hi = new Pen(Color.FromArgb(alphaChannel, alphaChannel, alphaChannel, alphaChannel)))      
       {
-        anchor.bot.FillRectangle(hi.Brush, lineMouseX, control.BodyBounds.Y, lineScaleX - lineMouseX, control.BodyBounds.Height);
+        anchor.CanvasGraphics.FillRectangle(hi.Brush, lineMouseX, control.BodyBounds.Y, lineScaleX - lineMouseX, control.BodyBounds.Height);
         if (infos?.Count > 0)
         {
           DrawInfoBox(anchor, control, infos, lineMouseX);
@@ -93,9 +93,9 @@ internal static class TrafficBoxRenderer
     if (!hasSamples)
 
     {
-      var textTload = Localizer.__n28491915b4743f34d5b35fb5("Loading...", 350, new object[0]);      
+      var textTload = Localizer.Translate("Loading...", 350, new object[0]);      
       var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter;
-      TextRenderer.DrawText(anchor.bot, textTload, AppConstants.TitleFont, control.BodyBounds, AppConstants.SecondaryColor, flags);
+      TextRenderer.DrawText(anchor.CanvasGraphics, textTload, AppConstants.TitleFont, control.BodyBounds, AppConstants.SecondaryColor, flags);
     }
   }
 
@@ -104,18 +104,18 @@ internal static class TrafficBoxRenderer
   /// </summary>
   static void DrawGraph(Anchor anchor, TrafficBoxControl control)
   {
-    var graph = anchor.bot;
+    var graph = anchor.CanvasGraphics;
     var GSmode = graph.SmoothingMode;
     // Turns off antialiasing so the 1-pixel columns stay crisp; the old mode is restored at the
     // end.
     graph.SmoothingMode = SmoothingMode.None;
 
-    var split = SettingsStore.__ndaf7c3842e9dad3d6986d4fe<bool>("SplitTrafficBox", false, true);
+    var split = SettingsStore.GetAbsValue<bool>("SplitTrafficBox", false, true);
 
-    var upColor = SettingsStore.__ndaf7c3842e9dad3d6986d4fe<Color>("UpColor", System.Drawing.Color.Red, true);
+    var upColor = SettingsStore.GetAbsValue<Color>("UpColor", System.Drawing.Color.Red, true);
 
     using (var pOut = new Pen(upColor))
-    using (var pIn = new Pen(SettingsStore.__ndaf7c3842e9dad3d6986d4fe<Color>("DownColor", System.Drawing.Color.Green, true)))
+    using (var pIn = new Pen(SettingsStore.GetAbsValue<Color>("DownColor", System.Drawing.Color.Green, true)))
     using (var pUnlim = new Pen(System.Drawing.Color.FromArgb(255, 185, 45)))
     {
       Rectangle graphBox = control.BodyBounds;
@@ -134,16 +134,16 @@ internal static class TrafficBoxRenderer
         .ToList();
         
 
-      var resn = SettingsStore.__ndaf7c3842e9dad3d6986d4fe<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.__nf4fd2a2d3cfcf9add7740e64(), true);
+      var resn = SettingsStore.GetAbsValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
 
       // Totals are divided by the bucket length in seconds so the bars and scale labels are
       // per-second rates: 1 for the default resolution, 60 for the second one, 3600 otherwise.
-      var resamountPerSec = resn.Equals(TextMatcher.Resolution.__nf4fd2a2d3cfcf9add7740e64()) ? 1L : (resn.Equals(TextMatcher.Resolution.__nabaa7e647eb98392733c41c3()) ? 60L : 3600L);
+      var resamountPerSec = resn.Equals(TextMatcher.Resolution.GetSeconds()) ? 1L : (resn.Equals(TextMatcher.Resolution.GetMinutes()) ? 60L : 3600L);
 
-      var maxD = RoundUpScale(__n6cb1f814b2b3d9c545d8a403.__n082508eef0b1db40ccf235d4(items.Select(i => i.DownloadTotal / resamountPerSec).ToList()));
-      var maxU = RoundUpScale(__n6cb1f814b2b3d9c545d8a403.__n082508eef0b1db40ccf235d4(items.Select(i => i.UploadTotal / resamountPerSec).ToList()));
+      var maxD = RoundUpScale(SequenceExtensions.MaxOrDefault(items.Select(i => i.DownloadTotal / resamountPerSec).ToList()));
+      var maxU = RoundUpScale(SequenceExtensions.MaxOrDefault(items.Select(i => i.UploadTotal / resamountPerSec).ToList()));
 
-      if (SettingsStore.__ndaf7c3842e9dad3d6986d4fe<bool>("LinkScalesTrafficBox", false, true))
+      if (SettingsStore.GetAbsValue<bool>("LinkScalesTrafficBox", false, true))
       {
         // A shared scale makes the upload and download bars directly comparable in height.
         maxD = maxU = Math.Max(maxD, maxU);
@@ -190,15 +190,15 @@ internal static class TrafficBoxRenderer
 
         if (split)
         {
-          var dss = ByteSizeFormatter.__n98b0393767f84b7b71c40fde((ulong)maxD, false) + "/s";
-          var uss = ByteSizeFormatter.__n98b0393767f84b7b71c40fde((ulong)maxU, false) + "/s";
+          var dss = ByteSizeFormatter.Format((ulong)maxD, false) + "/s";
+          var uss = ByteSizeFormatter.Format((ulong)maxU, false) + "/s";
         
           graph.DrawString(uss, measureFont, txtBrush, graphBox.X, graphBox.Y);
           graph.DrawString(dss, measureFont, txtBrush, graphBox.X, graphBox.Y + graphBox.Height - 15);
         }
         else
         {
-          var dss = ByteSizeFormatter.__n98b0393767f84b7b71c40fde((ulong)maxV, false) + "/s";
+          var dss = ByteSizeFormatter.Format((ulong)maxV, false) + "/s";
           graph.DrawString(dss, measureFont, txtBrush, graphBox.X, graphBox.Y);
           graph.DrawString("0", measureFont, txtBrush, graphBox.X, graphBox.Y + graphBox.Height - 15);
         }
@@ -212,14 +212,14 @@ internal static class TrafficBoxRenderer
 
   static void DrawCursorLine(Anchor anchor, TrafficBoxControl control, int mouseX)
   {
-    var graph = anchor.bot;
+    var graph = anchor.CanvasGraphics;
     graph.DrawLine(Pens.Gray, mouseX, control.BodyBounds.Y, mouseX, control.BodyBounds.Y + control.BodyBounds.Height);
   }
 
 
   static void DrawInfoBox(Anchor anchor, TrafficBoxControl control, List<TrafficBucket> infos, int mouseX)
   {
-    var graph = anchor.bot;
+    var graph = anchor.CanvasGraphics;
 
     if (infos is { Count: > 0 })
     {
@@ -263,45 +263,45 @@ internal static class TrafficBoxRenderer
   {
     var processes = infos.SelectMany(i => i.Elements.Select(p => p.Process)).Where(n => n != null).Distinct().ToList();
     var ips = infos.SelectMany(i => i.Elements.Select(p => p.Remote?.Address)).Where(n => n != null).Distinct().ToList();
-    var ipCoords = __n6cb1f814b2b3d9c545d8a403.__nba056f79f24a5f82cfa5112b(ips.Select(n => __n6f0793fda780f86dd9543b26.__nbf963c16dc66065e6c29df3b(n)?.Value).Where(n => n != null), n => n.__n08abdd1bd88f553ee6e8de3a()).ToList();
-    var location = (__n6f0793fda780f86dd9543b26.Location)null;
+    var ipCoords = SequenceExtensions.DistinctBy(ips.Select(n => IpHelper.GetLocation(n)?.Value).Where(n => n != null), n => n.GetPoint()).ToList();
+    var location = (IpHelper.Location)null;
     // The place name is shown only when exactly one remote address is involved; otherwise the
     // lines show a count.
     if (ips.Count == 1)
     {
-      location = __n6f0793fda780f86dd9543b26.__nbf963c16dc66065e6c29df3b(ips[0])?.Value;
+      location = IpHelper.GetLocation(ips[0])?.Value;
     }
     
     // infos must be non-empty; callers only pass lists with Count > 0.
     var timestamp = string.Format("{0:yyyy-MM-dd HH:mm:ss}", infos[0].Time);
     if(infos is { Count: > 1 })
     {
-      var s = __n6cb1f814b2b3d9c545d8a403.__nd1816bdd15ae6e292e40e326(infos, i => i.Time).Time;
-      var e = __n6cb1f814b2b3d9c545d8a403.__nb94dad350c6e5d035ddafa07(infos, i => i.Time).Time;
-      var resn = SettingsStore.__ndaf7c3842e9dad3d6986d4fe<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.__nf4fd2a2d3cfcf9add7740e64(), true);
-      if(resn.Equals(TextMatcher.Resolution.__nf4fd2a2d3cfcf9add7740e64()))
+      var s = SequenceExtensions.MinBy(infos, i => i.Time).Time;
+      var e = SequenceExtensions.MaxBy(infos, i => i.Time).Time;
+      var resn = SettingsStore.GetAbsValue<TextMatcher.Resolution>("TrafficBoxResolution", TextMatcher.Resolution.GetSeconds(), true);
+      if(resn.Equals(TextMatcher.Resolution.GetSeconds()))
       {
         // The +1 counts both end buckets, so two adjacent one-second buckets show "+2s".
         var sec = (int)(e - s).TotalSeconds + 1;
-        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{sec}" + Localizer.__n28491915b4743f34d5b35fb5("s", 70, new object[0]);
+        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{sec}" + Localizer.Translate("s", 70, new object[0]);
       }
-      else if (resn.Equals(TextMatcher.Resolution.__nabaa7e647eb98392733c41c3()))
+      else if (resn.Equals(TextMatcher.Resolution.GetMinutes()))
       {
         var min = (int)(e - s).TotalMinutes + 1;
-        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{min}" + Localizer.__n28491915b4743f34d5b35fb5("m", 71, new object[0]);
+        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{min}" + Localizer.Translate("m", 71, new object[0]);
       }
       else
       {
         var hour = (int)(e - s).TotalHours + 1;
-        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{hour}" + Localizer.__n28491915b4743f34d5b35fb5("h", 72, new object[0]);
+        timestamp = $"{s:yyyy-MM-dd HH:mm:ss} +{hour}" + Localizer.Translate("h", 72, new object[0]);
       }
     }
     var lines = new[]
     {
         timestamp,
-        "▼ " + ByteSizeFormatter.__n98b0393767f84b7b71c40fde((ulong)infos.Sum(i => i.DownloadTotal), false) + "  ▲ " + ByteSizeFormatter.__n98b0393767f84b7b71c40fde((ulong)infos.Sum(i => i.UploadTotal), false),
-        processes.Count == 1 ? System.IO.Path.GetFileName(processes[0]) : $"{processes.Count} " + Localizer.__n28491915b4743f34d5b35fb5("processes", 130, new object[0]),
-        location != null ? (Filters.__n35fb232ba6d98f57607da101(location.__nc6adf569f46ada0f9bafa358()) ? location.__n7b6a2dad4aad6d7e86acaf6e() : location.__nc6adf569f46ada0f9bafa358() + ", " + location.__ncbbec7bb55ec77698c8f95de()) : (ipCoords.Count == 1 ? string.Format("{0}", ips[0]) : $"{ipCoords.Count} " + Localizer.__n28491915b4743f34d5b35fb5("locations", 349, new object[0]))
+        "▼ " + ByteSizeFormatter.Format((ulong)infos.Sum(i => i.DownloadTotal), false) + "  ▲ " + ByteSizeFormatter.Format((ulong)infos.Sum(i => i.UploadTotal), false),
+        processes.Count == 1 ? System.IO.Path.GetFileName(processes[0]) : $"{processes.Count} " + Localizer.Translate("processes", 130, new object[0]),
+        location != null ? (Filters.IsBlank(location.GetCity()) ? location.GetCountryName() : location.GetCity() + ", " + location.GetCountryCode()) : (ipCoords.Count == 1 ? string.Format("{0}", ips[0]) : $"{ipCoords.Count} " + Localizer.Translate("locations", 349, new object[0]))
       };
     return lines;
   }

@@ -21,7 +21,7 @@ internal static class TrayIcons
         SetVisible(notifyIcon, true);
 
         // Balloons default to on when the setting is absent.
-        if (SettingsStore.Get<bool>("ShowBaloons", true, true))
+        if (SettingsStore.GetAbsValue<bool>("ShowBaloons", true, true))
         {
             ShowBalloonTip(notifyIcon, 500, "NetBalancer", "Minimized to tray. Click here to restore.", ToolTipIcon.Info);
             // Clicking the balloon reuses the icon's click handler, so both restore the window the

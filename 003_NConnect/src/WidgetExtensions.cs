@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 internal static class PanelRenderer
 {
-    private static void DrawPanel(Anchor cvArgs, ItemPanel mapObj)
+    public static void DrawPanel(Anchor cvArgs, ItemPanel mapObj)
     {
         if (!mapObj.IsOpen)
             return;

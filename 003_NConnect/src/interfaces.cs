@@ -6,6 +6,26 @@ using System.Drawing;
 public interface IDrawable
 {
   /// <summary>
+  /// Gets or sets the drawing context the element draws into.
+  /// </summary>
+  Anchor CvAssets { get; set; }
+
+  /// <summary>
+  /// Gets the location, in the coordinates of the surface the element is drawn on.
+  /// </summary>
+  PointF Location { get; }
+
+  /// <summary>
+  /// Gets the size.
+  /// </summary>
+  Size Size { get; }
+
+  /// <summary>
+  /// Gets the text shown for the element.
+  /// </summary>
+  string Text { get; }
+
+  /// <summary>
   /// Initiates rendering process for the element.
   /// </summary>
   void Draw();

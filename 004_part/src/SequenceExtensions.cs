@@ -36,4 +36,28 @@ public static class SequenceExtensions
     {
         return new[] { item }.Concat(source);
     }
+
+    /// <summary>
+    /// The largest value, or the default for an empty sequence.
+    /// </summary>
+    public static T MaxOrDefault<T>(IEnumerable<T> source)
+    {
+        return source.DefaultIfEmpty().Max();
+    }
+
+    /// <summary>
+    /// The first item with the smallest key.
+    /// </summary>
+    public static T MinBy<T, TKey>(IEnumerable<T> source, Func<T, TKey> key)
+    {
+        return source.OrderBy(key).First();
+    }
+
+    /// <summary>
+    /// The first item with the largest key.
+    /// </summary>
+    public static T MaxBy<T, TKey>(IEnumerable<T> source, Func<T, TKey> key)
+    {
+        return source.OrderByDescending(key).First();
+    }
 }

@@ -38,11 +38,11 @@ namespace NConnect
             {
 
                 switch (Capacity) {
-                    case ServerCapacity.Micro : return Localizer.T("Micro");
-                    case ServerCapacity.Small : return Localizer.T("Small");
-                    case ServerCapacity.Normal: return Localizer.T("Normal");
-                    case ServerCapacity.Large : return Localizer.T("Large");
-                    case ServerCapacity.Extra : return Localizer.T("Extra");
+                    case ServerCapacity.Micro : return Localizer.Translate("Micro");
+                    case ServerCapacity.Small : return Localizer.Translate("Small");
+                    case ServerCapacity.Normal: return Localizer.Translate("Normal");
+                    case ServerCapacity.Large : return Localizer.Translate("Large");
+                    case ServerCapacity.Extra : return Localizer.Translate("Extra");
                     // Any capacity outside the five named values throws instead of returning a
                     // label.
                     default: throw new ArgumentOutOfRangeException(nameof(Capacity), Capacity, null);
@@ -59,15 +59,15 @@ namespace NConnect
         public PointF LatLon => new PointF(Lat, Lon);
         public void Draw()
         {
-            if (Context.State == VpnConnectionState.Connecting || Context.State == VpnConnectionState.Reconnecting) {
-                if (Context.PendingVpnServer == Name) {
+            if (CvAssets.State == VpnConnectionState.Connecting || CvAssets.State == VpnConnectionState.Reconnecting) {
+                if (CvAssets.PendingVpnServer == Name) {
                     // The pending server's marker is skipped during the first half of each
                     // wall-clock second, so it blinks while a connection is being made or retried.
                     if (DateTime.Now.Millisecond < 500) return;
                 }
             }
 
-            var c = Context;
+            var c = CvAssets;
 
             var pen   = Pens.Blue;
             var brush = Brushes.Cyan;
@@ -84,7 +84,7 @@ namespace NConnect
             
             // This check comes after the ping check, so a connected pending server shows red even
             // if its ping failed.
-            if (Context.State == VpnConnectionState.Connected && Context.PendingVpnServer == Name) {
+            if (CvAssets.State == VpnConnectionState.Connected && CvAssets.PendingVpnServer == Name) {
                 pen = new Pen(Color.DarkRed, 1.6f);
                 brush = Brushes.Red;
             }
@@ -96,7 +96,7 @@ namespace NConnect
 
             var bShadow = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
-            var g = c.G;
+            var g = c.CanvasGraphics;
 
             g.FillEllipse(bShadow,  shadow);
             g.FillEllipse(brush,    rect);
@@ -110,9 +110,9 @@ namespace NConnect
         /// </summary>
         public Size GetMarkerSize() => new Size((int) Capacity * 2 + 7, (int) Capacity * 2 + 7);
 
-        public string GetTooltipText() => Name + " (" + Localizer.T("VPN server") + ")" +
+        public string GetTooltipText() => Name + " (" + Localizer.Translate("VPN server") + ")" +
                                               "\r\n" + City + ", " + CountryCode +
-                                              "\r\n" + Localizer.T("IP") + ": " + IP;
+                                              "\r\n" + Localizer.Translate("IP") + ": " + IP;
 
         public bool Redraw { get; set; }
 

@@ -1,0 +1,7 @@
+public static class Filters
+{
+    public static bool IsBlank(string text)
+    {
+        return string.IsNullOrWhiteSpace(text);
+    }
+}
