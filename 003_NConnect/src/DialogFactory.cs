@@ -236,7 +236,7 @@ public static class DialogFactory
 			{
 				ShowError.Invoke(Translate("Please enter your email", 2401, new object[0]));
 			}
-			else if (IsEmptyText(passwordHash))
+			else if (IsEmptyText(GetControlText(PasswordBox)))
 			{
 				ShowError.Invoke(Translate("Please enter your password", 2402, new object[0]));
 			}

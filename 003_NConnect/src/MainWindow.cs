@@ -100,6 +100,14 @@ public class MainWindow : Form
         LayoutPanels();
     }
 
+    /// <summary>
+    /// The info panel knows no failed or reconnecting state: a failed connect shows as
+    /// disconnected, a reconnect as connecting.
+    /// </summary>
+    private VpnConnectionState PanelState => state == VpnConnectionState.Error || state == VpnConnectionState.TimeOut
+        ? VpnConnectionState.Disconnected
+        : state == VpnConnectionState.Reconnecting ? VpnConnectionState.Connecting : state;
+
     private IEnumerable<ItemPanel> Panels => new ItemPanel[] { accountPanel, locationPanel, serverListPanel, serverInfoPanel, trafficBox };
 
     /// <summary>
@@ -246,7 +254,7 @@ public class MainWindow : Form
     private void Select(VpnServerHolder server)
     {
         selected = server;
-        serverInfoPanel.ShowServer(server, server != null && server.Name == pendingServer ? state : VpnConnectionState.Disconnected);
+        serverInfoPanel.ShowServer(server, server != null && server.Name == pendingServer ? PanelState : VpnConnectionState.Disconnected);
         serverInfoPanel.Expand();
         Invalidate();
     }
@@ -361,7 +369,7 @@ public class MainWindow : Form
                 ShowServiceError(ex);
             }
         }
-        serverInfoPanel.UpdateConnectionState(pendingServer, state);
+        serverInfoPanel.UpdateConnectionState(pendingServer, PanelState);
         serverListPanel.SetCurrentServer(state == VpnConnectionState.Connected ? servers.FirstOrDefault(s => s.Name == pendingServer) : null);
         UpdateTraffic();
         trafficBox.Samples = trafficHistory.GetSamples();
@@ -528,14 +536,19 @@ public class MainWindow : Form
         base.OnResize(e);
         if (WindowState == FormWindowState.Minimized)
         {
-            Hide();
-            trayIcon = TrayIcons.CreateTrayIcon(AppConstants.FullAppName, ResourceLoader.LoadIcon() ?? Icon, (s, a) => RestoreFromTray());
-            trayIcon.ContextMenuStrip = MenuCreator.CreateTrayMenu(LayoutPanels, ShowDialog, text => trayIcon?.ShowBalloonTip(500, AppConstants.FullAppName, text, ToolTipIcon.Info));
+            MinimizeToTray();
         }
         else if (SettingsStore.GetAbsValue("LayoutOnResize", true, true) && Visible)
         {
             LayoutPanels();
         }
+    }
+
+    private void MinimizeToTray()
+    {
+        Hide();
+        trayIcon = TrayIcons.CreateTrayIcon(AppConstants.FullAppName, ResourceLoader.LoadIcon() ?? Icon, (s, a) => RestoreFromTray());
+        trayIcon.ContextMenuStrip = MenuCreator.CreateTrayMenu(LayoutPanels, ShowDialog, text => trayIcon?.ShowBalloonTip(500, AppConstants.FullAppName, text, ToolTipIcon.Info));
     }
 
     private void RestoreFromTray()

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using Events;
@@ -11,17 +12,15 @@ using NConnectivity.VPN.Base;
 public class VpnService
 {
     private static readonly object ChannelLock = new object();
-    private static bool channelRegistered;
     private readonly VpnManager manager;
 
     public VpnService()
     {
         lock (ChannelLock)
         {
-            if (!channelRegistered)
+            if (!ChannelServices.RegisteredChannels.Any(c => c is IpcClientChannel))
             {
                 ChannelServices.RegisterChannel(new IpcClientChannel(), false);
-                channelRegistered = true;
             }
         }
         manager = (VpnManager)Activator.GetObject(typeof(VpnManager), VpnManager.ServiceUri);
