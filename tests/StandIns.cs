@@ -122,7 +122,8 @@ public sealed class StandIns : IDisposable
         catch (Exception)
         {
         }
-        Run("kill", "-TERM " + service.Id);
+        // A test may have had the client start another service process: stop every one.
+        Run("pkill", "-TERM -f SeriousBit.NetBalancer.Service.exe");
         if (!service.WaitForExit(10000))
         {
             service.Kill();
