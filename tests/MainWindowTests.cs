@@ -175,6 +175,7 @@ public class MainWindowTests
             Assert.True(Pump(() => Get<VpnConnectionState>(window, "state") == VpnConnectionState.Connected));
             Assert.Equal("DISCONNECT", info.FirstRow.Text);
             Assert.Equal("Tokyo\tJP", Get<ServerListPanel>(window, "serverListPanel").Buttons[0].Label);
+            Assert.Equal("Tokyo: Connected", Get<FadingStatus>(window, "badge").Message);
 
             window.Close();
             Assert.True(window.Visible);
@@ -190,10 +191,32 @@ public class MainWindowTests
             info.FirstRow.RaiseClick();
             Assert.True(Pump(() => Get<VpnConnectionState>(window, "state") == VpnConnectionState.Disconnected));
             Assert.Equal("CONNECT", info.FirstRow.Text);
+
+            typeof(MainWindow).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, VpnConnectionState.Connecting);
+            window.Close();
+            Assert.Equal("Please wait, you are still connecting to Tokyo.", Dialog(window).Subtitle);
         }
         finally
         {
             Shut(window);
+        }
+    }
+
+    [Fact]
+    public void AutoConnectAtStartConnectsToTheLastServer()
+    {
+        SettingsStore.SetAbsValue("AutoConnect", true);
+        SettingsStore.SetAbsValue("LastVpnConnects", "[{\"Item1\":\"Frankfurt\",\"Item2\":\"OpenVPN\",\"Item3\":false}]");
+        var window = Open();
+        try
+        {
+            Assert.True(Pump(() => Get<VpnConnectionState>(window, "state") == VpnConnectionState.Connected));
+            Assert.Equal("Frankfurt", Get<string>(window, "pendingServer"));
+        }
+        finally
+        {
+            Shut(window);
+            SettingsStore.SetAbsValue("AutoConnect", false);
         }
     }
 
@@ -311,6 +334,18 @@ public class MainWindowTests
             window.ShowError(new InvalidOperationException("broken"));
             Assert.Equal("ERROR", Dialog(window).Title);
             Assert.StartsWith("broken", Dialog(window).Subtitle);
+            string report = null;
+            var watcher = new Thread(() =>
+            {
+                ErrorReport form = null;
+                StandIns.WaitFor(() => (form = Application.OpenForms.OfType<ErrorReport>().FirstOrDefault()) != null, 20);
+                form?.Invoke(new Action(() => { report = form.MailUri; form.Close(); }));
+            });
+            watcher.Start();
+            Dialog(window).Rows[0].RaiseClick();
+            watcher.Join();
+            Assert.StartsWith("mailto:" + AppConstants.SupportEmail, report);
+            Assert.Contains("broken", Uri.UnescapeDataString(report));
         }
         finally
         {

@@ -513,8 +513,20 @@ public class MainWindow : Form
     }
 
     /// <summary>
+    /// Reset layout: every panel open again, in its default place.
+    /// </summary>
+    private void ResetLayout()
+    {
+        foreach (var panel in Panels)
+        {
+            panel.Expand();
+        }
+        LayoutPanels();
+    }
+
+    /// <summary>
     /// The default places of the panels: account and location on the left, the server list and
-    /// info on the right, the traffic graph at the bottom; all open.
+    /// info on the right, the traffic graph at the bottom.
     /// </summary>
     private void LayoutPanels()
     {
@@ -524,10 +536,6 @@ public class MainWindow : Form
         serverInfoPanel.Location = new Point(ClientSize.Width - serverInfoPanel.Size.Width - 10, 40 + serverListPanel.Size.Height + 10);
         trafficBox.Location = new Point((ClientSize.Width - trafficBox.Size.Width) / 2, ClientSize.Height - trafficBox.Size.Height - 10);
         searchBox.Location = new Point(serverListPanel.Location.X, 12);
-        foreach (var panel in Panels)
-        {
-            panel.Expand();
-        }
         Invalidate();
     }
 
@@ -548,7 +556,7 @@ public class MainWindow : Form
     {
         Hide();
         trayIcon = TrayIcons.CreateTrayIcon(AppConstants.FullAppName, ResourceLoader.LoadIcon() ?? Icon, (s, a) => RestoreFromTray());
-        trayIcon.ContextMenuStrip = MenuCreator.CreateTrayMenu(LayoutPanels, ShowDialog, text => trayIcon?.ShowBalloonTip(500, AppConstants.FullAppName, text, ToolTipIcon.Info));
+        trayIcon.ContextMenuStrip = MenuCreator.CreateTrayMenu(ResetLayout, ShowDialog, text => trayIcon?.ShowBalloonTip(500, AppConstants.FullAppName, text, ToolTipIcon.Info));
     }
 
     private void RestoreFromTray()
@@ -622,7 +630,7 @@ public class MainWindow : Form
             }
             else if (menuButton.HitTest(e.Location))
             {
-                MenuCreator.CreateTrayMenu(LayoutPanels, ShowDialog, text => ShowDialog(new MessageDialog(AppConstants.ProductName, text))).Show(this, e.Location);
+                MenuCreator.CreateTrayMenu(ResetLayout, ShowDialog, text => ShowDialog(new MessageDialog(AppConstants.ProductName, text))).Show(this, e.Location);
             }
         }
         Invalidate();
