@@ -6,11 +6,11 @@
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 run=/tmp/vpn-server-stand-in
-if [ "$1" = stop ]; then
-  for p in "$run"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null || true; done
-  rm -rf "$run"
-  exit 0
-fi
+# Whatever ran before, started by this script, is stopped first.
+pkill -f 'openvpn --daemon vpn-127\.' || true
+while pgrep -f 'openvpn --daemon vpn-127\.' >/dev/null; do sleep 0.2; done
+rm -rf "$run"
+[ "$1" = stop ] && exit 0
 mkdir -p "$run"
 n=0
 for ip in $(grep -o '"IP": *"127\.[0-9.]*"' "$here/servers.json" | grep -o '127\.[0-9.]*'); do
