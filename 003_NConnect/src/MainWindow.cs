@@ -45,6 +45,7 @@ public class MainWindow : Form
     private Bitmap blurredMap;
     private float mapScale = 1f;
     private GeoLocation userLocation;
+    private NetworkConnection[] connections = new NetworkConnection[0];
     private NotifyIcon trayIcon;
     private Point mouse;
     private long lastReceived = -1;
@@ -347,7 +348,7 @@ public class MainWindow : Form
 
     /// <summary>
     /// Every half second: the connection state and messages from the service, the traffic, the
-    /// samples of the traffic history, and a repaint.
+    /// active connections, the samples of the traffic history, and a repaint.
     /// </summary>
     private void Poll()
     {
@@ -370,7 +371,7 @@ public class MainWindow : Form
             }
         }
         serverInfoPanel.UpdateConnectionState(pendingServer, PanelState);
-        serverListPanel.SetCurrentServer(state == VpnConnectionState.Connected ? servers.FirstOrDefault(s => s.Name == pendingServer) : null);
+        connections = NetworkConnection.GetActive();
         UpdateTraffic();
         trafficBox.Samples = trafficHistory.GetSamples();
         Invalidate();
@@ -378,6 +379,7 @@ public class MainWindow : Form
 
     private void OnStateChanged()
     {
+        serverListPanel.SetCurrentServer(state == VpnConnectionState.Connected ? servers.FirstOrDefault(s => s.Name == pendingServer) : null);
         if (state == VpnConnectionState.Connected || state == VpnConnectionState.Disconnected || state == VpnConnectionState.Error || state == VpnConnectionState.TimeOut)
         {
             badge = new FadingStatus(pendingServer + ": " + state, new Point(ClientSize.Width / 2 - 110, 10), new Size(220, 40));
@@ -725,7 +727,7 @@ public class MainWindow : Form
 
         if (userLocation != null)
         {
-            ConnectionDrawing.DrawConnections(g, userPlace.Location, NetworkConnection.GetActive(), mapScale);
+            ConnectionDrawing.DrawConnections(g, userPlace.Location, connections, mapScale);
         }
         ComponentAttacher.AttachAll(anchor, servers);
         if (hovered != null)

@@ -12,6 +12,9 @@ using Newtonsoft.Json.Linq;
 public static class SettingsStore
 {
     private static readonly object Sync = new object();
+    private static JObject cached = new JObject();
+    private static DateTime cachedWriteTime;
+    private static long cachedLength = -1;
 
     public static string FilePath
     {
@@ -49,7 +52,7 @@ public static class SettingsStore
     {
         lock (Sync)
         {
-            var values = Load();
+            var values = (JObject)Load().DeepClone();
             values[name] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
             var path = FilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -63,13 +66,29 @@ public static class SettingsStore
         }
     }
 
+    /// <summary>
+    /// The stored values; the file is parsed again only when it changed since the last read, as
+    /// every write replaces it.
+    /// </summary>
     private static JObject Load()
     {
         for (var attempt = 0; ; attempt++)
         {
             try
             {
-                return File.Exists(FilePath) ? JObject.Parse(File.ReadAllText(FilePath)) : new JObject();
+                var file = new FileInfo(FilePath);
+                if (!file.Exists)
+                {
+                    cachedLength = -1;
+                    return cached = new JObject();
+                }
+                if (file.LastWriteTimeUtc != cachedWriteTime || file.Length != cachedLength)
+                {
+                    cached = JObject.Parse(File.ReadAllText(file.FullName));
+                    cachedWriteTime = file.LastWriteTimeUtc;
+                    cachedLength = file.Length;
+                }
+                return cached;
             }
             catch (Exception) when (attempt < 5)
             {
