@@ -212,4 +212,50 @@ public class ServiceStopTests
             Assert.ThrowsAny<Exception>(() => standIns.Manager.GetState());
         }
     }
+
+    [Fact]
+    public void SigtermEndsTheServiceWhileClientsPoll()
+    {
+        using (var service = StandIns.Start("mono", "SeriousBit.NetBalancer.Service.exe", StandIns.ServiceDir))
+        {
+            var manager = StandIns.Connect();
+            Assert.True(StandIns.WaitFor(() =>
+            {
+                try
+                {
+                    return manager.GetState() == VpnConnectionState.Disconnected;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }));
+            var polling = true;
+            var pollers = Enumerable.Range(0, 8).Select(i => new System.Threading.Thread(() =>
+            {
+                while (polling)
+                {
+                    try
+                    {
+                        manager.GetState();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    System.Threading.Thread.Sleep(5);
+                }
+            }) { IsBackground = true }).ToList();
+            pollers.ForEach(t => t.Start());
+            System.Threading.Thread.Sleep(1000);
+            Mono.Unix.Native.Syscall.kill(service.Id, Mono.Unix.Native.Signum.SIGTERM);
+            var ended = service.WaitForExit(10000);
+            if (!ended)
+            {
+                service.Kill();
+            }
+            polling = false;
+            pollers.ForEach(t => t.Join(5000));
+            Assert.True(ended);
+        }
+    }
 }

@@ -27,6 +27,18 @@ public sealed class StandIns : IDisposable
         service = Start("mono", "SeriousBit.NetBalancer.Service.exe", ServiceDir);
         WaitForPort(WebPort);
         Thread.Sleep(1500);
+        Manager = Connect();
+    }
+
+    public int WebPort { get; }
+
+    public string ApiUrl => "http://127.0.0.1:" + WebPort + "/api/internal/vpn?username={0}&password={1}";
+
+    public VpnManager Manager { get; }
+
+    /// <summary>The service's VpnManager over IPC, as the client reaches it.</summary>
+    public static VpnManager Connect()
+    {
         lock (typeof(StandIns))
         {
             if (!channelRegistered)
@@ -35,14 +47,8 @@ public sealed class StandIns : IDisposable
                 channelRegistered = true;
             }
         }
-        Manager = (VpnManager)Activator.GetObject(typeof(VpnManager), VpnManager.ServiceUri);
+        return (VpnManager)Activator.GetObject(typeof(VpnManager), VpnManager.ServiceUri);
     }
-
-    public int WebPort { get; }
-
-    public string ApiUrl => "http://127.0.0.1:" + WebPort + "/api/internal/vpn?username={0}&password={1}";
-
-    public VpnManager Manager { get; }
 
     public static string Hash(string password, string email)
     {

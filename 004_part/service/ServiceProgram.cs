@@ -18,8 +18,9 @@ public static class ServiceProgram
         UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) });
         manager.StopIpcServer();
         Console.WriteLine("Stopped");
-        // The remoting threads would keep the process alive.
-        Environment.Exit(0);
+        // The remoting threads would keep the process alive, and Environment.Exit can wait forever
+        // on a connection thread that is still closing: end the process without the runtime's shutdown.
+        Stdlib._Exit(0);
     }
 }
 
