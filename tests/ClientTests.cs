@@ -115,6 +115,25 @@ public class ClientTests
     }
 
     [Fact]
+    public void BearingWedgeEndsOnTheOwnPlaceAboveAndBelowTheLens()
+    {
+        // The lens centre is at (85, 610); one place lies above it, one below.
+        foreach (var place in new[] { new Point(223, 238), new Point(300, 760) })
+        {
+            using (var bitmap = new Bitmap(800, 800))
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(Color.White);
+                var marker = new Marker();
+                marker.SetLocation(place);
+                PositionRenderer.DrawBearing(new Anchor { CanvasGraphics = graphics, upper_left_point = new Point(10, 535), MyPlace = marker });
+                Assert.Contains(new[] { -1, 0, 1 }.SelectMany(dx => new[] { -1, 0, 1 }.Select(dy => bitmap.GetPixel(place.X + dx, place.Y + dy))),
+                    pixel => pixel.ToArgb() != Color.White.ToArgb());
+            }
+        }
+    }
+
+    [Fact]
     public void PanelIsDrawnIntoABitmap()
     {
         var panel = new AccountPanel { Location = new Point(10, 10) };

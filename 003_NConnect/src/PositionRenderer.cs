@@ -122,10 +122,7 @@ public static class PositionRenderer
         // Asin only covers -90..90 degrees, so this folds in positions above the centre.
         if (left.Y + 75 > center.Location.Y * dp)
         {
-            angle -= 90;
-
-            if (left.X + 75 < center.Location.X * dp)
-                angle -= 180;
+            angle = 180 - angle;
         }
 
         // Translating first makes the rotation turn about the lens centre, so the local point (0,
