@@ -112,6 +112,7 @@ public class ClientTests
         Assert.Equal(new object[] { hour, 151L, 1012L }, new[] { hours[0], hours[5], hours[6] });
         Assert.Equal(IPAddress.Parse("127.0.0.4").GetAddressBytes(), hours[1]);
         SettingsStore.SetAbsValue<string>("TrafficDatabase", null);
+        File.Delete(db);
     }
 
     [Fact]

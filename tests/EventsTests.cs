@@ -14,6 +14,7 @@ public class EventsTests
         Assert.Contains("LevelSeverity=70 TelemetryEnabled=True DefaultPriority.DownloadLimit=30000", output);
         Assert.Contains("VpnServer US East 127.0.0.2 US P2P=True Visible=True", output);
         Assert.Contains("CustomVpnServer My server 127.0.0.1", output);
+        Directory.Delete(dir, true);
     }
 
     [Fact]

@@ -267,6 +267,7 @@ public class MainWindowTests
         {
             Shut(window);
             SettingsStore.SetAbsValue<string>("TrafficDatabase", null);
+            File.Delete(db);
         }
     }
 

@@ -43,6 +43,8 @@ public class UpdaterTests
             var neither = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(neither);
             Assert.Contains("/COMPONENTS=agent" + Environment.NewLine, RunUpdater(neither));
+            Directory.Delete(both, true);
+            Directory.Delete(neither, true);
         }
         finally
         {
@@ -70,5 +72,6 @@ public class UpdaterTests
         File.WriteAllText(dir + "BrateNix.NetBalancer.Tray.exe", "");
         Assert.False((bool)Call("IsUiInstalled", dir));
         Assert.True((bool)Call("IsTrayInstalled", dir));
+        Directory.Delete(dir, true);
     }
 }
