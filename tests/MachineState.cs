@@ -10,15 +10,16 @@ using Xunit.Sdk;
 
 /// <summary>
 /// Runs the tests as xunit does, and around the whole run keeps the machine state that they write:
-/// the shared settings folder (settings file and traffic database) and Mono's registry (the Run
-/// key). Each folder is put back as it was before the run, or removed if it was absent.
+/// the shared settings folder (settings file and traffic database) and Mono's registry (the user's,
+/// with the Run key, under ~/.mono, and the machine's). Each folder is put back as it was before
+/// the run, or removed if it was absent.
 /// </summary>
 public class MachineState : XunitTestFramework
 {
     private static readonly string[] Folders =
     {
         Path.GetDirectoryName(SettingsStore.FilePath),
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono"),
         "/etc/mono/registry",
     };
 
