@@ -64,7 +64,7 @@ public class MachineState : XunitTestFramework
             {
                 if (Directory.Exists(Folders[i]))
                 {
-                    StandIns.Run("cp", "-a \"" + Folders[i] + "\" \"" + Path.Combine(copy, i.ToString()) + "\"");
+                    Copy(Folders[i], Path.Combine(copy, i.ToString()));
                 }
             }
             return base.AfterTestAssemblyStartingAsync();
@@ -74,14 +74,20 @@ public class MachineState : XunitTestFramework
         {
             for (var i = 0; i < Folders.Length; i++)
             {
+                var saved = Path.Combine(copy, i.ToString());
                 StandIns.Run("rm", "-rf \"" + Folders[i] + "\"");
-                if (Directory.Exists(Path.Combine(copy, i.ToString())))
+                if (Directory.Exists(saved))
                 {
-                    StandIns.Run("cp", "-a \"" + Path.Combine(copy, i.ToString()) + "\" \"" + Folders[i] + "\"");
+                    Copy(saved, Folders[i]);
                 }
             }
             StandIns.Run("rm", "-rf \"" + copy + "\"");
             return base.BeforeTestAssemblyFinishedAsync();
+        }
+
+        private static void Copy(string from, string to)
+        {
+            StandIns.Run("cp", "-a \"" + from + "\" \"" + to + "\"");
         }
     }
 }
