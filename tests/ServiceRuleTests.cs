@@ -96,6 +96,7 @@ public class ServiceRuleTests
     public void IpAddressConverterConvertsBothWays()
     {
         var converter = (TypeConverter)Activator.CreateInstance(typeof(VpnManager).Assembly.GetType("IpAddressConverter"), true);
+        Assert.True(converter.CanConvertTo(typeof(IPAddressValue)));
         var v4 = (IPAddressValue)converter.ConvertTo(IPAddress.Parse("10.1.2.3"), typeof(IPAddressValue));
         Assert.Equal(AddressFamilyKind.IPv4, v4.AddressClass);
         Assert.Equal(16, v4.Ip.Length);

@@ -93,8 +93,13 @@ public class ServiceTests
         Login();
         manager.AddCustomServer(Custom("Custom good", StandIns.Hash("wonderland", Email)));
         manager.AddCustomServer(Custom("Custom bad", "wrong"));
+        var script = Custom("Custom script", "x");
+        script.OpenVPNConfig += "script-security 2\n  --up \"/bin/touch /tmp/ran\"\n";
+        manager.AddCustomServer(script);
         try
         {
+            var refused = Assert.ThrowsAny<Exception>(() => manager.Connect("Custom script", "OpenVPN", false));
+            Assert.Contains("runs programs", refused.Message);
             Assert.Equal(VpnConnectionState.Connected, ConnectAndWait("Custom good", "OpenVPN"));
             manager.Disconnect();
             manager.TakeMessages();
@@ -107,6 +112,7 @@ public class ServiceTests
         {
             manager.RemoveCustomServers("Custom good");
             manager.RemoveCustomServers("Custom bad");
+            manager.RemoveCustomServers("Custom script");
         }
     }
 

@@ -12,6 +12,7 @@ internal class IpAddressConverter : TypeConverter {
 	public override bool CanConvertTo(System.ComponentModel.ITypeDescriptorContext context, Type destinationType) 
 	{
 		return destinationType == typeof(IPv4Address) || destinationType == typeof(IPv6Address) ||
+				destinationType == typeof(IPAddressValue) ||
 				base.CanConvertTo(context, destinationType);
 	}
 

@@ -144,7 +144,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
         this.protocol = protocol;
         this.preSharedKey = preSharedKey;
         this.transportClient = new TransportClient();
-        this.transportClient.DotRasProcessExited += new EventHandler<ConnectionEventArgs>(this.OnClientConnected);
+        this.transportClient.DotRasProcessExited += new EventHandler<ConnectionEventArgs>(this.OnClientDisconnected);
         this.transportClient.OpenVpnProcessExited += new EventHandler<ConnectionEventArgs>(this.OnClientDisconnected);
         this.transportClient.ErrorEvent += new EventHandler<ErrorEventArgs>(this.OnClientError);
         this.transportClient.OpenVpnOnly = true;
@@ -220,9 +220,8 @@ public partial class VpnConnection : IDisposable, IVpnConnection
             this.dialSession.ConnectCompleted += new EventHandler<StatusEventArgs>(this.OnDialStatus);
             this.dialSession.ErrorEvent += new EventHandler<ErrorEventArgs>(this.OnDialError);
             this.dialSession.TraceMessage += new EventHandler<ConnectionInfoEventArgs>(this.OnTraceMessage);
-            // Dial results are reported through the handlers attached above, not by a return
-            // value.
-            item.Dial();
+            // The credentials are stored with the entry before the one dial; its results are
+            // reported through the handlers attached above, not by a return value.
             item.SetCredentials(credentials, true);
             this.dialSession.DialVpnAsync();
         }
@@ -244,7 +243,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
 
     private void OnDialError(object sender, ErrorEventArgs e)
     {
-        this.ChangeState(VpnConnectionState.Error, null);
+        this.ChangeState(VpnConnectionState.Error, e.GetException());
     }
 
     /// <summary>

@@ -31,6 +31,14 @@ public class VpnManager : System.MarshalByRefObject
     private IVpnConnection vpnProcess;
     private string VpnGateway;
     private NConnectivity.VPN.Base.VpnMessage[] vpnMessages = new NConnectivity.VPN.Base.VpnMessage[0];
+    private readonly object messagesLock = new object();
+
+    /// <summary>
+    /// Config directives through which OpenVPN runs a program or loads code, which a custom
+    /// server's config may not hold: the service runs OpenVPN with its own rights.
+    /// </summary>
+    private static readonly string[] ProgramDirectives = { "up", "down", "route-up", "route-pre-down", "ipchange", "tls-verify",
+        "auth-user-pass-verify", "client-connect", "client-disconnect", "learn-address", "plugin", "iproute", "script-security", "config" };
 
     public NConnectivity.VPN.Base.VpnMessage[] Messages { get { return this.vpnMessages; } private set { this.vpnMessages = value; } }
     public System.DateTime LastApiRead
@@ -70,11 +78,11 @@ public class VpnManager : System.MarshalByRefObject
         }
         catch (System.Runtime.Remoting.RemotingException)
         {
-            return;
+            throw;
         }
         catch (System.Exception)
         {
-            return;
+            throw;
         }
     }
                 
@@ -82,8 +90,8 @@ public class VpnManager : System.MarshalByRefObject
     {
         try
         {
-            // Unmarshal the object reference.
-            System.Runtime.Remoting.RemotingServices.Unmarshal(this._ref);
+            // Disconnect the published object.
+            System.Runtime.Remoting.RemotingServices.Disconnect(this);
 
             // Release the channel
             System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(this.server);
@@ -136,6 +144,12 @@ public class VpnManager : System.MarshalByRefObject
         if (customVpnServer != null)
         {
             // Custom VPN server.
+            if ((customVpnServer.OpenVPNConfig ?? "").Split('\n')
+                .Select(line => line.Trim().Split(' ', '\t')[0].Trim('"', '\'').TrimStart('-').ToLowerInvariant())
+                .Intersect(ProgramDirectives).Any())
+            {
+                throw new System.ApplicationException("The OpenVPN config of '" + name + "' runs programs, which a custom server's config may not.");
+            }
             var configPath = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(configPath, customVpnServer.OpenVPNConfig);
 
@@ -279,7 +293,7 @@ public class VpnManager : System.MarshalByRefObject
 
     private void ProcessVpnLog(object sender, OpenVPNUtils.LogEventArgs e)
     {
-        this.vpnMessages = SequenceExtensions.Prepend(this.vpnMessages.Take(99), new NConnectivity.VPN.Base.VpnMessage
+        lock (this.messagesLock) this.vpnMessages = SequenceExtensions.Prepend(this.vpnMessages.Take(99), new NConnectivity.VPN.Base.VpnMessage
         {
             Time = e.Time,
             Message = e.Message,
@@ -289,7 +303,7 @@ public class VpnManager : System.MarshalByRefObject
 
     private void ProcessAuthFail(string message)
     {
-        this.vpnMessages = SequenceExtensions.Prepend(this.vpnMessages.Take(99), new NConnectivity.VPN.Base.VpnMessage
+        lock (this.messagesLock) this.vpnMessages = SequenceExtensions.Prepend(this.vpnMessages.Take(99), new NConnectivity.VPN.Base.VpnMessage
         {
             Time = System.DateTime.Now,
             Message = message,
@@ -309,6 +323,7 @@ public class VpnManager : System.MarshalByRefObject
 
         // Reset UI.
         VpnStatusPanel.SetConnected(false);
+        VpnStatusPanel.SetDisconnected(false);
         VpnStatusPanel.SetConnecting(false);
         VpnStatusPanel.SetFailed(false);
         VpnStatusPanel.SetDisconnecting(false);
@@ -402,9 +417,12 @@ public class VpnManager : System.MarshalByRefObject
 
     public NConnectivity.VPN.Base.VpnMessage[] TakeMessages()
     {
-        var msgs = this.Messages;
-        this.Messages = new NConnectivity.VPN.Base.VpnMessage[0];
-        return msgs;
+        lock (this.messagesLock)
+        {
+            var msgs = this.Messages;
+            this.Messages = new NConnectivity.VPN.Base.VpnMessage[0];
+            return msgs;
+        }
     }
 
     /// <summary>
@@ -543,7 +561,7 @@ public class VpnManager : System.MarshalByRefObject
         }
 
         // Start process and read output.
-        var p = System.Diagnostics.Process.Start(psi);
+        using var p = System.Diagnostics.Process.Start(psi);
         var output = "";
         using (var sr = p.StandardOutput)
         {

@@ -135,8 +135,6 @@ public class DialParameters
 
     public NetworkCredential Credentials { get; private set; }
 
-    public bool Dialable { get; private set; }
-
     public static DialParameters CreateVpnEntry(string name, string phoneNumber, VpnProtocolFlags protocol, DotRas.RasDevice device)
     {
         return new DialParameters { Name = name, PhoneNumber = phoneNumber, Protocol = protocol, Device = device };
@@ -150,12 +148,6 @@ public class DialParameters
     public void SetCredentials(NetworkCredential credentials, bool saveForAllUsers)
     {
         this.Credentials = credentials;
-    }
-
-    /// <summary>Readies the entry for a dial session.</summary>
-    public void Dial()
-    {
-        this.Dialable = true;
     }
 
     public class ProtocolOptions
@@ -273,7 +265,7 @@ public class DialSession : IDisposable
     public void DialVpnAsync()
     {
         var entry = RasPhonebook.Find(this.PhonebookPath, this.EntryName);
-        if (entry == null || !entry.Dialable)
+        if (entry == null)
         {
             this.ErrorEvent?.Invoke(this, new ErrorEventArgs(new InvalidOperationException("Entry '" + this.EntryName + "' cannot be dialed.")));
             return;
