@@ -213,16 +213,46 @@ public class HelperTests
     }
 
     [Fact]
-    public void RunProcessAllowsListedExitCodesAndRetriesOnTheFilterLimitCode()
+    public void RunProcessAllowsListedExitCodesAndRetriesOnceOnTheFilterLimitCode()
     {
-        Assert.Null(Call("RunProcess", "/bin/sh", "-c \"echo out; exit 3\"", 1, new[] { 0 }));
+        Assert.Contains("Exit code at stage 1: 3", Assert.ThrowsAny<Exception>(() => Call("Run", "/bin/sh", "-c \"echo out; exit 3\"", 1, new[] { 0 })).Message);
         Assert.Equal("out\n", Call("RunProcess", "/bin/sh", "-c \"echo out; exit 3\"", 1, new[] { 0, 3 }));
         Assert.Equal("out\n", Call("RunProcess", "/bin/sh", "-c \"echo out; exit 9\"", 1, new int[0]));
 
-        var count = Path.GetTempFileName();
-        var script = "echo x >> " + count + "; [ $(wc -l < " + count + ") -ge 2 ] && exit 0; echo 0x8004a029; exit 1";
-        Assert.Null(Call("RunProcess", "/bin/sh", "-c \"" + script + "\"", 1, new[] { 0 }));
-        Assert.Equal(2, File.ReadAllLines(count).Length);
+        // The first script passes on its second run, the other only on its fifth.
+        foreach (var passAt in new[] { 2, 5 })
+        {
+            Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Network").DeleteValue("MaxNumFilters", false);
+            var count = Path.GetTempFileName();
+            var script = "echo x >> " + count + "; [ $(wc -l < " + count + ") -ge " + passAt + " ] && echo passed && exit 0; echo 0x8004a029; exit 1";
+            var run = Record.Exception(() => Assert.Equal("passed\n", Call("RunProcess", "/bin/sh", "-c \"" + script + "\"", 1, new[] { 0 })));
+            Assert.Equal(passAt == 5, run != null);
+            Assert.Equal(2, File.ReadAllLines(count).Length);
+            File.Delete(count);
+        }
         Assert.Equal(14, Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Network").GetValue("MaxNumFilters"));
+    }
+
+    [Fact]
+    public void DriverInstallRetriesWhenTheToolFails()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var log = Path.Combine(dir, "calls");
+        Directory.CreateDirectory(Path.Combine(dir, "drv"));
+        var tool = Path.Combine(dir, "drv", "snetcfg.exe");
+        File.WriteAllText(tool, "#!/bin/sh\necho \"$*\" >> " + log + "\n[ $(wc -l < " + log + ") -ge 2 ]\n");
+        Mono.Unix.Native.Syscall.chmod(tool, Mono.Unix.Native.FilePermissions.ACCESSPERMS);
+        var old = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = dir;
+        try
+        {
+            TestRun.CaptureConsole(() => Call("InstallLWF"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = old;
+        }
+        Assert.Equal(new[] { "-v -l nbdrv.inf -c s -i nt_nbdrv", "-v -l nbdrv.inf -m nbdrv.inf -c s -i nt_nbdrv" }, File.ReadAllLines(log));
+        Directory.Delete(dir, true);
     }
 }

@@ -124,7 +124,7 @@ internal static class CommandLineHost
                                         Path.GetDirectoryName(Application.ExecutablePath) +
                                         "\\SeriousBit.NetBalancer.Tray.exe";
 
-                                    var rk =
+                                    using var rk =
                                         Registry.CurrentUser.CreateSubKey(
                                             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
 
@@ -135,11 +135,10 @@ internal static class CommandLineHost
                                 if (!update)
                                 {
                                     // The run value is named "NetBalancer", not the exe name.
-                                    if (Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").
-                                            GetValue("NetBalancer") != null)
+                                    using var rk = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+                                    if (rk.GetValue("NetBalancer") != null)
                                     {
-                                        Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").
-                                            DeleteValue("NetBalancer");
+                                        rk.DeleteValue("NetBalancer");
                                     }
                                 }
                                 break;
@@ -432,11 +431,10 @@ internal static class CommandLineHost
     {
         try
         {
-            if (Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").
-                GetValue("NetBalancer") != null)
+            using var rk = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+            if (rk.GetValue("NetBalancer") != null)
             {
-                Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")
-                    .DeleteValue("NetBalancer");
+                rk.DeleteValue("NetBalancer");
             }
         }
         catch
@@ -468,8 +466,9 @@ internal static class CommandLineHost
             {
                 PasswordStore.SetSuperUserPassword(result);
             }
-            catch
+            catch (Exception ex)
             {
+                ShowError(ex);
             }
         }
     }
@@ -557,12 +556,24 @@ internal static class CommandLineHost
     {
         string result = null;
 
-        // RunProcess runs on a worker thread so the setup window stays responsive. If the user
-        // cancels, RunExecutable returns early and result may still be null.
+        Exception error = null;
+
+        // RunProcess runs on a worker thread so the setup window stays responsive; its failure is
+        // thrown again here, on the caller's thread. If the user cancels, RunExecutable returns
+        // early and result may still be null.
         RunExecutable(delegate
         {
-            result = RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
+            try
+            {
+                result = RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
         });
+
+        if (error != null) throw error;
 
         return result;
     }
@@ -591,7 +602,7 @@ internal static class CommandLineHost
             if (Environment.OSVersion.Version.Major >= 6)
                 info.Verb = "runas";
 
-            Process proc = Process.Start(info);
+            using Process proc = Process.Start(info);
 
             string output = "";
             // All of stdout is read before waiting for exit, so the child can't block on a full
@@ -622,23 +633,19 @@ internal static class CommandLineHost
             {
                 bool fNoError = noErrorCodes.Any(x => (x == proc.ExitCode));
 
-                // This output code triggers one retry after raising MaxNumFilters to 14. The
-                // retry's result and exceptions are dropped and null is returned, so callers can't
-                // tell success from failure here.
+                // This output code triggers one retry after raising MaxNumFilters to 14, and the
+                // retry's result or exception is the caller's.
                 if (!fNoError && output.ToUpperInvariant().Contains("0X8004A029"))
                 {
                     var rk = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Network");
 
-                    if (rk != null)
+                    // Once MaxNumFilters is 14 there is nothing left to raise, so a code that comes
+                    // back on the retry is an error like any other.
+                    if (rk != null && !Equals(rk.GetValue("MaxNumFilters"), 14))
                     {
                         rk.SetValue("MaxNumFilters", 14);
 
-                        // There is one recursive retry per failure; if the code comes back again,
-                        // the registry write is repeated and the process runs once more. Nothing
-                        // caps the depth.
-                        RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
-
-                        return null;
+                        return RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
                     }
                 }
 
@@ -653,11 +660,10 @@ internal static class CommandLineHost
 
             return output;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            ShowError(ex);
-
-            return null;
+            // The caller shows the error: the step fails, or InstallLWF retries.
+            throw;
 
         }
     }
