@@ -15,6 +15,7 @@ public class UpdaterTests
         using (var p = StandIns.Start("mono", "Updater.exe dir:" + dir, updater))
         {
             Assert.True(p.WaitForExit(120000));
+            Assert.Equal(0, p.ExitCode);
         }
         StandIns.WaitFor(() => File.Exists(StandInLog) && File.ReadAllLines(StandInLog).Length >= 1, 10);
         return File.Exists(StandInLog) ? File.ReadAllText(StandInLog) : "";
@@ -23,6 +24,9 @@ public class UpdaterTests
     [Fact]
     public void UpdateDownloadsRunsTheSetupWithFoundComponentsAndStartsThePrograms()
     {
+        // With no update host to download from, the updater stops and runs no setup.
+        Assert.Equal("", RunUpdater(Path.GetTempPath()));
+
         var host = "/tmp/update-host-stand-in/";
         var web = StandIns.Start("python3", "stubs/webservices.py --port " + StandIns.FreePort() + " --https-port 443 --cert "
             + host + "host.crt --key " + host + "host.key", StandIns.Repo);

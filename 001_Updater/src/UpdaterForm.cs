@@ -39,6 +39,11 @@ namespace Updater
         static void Update(UpdaterForm statusForm, string[] args)
         {
             var dir = GetDir(args);
+            if (dir == null)
+            {
+                SetStatus(statusForm, "No install folder given (dir:<folder>), exiting...", 1);
+                return;
+            }
             if (!dir.EndsWith(@"\"))
             {
                 dir += @"\";
@@ -46,7 +51,7 @@ namespace Updater
 
             SetStatus(statusForm, "Updating...");
 
-            var wc = new WebClient();
+            using var wc = new WebClient();
             var fileName = Path.GetTempPath() + @"NetBalancerSetup.exe";
             if (File.Exists(fileName))
             {
@@ -56,6 +61,7 @@ namespace Updater
             SetStatus(statusForm, "Downloading to '" + fileName + @"'");
 
             bool isDownloadComplete = false;
+            bool isDownloadFailed = false;
             var dst = DateTime.Now;
             wc.DownloadProgressChanged += (o, arg) =>
                                           {
@@ -67,6 +73,7 @@ namespace Updater
                                           };
             wc.DownloadFileCompleted += (obj, arg) =>
                                         {
+                                            isDownloadFailed = arg.Error != null || arg.Cancelled;
                                             isDownloadComplete = true;
                                         };
             wc.DownloadFileAsync(new Uri("https://updates.example/downloads/NetBalancerSetup.exe"), fileName);
@@ -75,8 +82,9 @@ namespace Updater
                 Thread.Sleep(500);
             }
 
-            if (!isDownloadComplete)
+            if (!isDownloadComplete || isDownloadFailed)
             {
+                wc.CancelAsync();
                 SetStatus(statusForm, "Error on downloading, exiting...", 1);
                 return;
             }
@@ -97,7 +105,7 @@ namespace Updater
             var psi = new ProcessStartInfo(fileName, 
                 "/sp- /verysilent /norestart /SUPPRESSMSGBOXES /COMPONENTS=" + components);
 
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process != null)
             {
                 process.WaitForExit();
@@ -130,7 +138,8 @@ namespace Updater
                 }
                 else
                 {
-                    Console.WriteLine(@"Non zero exit code.");
+                    SetStatus(statusForm, "Non zero exit code.", 1);
+                    Thread.Sleep(1000);
                 }
             }
         }
