@@ -31,6 +31,16 @@ public class ClientTests
         Assert.Equal("Frankfurt\tDE", panel.Buttons.Single(b => b.Label.Contains("\t")).Label);
         panel.SetServers(new[] { NewYork, Frankfurt, Tokyo }, "127004", new string[0]);
         Assert.Same(Tokyo, panel.GetFirstFilteredServer());
+
+        // The connected server's row can be clicked before any list is set.
+        var fresh = new ServerListPanel();
+        VpnServerHolder picked = null;
+        fresh.ServerSelected += server => picked = server;
+        fresh.SetCurrentServer(Tokyo);
+        var row = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, fresh.GetRowRect(0).X + 2, fresh.GetRowRect(0).Y + 2, 0);
+        fresh.HandleMouseMove(row);
+        fresh.HandleMouseDown(row);
+        Assert.Same(Tokyo, picked);
     }
 
     [Fact]
@@ -168,6 +178,12 @@ public class ClientTests
                 Assert.InRange(blurred.GetPixel(coast.X - 1, coast.Y).A, 1, 254);
             }
         }
+
+        // The lens background of one place is built anew for another zoom.
+        PositionRenderer.SetShapes(map);
+        var background = typeof(PositionRenderer).GetMethod("GetMapBackgroundBitmap", BindingFlags.NonPublic | BindingFlags.Static);
+        var first = background.Invoke(null, new object[] { 100f, 100f, 1f });
+        Assert.NotSame(first, background.Invoke(null, new object[] { 100f, 100f, 2f }));
     }
 
     [Fact]
@@ -209,6 +225,52 @@ public class ClientTests
         Assert.Null(box.GetSamplesInRange(-1, 2));
         Assert.Null(box.GetSamplesInRange(0, 5));
         Assert.Single(box.GetSamplesInRange(4, 4));
+    }
+
+    private static TrafficBoxControl Box(params long[] downloads)
+    {
+        var box = new TrafficBoxControl();
+        var start = DateTime.Now;
+        box.Samples = downloads.Select((download, i) => new TrafficBucket(start.AddSeconds(i),
+            new System.Collections.Generic.List<TrafficElement> { new TrafficElement(start, null, "app", "app", 0, download) })).ToArray();
+        return box;
+    }
+
+    [Fact]
+    public void TrafficBarsEndAtTheRightEdgeAndNoTrafficDrawsTheBaseline()
+    {
+        SettingsStore.SetAbsValue("SplitTrafficBox", false);
+        SettingsStore.SetAbsValue("TrafficBoxInfoTextVisible", false);
+        SettingsStore.SetAbsValue("TrafficBoxResolution", TextMatcher.Resolution.Second);
+        foreach (var download in new[] { 5000L, 0L })
+        {
+            var box = Box(download, download, download);
+            var body = box.BodyBounds;
+            var y = download == 0 ? body.Bottom : body.Y + body.Height / 2;
+            using (var bitmap = new Bitmap(body.Right + 10, body.Bottom + 10))
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(Color.White);
+                TrafficBoxRenderer.DrawTrafficBox(new Anchor { CanvasGraphics = graphics }, box);
+                Assert.NotEqual(Color.White.ToArgb(), bitmap.GetPixel(body.Right - 1, y).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), bitmap.GetPixel(body.Right - 4, y).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), bitmap.GetPixel(body.X + 1, y).ToArgb());
+            }
+        }
+    }
+
+    [Fact]
+    public void DraggingTheSelectionKeepsItsStartWhereThePressWas()
+    {
+        var box = Box(new long[100]);
+        System.Windows.Forms.MouseEventArgs At(int index) => new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1,
+            box.BodyBounds.Right - index - 1, box.BodyBounds.Y + 20, 0);
+        box.BeginPress(At(20));
+        box.HandleMouseMove(At(10));
+        Assert.Equal(11, box.Selection.Count);
+        box.HandleMouseMove(At(30));
+        Assert.Equal(11, box.Selection.Count);
+        Assert.Equal(20, box.SelectionStart);
     }
 
     [Fact]

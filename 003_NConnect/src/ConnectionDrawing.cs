@@ -50,7 +50,7 @@ internal static class ConnectionDrawing
         // A translucent ellipse offset 2 px right and down is filled before the dot so that it
         // reads as a drop shadow beneath it.
         var pointShadowRect = new Rectangle(pointRect.X + 2, pointRect.Y + 2, pointRect.Width, pointRect.Height);
-        var br = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
+        using var br = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
         gfx.FillEllipse(br, pointShadowRect);
         gfx.FillEllipse(circleBrush, pointRect);

@@ -93,8 +93,8 @@ public class CountryMap
             gr.PixelOffsetMode = PixelOffsetMode.HighQuality;
             gr.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
-            var pen = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f); //контур страны
-            var brush = new Pen(Color.FromArgb(245, 245, 245)).Brush; //заливка страны
+            using var pen = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f); //контур страны
+            using var brush = new SolidBrush(Color.FromArgb(245, 245, 245)); //заливка страны
 
             foreach (var country in countryPaths)
             {
@@ -111,7 +111,7 @@ public class CountryMap
 
                     // Every point gets type 1, a line point, so each shape is drawn as a chain of
                     // straight segments.
-                    var gp = new GraphicsPath(points, points.Select(x => (byte)1).ToArray());
+                    using var gp = new GraphicsPath(points, points.Select(x => (byte)1).ToArray());
 
                     gr.DrawPath(pen, gp);
                     // The fill is painted after the outline, so it covers the inner half of the

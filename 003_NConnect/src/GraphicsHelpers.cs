@@ -30,7 +30,8 @@ internal static class GraphicsHelpers
 
     // Opacity is expected to be in 0..1; the shadow uses half the background alpha.
     int backAlpha = (int)(status.Opacity * 255f);
-    var backBrush = new SolidBrush(Color.FromArgb(backAlpha, Color.Black));
+    using var backBrush = new SolidBrush(Color.FromArgb(backAlpha, Color.Black));
+    using var shadowBrush = new SolidBrush(Color.FromArgb(backAlpha / 2, Color.Black));
 
     var rect = new Rectangle(status.Anchor, status.Dimensions);
     // The shrink leaves room for the 2-pixel shadow offset, so the shadow and badge stay within
@@ -40,9 +41,9 @@ internal static class GraphicsHelpers
     rect.Width -= 4;
     rect.Height -= 4;
     rect.Offset(2, 2);
-    graphics.FillPath(new SolidBrush(Color.FromArgb(backAlpha / 2, Color.Black)), CreateRoundedRect(rect, 5f));
+    using (var shadowPath = CreateRoundedRect(rect, 5f)) graphics.FillPath(shadowBrush, shadowPath);
     rect.Offset(-2, -2);
-    graphics.FillPath(backBrush, CreateRoundedRect(rect, 5f));
+    using (var backPath = CreateRoundedRect(rect, 5f)) graphics.FillPath(backBrush, backPath);
     // Horizontal padding of 5 pixels on each side for the text.
     rect.X += 5;
     rect.Y += 0;

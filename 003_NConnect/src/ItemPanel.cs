@@ -316,10 +316,10 @@ public class ItemPanel
         {
             if (IsOverButton(button, point) && !button.IsDisabled)
             {
-                // Clearing the pressed state and running the mouse-up path before RaiseClick means
-                // a button click never also reaches the entry or mouse-up handling below it. The
-                // method returns at once after the first matching button.
-                HandleMouseUp(e);
+                // The pressed state is cleared before RaiseClick, and the method returns at once
+                // after the first matching button, so a button click never also reaches the info
+                // rows below; the release still goes through HandleMouseUp once.
+                button.IsPressed = false;
                 button.RaiseClick();
                 return;
             }

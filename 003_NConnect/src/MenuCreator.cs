@@ -107,14 +107,14 @@ public static class MenuCreator
             if (value)
             {
                 string exepath = Application.ExecutablePath;
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
+                using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
                     .CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 
                 key.SetValue("NetBalancer", exepath);
             }
             else
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
+                using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
                     .CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 
                 if (key.GetValue("NetBalancer") != null)
@@ -132,7 +132,7 @@ public static class MenuCreator
     {
         try
         {
-            Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
+            using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser
                     .CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 
             object val = key.GetValue("NetBalancer", null);

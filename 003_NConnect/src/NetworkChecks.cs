@@ -49,7 +49,9 @@ internal static class NetworkChecks
         }
 
         // Check API connection:
-        IsInternetAccessible("https://vendor.example/api/info");
+        if (!IsInternetAccessible("https://vendor.example/api/info")) {
+            throw new ApplicationException("The vendor.example API is not accessible: either it is temporarily down, or it is blocked by your Internet service provider.");
+        }
     }
 
     /// <summary>
@@ -59,7 +61,7 @@ internal static class NetworkChecks
     private static bool IsPingable(string address)
     {
         try {
-            var pingSender = new System.Net.NetworkInformation.Ping();
+            using var pingSender = new System.Net.NetworkInformation.Ping();
 
             // Three-second timeout, so four unreachable hosts can add about twelve seconds before
             // the first stage throws.

@@ -33,7 +33,7 @@ public static class PositionRenderer
 
             Bitmap z = GetMapBackgroundBitmap(center.Location.X, center.Location.Y, dp);
 
-            SolidBrush backgroundB = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
+            using SolidBrush backgroundB = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
             gfx.FillEllipse(backgroundB,c.X + 1, c.Y + 1,151,151);
 
@@ -149,9 +149,11 @@ public static class PositionRenderer
         // Point type 1 is a line point, and FillPath closes the triangle.
         byte[] types = new byte[] { 1, 1, 1 };
 
-        Brush mraw = new Pen(Color.FromArgb(50, 50, 50, 50)).Brush;
-
-        gfx.FillPath(mraw, new GraphicsPath(plane, types));
+        using (Brush mraw = new SolidBrush(Color.FromArgb(50, 50, 50, 50)))
+        using (GraphicsPath planePath = new GraphicsPath(plane, types))
+        {
+            gfx.FillPath(mraw, planePath);
+        }
 
         // This resets to identity, so a transform set before the call is not restored.
         gfx.ResetTransform();
@@ -162,9 +164,9 @@ public static class PositionRenderer
 
     static Bitmap GetMapBackgroundBitmap(float Lat, float Lon, float zoom)
     {
-        // {0:0} rounds, so the background is rebuilt only when the rounded position changes. For
-        // example, 12.4 and 7.6 with LensZoom 2 give "12-8-2".
-        string block_ID = string.Format("{0:0}-{1:0}-{2}", Lat, Lon, AppConstants.LensZoom);
+        // {0:0} rounds, so the background is rebuilt only when the rounded position or a zoom
+        // changes. For example, 12.4 and 7.6 with LensZoom 2 and zoom 1 give "12-8-2-1".
+        string block_ID = string.Format("{0:0}-{1:0}-{2}-{3}", Lat, Lon, AppConstants.LensZoom, zoom);
 
         if (tuple.Item1 != null && tuple.Item1 == block_ID)
             return tuple.Item2;
@@ -180,7 +182,7 @@ public static class PositionRenderer
         using (Bitmap bm = new Bitmap(rect.Width, rect.Height))
         {
             using (Pen p = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f))
-            using (Brush b = new Pen(Color.FromArgb(245, 245, 245)).Brush)
+            using (Brush b = new SolidBrush(Color.FromArgb(245, 245, 245)))
             using (Graphics g = Graphics.FromImage(bm))
             {
 
@@ -201,7 +203,7 @@ public static class PositionRenderer
                             new PointF((float)element[0] * zoom * AppConstants.LensZoom - rect.X,
                                 (float)element[1] * zoom * AppConstants.LensZoom - rect.Y)).ToArray();
 
-                    GraphicsPath path = new GraphicsPath(pointFs, pointFs.Select(element => (byte)1).ToArray());
+                    using GraphicsPath path = new GraphicsPath(pointFs, pointFs.Select(element => (byte)1).ToArray());
 
                     // The outline is drawn before the fill, so the fill covers the stroke's inner
                     // half.
@@ -214,7 +216,7 @@ public static class PositionRenderer
 
             }
 
-            TextureBrush textureBrush = new TextureBrush(bm);
+            using TextureBrush textureBrush = new TextureBrush(bm);
 
             Bitmap result = new Bitmap(rect.Width, rect.Height);
 

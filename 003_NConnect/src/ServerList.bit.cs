@@ -282,8 +282,8 @@ public class ServerListPanel : ItemPanel
             string name = this.Buttons[this.SelectedIndex.Value].Label;
             name = name.Substring(0, name.IndexOf('\t'));
             // The connected server is listed first but may be absent from serverList after
-            // filtering, so it is added back before matching by name.
-            VpnServerHolder vpnServerHolder = this.serverList
+            // filtering, or before any list is set, so it is added back before matching by name.
+            VpnServerHolder vpnServerHolder = (this.serverList ?? new VpnServerHolder[0])
                 .Union(new VpnServerHolder[]
                 {
                         this.current
@@ -304,7 +304,7 @@ public class ServerListPanel : ItemPanel
             name = name.Substring(0, name.IndexOf('\t'));
             // Same name lookup as on mouse down; the connected server is added back so its rows
             // can still raise the menu request.
-            VpnServerHolder vpnServerHolder = this.serverList
+            VpnServerHolder vpnServerHolder = (this.serverList ?? new VpnServerHolder[0])
                 .Union(new VpnServerHolder[]
             {
                         this.current

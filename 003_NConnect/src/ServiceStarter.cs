@@ -19,7 +19,7 @@ public static class ServiceStarter
 
         // Process.Start can return null when the shell reuses a process, which is treated as
         // failure below.
-        var process = Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
 
         process?.WaitForExit();
 

@@ -14,7 +14,7 @@ internal static class TooltipRenderer
         // uses CaptionFont instead.
         var rect = GetTooltipBounds(cvArgs, toolTip, useScroll);
 
-        var brush = CreateSolidBrush(Color.FromArgb(190, Color.White));
+        using var brush = CreateSolidBrush(Color.FromArgb(190, Color.White));
 
         FillBackground(graph, brush, rect);
 

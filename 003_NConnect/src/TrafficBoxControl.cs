@@ -283,15 +283,9 @@ public class TrafficBoxControl : ItemPanel
 
         if (GeometryExtensions.Contains(e.Location, BodyBounds) && !IsVisible && SelectionStart.HasValue)
         {
+            // Start stays where the press was; dragging to either side of it gives the end, and
+            // GetSamplesInRange takes the two in either order.
             SelectionEnd = BodyBounds.X + BodyBounds.Width - e.X - 1;
-            // Dragging left of the start point gives a smaller end index; the ends are swapped so
-            // Start is never greater than End.
-            if (SelectionStart > SelectionEnd)
-            {
-                var tmp = SelectionEnd;
-                SelectionEnd = SelectionStart;
-                SelectionStart = tmp;
-            }
 
             var to = GetSamplesInRange(SelectionStart.Value, SelectionEnd.Value);
             if (to != null)

@@ -150,28 +150,30 @@ internal static class TrafficBoxRenderer
       }
 
       long maxV = maxU > maxD ? maxU : maxD;
+      // With no traffic at all the scale is zero; the bars then divide by 1, which draws zero
+      // traffic as any other scale does.
+      long barMax = Math.Max(maxV, 1);
       var ind = 0;
       foreach (var item in items)
       {
-        // With fewer samples than columns, ind runs from 0, so the bars start at the left edge;
-        // with a full list, the last sample is drawn at x0 - 1.
-        var x = x0 - (cw - ind);
+        // The last sample is drawn at x0 - 1, also with fewer samples than columns, so each
+        // column keeps the sample that GetSelectionAtX finds there.
+        var x = x0 - (items.Count - ind);
         if(split)
         {
           // In split mode, upload grows up from the midline and download grows down, each against
-          // its own maximum and half the height.
-          var h2 = (int)Math.Round(graphBox.Height / 2.0 * item.UploadTotal / resamountPerSec / maxU);
-          var h1 = (int)Math.Round(graphBox.Height / 2.0 * item.DownloadTotal / resamountPerSec / maxD);
+          // its own maximum (at least 1) and half the height.
+          var h2 = (int)Math.Round(graphBox.Height / 2.0 * item.UploadTotal / resamountPerSec / Math.Max(maxU, 1));
+          var h1 = (int)Math.Round(graphBox.Height / 2.0 * item.DownloadTotal / resamountPerSec / Math.Max(maxD, 1));
           graph.FillRectangle(pOut.Brush, x, half - h2, 1, h2);
           graph.FillRectangle(pIn.Brush, x, half, 1, h1);
         }
         else
         {          
-          // hl and hh are top y values; a larger rate gives a smaller y. A zero maxV would divide
-          // by zero here.
-          var hl = (int)Math.Round(graphBox.Height * (double)(maxV - item.DownloadTotal / resamountPerSec) / maxV) + graphBox.Y;
+          // hl and hh are top y values; a larger rate gives a smaller y.
+          var hl = (int)Math.Round(graphBox.Height * (double)(barMax - item.DownloadTotal / resamountPerSec) / barMax) + graphBox.Y;
           graph.FillRectangle(pIn.Brush, x, hl, 1, h - hl);
-          var hh = (int)Math.Round(graphBox.Height * (double)(maxV - item.UploadTotal / resamountPerSec) / maxV) + graphBox.Y;
+          var hh = (int)Math.Round(graphBox.Height * (double)(barMax - item.UploadTotal / resamountPerSec) / barMax) + graphBox.Y;
           graph.FillRectangle(pOut.Brush, x, hh, 1, h - hh);
 
           // The overlap of both bars, from the lower top to the baseline, is repainted in the
@@ -301,7 +303,7 @@ internal static class TrafficBoxRenderer
         timestamp,
         "▼ " + ByteSizeFormatter.Format((ulong)infos.Sum(i => i.DownloadTotal), false) + "  ▲ " + ByteSizeFormatter.Format((ulong)infos.Sum(i => i.UploadTotal), false),
         processes.Count == 1 ? System.IO.Path.GetFileName(processes[0]) : $"{processes.Count} " + Localizer.Translate("processes", 130, new object[0]),
-        location != null ? (Filters.IsBlank(location.GetCity()) ? location.GetCountryName() : location.GetCity() + ", " + location.GetCountryCode()) : (ipCoords.Count == 1 ? string.Format("{0}", ips[0]) : $"{ipCoords.Count} " + Localizer.Translate("locations", 349, new object[0]))
+        location != null ? (Filters.IsBlank(location.GetCity()) ? location.GetCountryName() : location.GetCity() + ", " + location.GetCountryCode()) : (ips.Count == 1 ? string.Format("{0}", ips[0]) : $"{ipCoords.Count} " + Localizer.Translate("locations", 349, new object[0]))
       };
     return lines;
   }

@@ -20,9 +20,9 @@ internal static class PanelRenderer
         {
             // Clipping to the panel bounds keeps rows and overflowing text from painting outside
             // the panel.
-            SetClip(graph, CreateRegion(mapObj.Bounds));
+            using (var panelRegion = CreateRegion(mapObj.Bounds)) SetClip(graph, panelRegion);
 
-            graph.FillRectangle(CreateBrush(mapObj.OverlayColor), mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, mapObj.Size.Height);
+            using (var overlayBrush = CreateBrush(mapObj.OverlayColor)) graph.FillRectangle(overlayBrush, mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, mapObj.Size.Height);
 
             var trafficBox = mapObj as TrafficBoxControl;
             if (trafficBox != null)
@@ -42,7 +42,7 @@ internal static class PanelRenderer
 
                 if (mapObj.IsExpandable && mapObj.IsHeaderHovered)
                 {
-                    graph.FillRectangle(new SolidBrush(Color.FromArgb(40, Color.Gray)), headerRect);
+                    using (var hoverBrush = new SolidBrush(Color.FromArgb(40, Color.Gray))) graph.FillRectangle(hoverBrush, headerRect);
                 }
 
                 var rectTitleScaled = mapObj.TextAlignment == HorizontalAlignment.Center ?
@@ -50,7 +50,7 @@ internal static class PanelRenderer
                     new RectangleF(mapObj.Location.X + 10, mapObj.Location.Y + (22f - titleSize.Height) / 2f + 2f, mapObj.Size.Width, 22f);
 
                 // Draw title text
-                graph.DrawString(mapObj.Title, AppConstants.TitleFont, new SolidBrush(AppConstants.DefaultTextColor), rectTitleScaled);
+                using (var titleBrush = new SolidBrush(AppConstants.DefaultTextColor)) graph.DrawString(mapObj.Title, AppConstants.TitleFont, titleBrush, rectTitleScaled);
 
                 // Draw Close Button
                 var obox = mapObj.IsToggleHovered ? Color.Red : Color.DimGray;
@@ -205,7 +205,8 @@ internal static class PanelRenderer
                                 graph.DrawImage(button.CurrentImage, (int)rowRect.X, (int)rowRect.Y);
 
                                 var textSize = graph.MeasureString(button.Text, AppConstants.LabelFont);
-                                graph.DrawString(button.Text, AppConstants.LabelFont, new SolidBrush(button.TextColor), rowRect.X + (rowRect.Width - textSize.Width) / 2, rowRect.Y + (rowRect.Height - textSize.Height) / 2 + 1);
+                                using var textBrush = new SolidBrush(button.TextColor);
+                                graph.DrawString(button.Text, AppConstants.LabelFont, textBrush, rowRect.X + (rowRect.Width - textSize.Width) / 2, rowRect.Y + (rowRect.Height - textSize.Height) / 2 + 1);
                             }
                         }
                     }
@@ -247,6 +248,7 @@ internal static class PanelRenderer
         finally
         {
             graph.Clip = clipRegion;
+            clipRegion.Dispose();
         }
 
         // The shadow is drawn after the clip is restored, because it lies outside the panel

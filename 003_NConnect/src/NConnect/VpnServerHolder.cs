@@ -85,6 +85,7 @@ namespace NConnect
             // This check comes after the ping check, so a connected pending server shows red even
             // if its ping failed.
             if (CvAssets.State == VpnConnectionState.Connected && CvAssets.PendingVpnServer == Name) {
+                if (pen != Pens.Blue) pen.Dispose();
                 pen = new Pen(Color.DarkRed, 1.6f);
                 brush = Brushes.Red;
             }
@@ -94,13 +95,14 @@ namespace NConnect
             // right of the marker.
             var shadow = new Rectangle(rect.X + 2, rect.Y + 2, rect.Width + 1, rect.Height + 1);
 
-            var bShadow = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
+            using var bShadow = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
             var g = c.CanvasGraphics;
 
             g.FillEllipse(bShadow,  shadow);
             g.FillEllipse(brush,    rect);
             g.DrawEllipse(pen,      rect);
+            if (pen != Pens.Blue) pen.Dispose();
         }
 
         public PointF GetMapLocation() => CountryMap.ToMercator(LatLon);
