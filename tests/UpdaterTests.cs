@@ -40,7 +40,7 @@ public class UpdaterTests
             File.Copy(installer, Path.Combine(both, "BrateNix.NetBalancer.Tray.exe"));
             var log = RunUpdater(both);
             Assert.Contains("NetBalancerSetup.exe /sp- /verysilent /norestart /SUPPRESSMSGBOXES /COMPONENTS=agent,ui,tray", log);
-            StandIns.WaitFor(() => File.ReadAllText(StandInLog).Contains("Tray.exe"), 10);
+            StandIns.WaitFor(() => File.ReadAllText(StandInLog).Contains("Tray.exe") && File.ReadAllText(StandInLog).Contains("UI.exe"), 10);
             Assert.Contains("BrateNix.NetBalancer.UI.exe", File.ReadAllText(StandInLog));
             Assert.Contains("BrateNix.NetBalancer.Tray.exe", File.ReadAllText(StandInLog));
 

@@ -10,7 +10,15 @@ public static class Program
     public static int Main(string[] args)
     {
         var line = Path.GetFileName(Assembly.GetEntryAssembly().Location) + " " + string.Join(" ", args);
-        File.AppendAllText(Path.Combine(Path.GetTempPath(), "setup-stand-in.log"), line + Environment.NewLine);
+        // The updater starts the installed programs together: each line is one O_APPEND write, so
+        // neither overwrites the other's.
+        var log = new Mono.Unix.UnixFileInfo(Path.Combine(Path.GetTempPath(), "setup-stand-in.log"));
+        using (var stream = log.Open(Mono.Unix.Native.OpenFlags.O_WRONLY | Mono.Unix.Native.OpenFlags.O_CREAT | Mono.Unix.Native.OpenFlags.O_APPEND,
+            Mono.Unix.Native.FilePermissions.DEFFILEMODE))
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(line + Environment.NewLine);
+            stream.Write(bytes, 0, bytes.Length);
+        }
         Console.WriteLine(line);
         return 0;
     }
