@@ -225,8 +225,9 @@ public class HelperTests
             Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Network").DeleteValue("MaxNumFilters", false);
             var count = Path.GetTempFileName();
             var script = "echo x >> " + count + "; [ $(wc -l < " + count + ") -ge " + passAt + " ] && echo passed && exit 0; echo 0x8004a029; exit 1";
-            var run = Record.Exception(() => Assert.Equal("passed\n", Call("RunProcess", "/bin/sh", "-c \"" + script + "\"", 1, new[] { 0 })));
-            Assert.Equal(passAt == 5, run != null);
+            Func<object> run = () => Call("RunProcess", "/bin/sh", "-c \"" + script + "\"", 1, new[] { 0 });
+            if (passAt == 2) Assert.Equal("passed\n", run());
+            else Assert.ThrowsAny<Exception>(run);
             Assert.Equal(2, File.ReadAllLines(count).Length);
             File.Delete(count);
         }
