@@ -5,7 +5,7 @@ namespace Programmability {
 /// <summary>
 /// PermitOnly with containment None keeps the script from using isolated storage.
 /// </summary>
-[IsolatedStorageFilePermission(System.Security.Permissions.SecurityAction.PermitOnly, UsageAllowed = IsolatedStorageContainment.None)]
+[IsolatedStorageFilePermission(SecurityAction.PermitOnly, UsageAllowed = IsolatedStorageContainment.None)]
 public class Program {
 
     const UInt16 None = 0x0000;
@@ -33,10 +33,7 @@ public class Program {
     const UInt16 AvbTransportProtocol = 0x88B5;
     const UInt16 LLDP = 0x88CC;
     const UInt16 SerialRealTimeCommunicationSystemIii = 0x88CD;
-    /// <summary>
-    /// Declared as int unlike its neighbours; the value also fits in UInt16.
-    /// </summary>
-    const int CircuitEmulationServicesOverEthernet = 0x88d8;
+    const UInt16 CircuitEmulationServicesOverEthernet = 0x88d8;
     const UInt16 HomePlug = 0x88e1;
     const UInt16 MacSecurity = 0x88e5;
     const UInt16 PrecisionTimeProtocol = 0x88f7;
@@ -76,9 +73,6 @@ public class Program {
     const UInt16 PIM = 103; /* Protocol Indep. Multicast */
     const UInt16 COMP = 108; /* IP Payload Comp. Protocol */
     const UInt16 RAW = 255; /* raw IP packet */
-    /// <summary>
-    /// With UInt16 the value of ICMP matches the ushort ipProto field without a cast.
-    /// </summary>
     const UInt16 MASK = 0xF;
 
     const int seconds = 0;
