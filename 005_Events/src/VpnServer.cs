@@ -1,9 +1,11 @@
 namespace Events
 {
+    using System;
+    using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
 
-    [System.Serializable]
+    [Serializable]
     [Obfuscation(Exclude = true)]
     public class VpnServer
     {
@@ -41,14 +43,14 @@ namespace Events
         public bool Visible => Properties?.Any(t => t.Item1 == "Visible" && t.Item2 == "False") != true;
 
         // ReSharper disable once MemberCanBePrivate.Global
-        public System.Collections.Generic.List<System.Tuple<string, string>> Properties { get; set; } = new System.Collections.Generic.List<System.Tuple<string, string>>();
+        public List<Tuple<string, string>> Properties { get; set; } = new List<Tuple<string, string>>();
     }
 
     /// <summary>
     /// Adds user-supplied login details and an OpenVPN config on top of the base server
     /// description.
     /// </summary>
-    [System.Serializable]
+    [Serializable]
     [Obfuscation(Exclude = true)]
     public class CustomVpnServer : VpnServer
     {
