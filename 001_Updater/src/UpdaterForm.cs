@@ -62,7 +62,7 @@ namespace Updater
 
             bool isDownloadComplete = false;
             bool isDownloadFailed = false;
-            var dst = DateTime.Now;
+            var downloadStart = DateTime.Now;
             wc.DownloadProgressChanged += (o, arg) =>
                                           {
                                               SetStatus(statusForm, 
@@ -77,7 +77,7 @@ namespace Updater
                                             isDownloadComplete = true;
                                         };
             wc.DownloadFileAsync(new Uri("https://updates.example/downloads/NetBalancerSetup.exe"), fileName);
-            while (!isDownloadComplete && (DateTime.Now - dst).TotalMinutes < 10)
+            while (!isDownloadComplete && (DateTime.Now - downloadStart).TotalMinutes < 10)
             {
                 Thread.Sleep(500);
             }
