@@ -15,7 +15,7 @@ using SeriousBit.NetBalancer.DeskBand.Utils;
 
 internal static class CommandLineHost
 {
-    #region Winodws API
+    #region Windows API
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr FindWindow(IntPtr sClassName, string sAppName);
     [DllImport("user32.dll")]
@@ -50,7 +50,7 @@ internal static class CommandLineHost
 
             var fileLocation = Path.GetDirectoryName(location) + "\\SeriousBit.NetBalancer.DeskBand.dll";
 
-            var publ = new System.EnterpriseServices.Internal.Publish();
+            var publisher = new System.EnterpriseServices.Internal.Publish();
 
             // Contains, not equals, so any argument containing "/UPDATE" turns on update mode, in
             // upper case only. That mode skips driver removal, autorun changes and password
@@ -164,12 +164,12 @@ internal static class CommandLineHost
                             case "regband":
                                 SetProgressText("Registering toolbar...");
                                 // The assembly is put in the GAC before its COM registration.
-                                publ.GacInstall(fileLocation);
-                                publ.RegisterAssembly(fileLocation);
+                                publisher.GacInstall(fileLocation);
+                                publisher.RegisterAssembly(fileLocation);
                                 break;
                             case "unregdesk":
                             case "unregband":
-                                UnistallBandObject(publ, fileLocation);
+                                UninstallBandObject(publisher, fileLocation);
                                 break;
                             case "showdesk":
                             case "showband":
@@ -212,7 +212,7 @@ internal static class CommandLineHost
         return 0;
     }
 
-    private static void UnistallBandObject(System.EnterpriseServices.Internal.Publish publ, string fileLocation)
+    private static void UninstallBandObject(System.EnterpriseServices.Internal.Publish publisher, string fileLocation)
     {
         try
         {
@@ -220,8 +220,8 @@ internal static class CommandLineHost
             // The band is hidden before its assembly leaves the GAC. Failures here are logged, not
             // shown.
             HideBandObject();
-            publ.GacRemove(fileLocation);
-            publ.UnRegisterAssembly(fileLocation);
+            publisher.GacRemove(fileLocation);
+            publisher.UnRegisterAssembly(fileLocation);
         }
         catch (Exception ex)
         {
@@ -520,21 +520,21 @@ internal static class CommandLineHost
         }
     }
 
-    private static string GetValue(IEnumerable<string> args, string x)
+    private static string GetValue(IEnumerable<string> args, string name)
     {
         using (var enumerator = args.GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
                 string currentArg = enumerator.Current;
-                if (currentArg.ToLower().StartsWith(x.ToLower() + ":") ||
-                    currentArg.ToLower().StartsWith(x.ToLower() + "="))
+                if (currentArg.ToLower().StartsWith(name.ToLower() + ":") ||
+                    currentArg.ToLower().StartsWith(name.ToLower() + "="))
                 {
                     // Matches "/name:" or "/name=" case-insensitively and returns the text after
                     // the separator, e.g. "/pwd=\"abc\"" gives "abc" once one pair of surrounding
                     // quotes is stripped. Only the first matching argument counts; null means the
                     // name is absent, while an empty string means it was given with no value.
-                    string value = currentArg.Substring(x.Length + 1, currentArg.Length - x.Length - 1);
+                    string value = currentArg.Substring(name.Length + 1, currentArg.Length - name.Length - 1);
 
                     // The quotes are stripped only when both ends hold one, so a value of a single
                     // quote character comes back unchanged.
@@ -552,7 +552,7 @@ internal static class CommandLineHost
 
     #region Helper Methods
 
-    private static string Run(string exeFileName, string arguments, int exitCode, params int[] noErrorCodes)
+    private static string Run(string exeFileName, string arguments, int stage, params int[] noErrorCodes)
     {
         string result = null;
 
@@ -565,7 +565,7 @@ internal static class CommandLineHost
         {
             try
             {
-                result = RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
+                result = RunProcess(exeFileName, arguments, stage, noErrorCodes);
             }
             catch (Exception ex)
             {
@@ -578,7 +578,7 @@ internal static class CommandLineHost
         return result;
     }
 
-    private static string RunProcess(string exeFileName, string arguments, int exitCode, params int[] noErrorCodes)
+    private static string RunProcess(string exeFileName, string arguments, int stage, params int[] noErrorCodes)
     {
         try
         {
@@ -631,11 +631,11 @@ internal static class CommandLineHost
             // any exit code counts as success and the output is returned.
             if (noErrorCodes.Length > 0)
             {
-                bool fNoError = noErrorCodes.Any(x => (x == proc.ExitCode));
+                bool noError = noErrorCodes.Any(x => (x == proc.ExitCode));
 
                 // This output code triggers one retry after raising MaxNumFilters to 14, and the
                 // retry's result or exception is the caller's.
-                if (!fNoError && output.ToUpperInvariant().Contains("0X8004A029"))
+                if (!noError && output.ToUpperInvariant().Contains("0X8004A029"))
                 {
                     var rk = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Network");
 
@@ -645,16 +645,16 @@ internal static class CommandLineHost
                     {
                         rk.SetValue("MaxNumFilters", 14);
 
-                        return RunProcess(exeFileName, arguments, exitCode, noErrorCodes);
+                        return RunProcess(exeFileName, arguments, stage, noErrorCodes);
                     }
                 }
 
-                if (!fNoError)
+                if (!noError)
                 {
                     // The message carries the exit code, the captured output and the caller's
-                    // stage number (the exitCode argument), which is only a label and is never
-                    // compared with the real code.
-                    throw new Exception(string.Format("Exit code at stage {3}: {0}{1}{2}", proc.ExitCode, Environment.NewLine, output, exitCode));
+                    // stage number, which is only a label and is never compared with the real
+                    // code.
+                    throw new Exception(string.Format("Exit code at stage {3}: {0}{1}{2}", proc.ExitCode, Environment.NewLine, output, stage));
                 }
             }
 
@@ -671,7 +671,7 @@ internal static class CommandLineHost
     /// <summary>
     /// Creates system restore point.
     /// </summary>
-    private static void CreateSysetmRestorePoint()
+    private static void CreateSystemRestorePoint()
     {
         try
         {
@@ -816,17 +816,17 @@ internal static class CommandLineHost
         }
     }
 
-    private static string Int2Ver(uint Input)
+    private static string Int2Ver(uint input)
     {
-        var Buffer = BitConverter.GetBytes(Input);
+        var bytes = BitConverter.GetBytes(input);
 
-        Array.Reverse(Buffer);
+        Array.Reverse(bytes);
 
-        // The bytes are reversed so Buffer[0] is the most significant. The major version is the
-        // high nibble of Buffer[2], e.g. 0x0102_2000 gives "2.1.2".
-        Buffer[2] = (byte)(Buffer[2] >> 4);
+        // The bytes are reversed so bytes[0] is the most significant. The major version is the
+        // high nibble of bytes[2], e.g. 0x0102_2000 gives "2.1.2".
+        bytes[2] = (byte)(bytes[2] >> 4);
 
-        return string.Format("{0}.{1}.{2}", Buffer[2], Buffer[0], Buffer[1]);
+        return string.Format("{0}.{1}.{2}", bytes[2], bytes[0], bytes[1]);
     }
     #endregion
 
@@ -956,7 +956,7 @@ internal static class CommandLineHost
     }
     #endregion
 
-    private static void RestartExplorer(string processName)
+    private static void RestartExplorer(string windowName)
     {
         Thread thr = new Thread(delegate()
         {
@@ -964,7 +964,7 @@ internal static class CommandLineHost
 
             while ((DateTime.Now - dt).TotalSeconds <= 5)
             {
-                IntPtr hShell = FindWindow(IntPtr.Zero, processName);
+                IntPtr hShell = FindWindow(IntPtr.Zero, windowName);
 
                 // ToInt32 throws on 64-bit when the handle doesn't fit in 32 bits.
                 if (hShell.ToInt32() != 0)
