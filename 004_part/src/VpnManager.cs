@@ -19,8 +19,8 @@ public class VpnManager : System.MarshalByRefObject
     /// </summary>
     public const string ServiceUri = "ipc://NetBalancerConnect/Connectivity";
 
-    private System.DateTime lastConnecctionChange;
-    public System.DateTime LastStateChange { get { return this.lastConnecctionChange; } set { this.lastConnecctionChange = value; } }
+    private System.DateTime lastStateChange;
+    public System.DateTime LastStateChange { get { return this.lastStateChange; } set { this.lastStateChange = value; } }
     public string ProductName { get { return VpnStatusPanel.GetProductName(); } }
 
     private NConnectivity.VPN.VpnConnectionState vpnState;
@@ -29,7 +29,7 @@ public class VpnManager : System.MarshalByRefObject
     private System.Runtime.Remoting.ObjRef _ref;
     private System.Runtime.Remoting.Channels.Ipc.IpcServerChannel server;
     private IVpnConnection vpnProcess;
-    private string VpnGateway;
+    private string vpnGateway;
     private NConnectivity.VPN.Base.VpnMessage[] vpnMessages = new NConnectivity.VPN.Base.VpnMessage[0];
     private readonly object messagesLock = new object();
 
@@ -54,36 +54,22 @@ public class VpnManager : System.MarshalByRefObject
         // Create IPC server channel.
         var props = new System.Collections.Hashtable();
         props["name"] = "Connectivity";
-        props["portName"] = "NetBalancerConnect";
+        props["portName"] = PortName;
         props["typeFilterLevel"] = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
         // Allow every local user to connect.
         props["authorizedGroup"] = GetAuthorizedGroup();
 
-        var props2 = props;
         var binServerProvider = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
         binServerProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
-        this.server = new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel(props2, binServerProvider);
+        this.server = new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel(props, binServerProvider);
 
-        try
-        {
-            // Register the server channel:
-            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(this.server, false);
-                 
-            // Expose an object for remote calls:
-            this._ref = System.Runtime.Remoting.RemotingServices.Marshal(this, "Connectivity");
+        // Register the server channel:
+        System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(this.server, false);
 
-            return;
-        }
-        catch (System.Runtime.Remoting.RemotingException)
-        {
-            throw;
-        }
-        catch (System.Exception)
-        {
-            throw;
-        }
+        // Expose an object for remote calls:
+        this._ref = System.Runtime.Remoting.RemotingServices.Marshal(this, marshalledObjectUri);
     }
                 
     public void StopIpcServer()
@@ -162,9 +148,9 @@ public class VpnManager : System.MarshalByRefObject
             // Built-in VPN server.
             var configPath = appPath + @"\openvpn\client.ovpn";
             var username = VpnDefaults.GetUsername();
-            var password2 = VpnDefaults.GetPassword();
+            var password = VpnDefaults.GetPassword();
 
-            this.VpnConnect(protocol, "NetBalancer", vpnServer.Name, vpnServer.IP, username, password2,
+            this.VpnConnect(protocol, "NetBalancer", vpnServer.Name, vpnServer.IP, username, password,
                 "netbalancer", ovpnPath, useP2P, SettingsStore.GetAbsValue<int>("OpenVPNPort", -1, true), configPath,
                 SettingsStore.GetAbsValue<bool>("DnsLeak", false, true), false, vpnServer.P2P);
         }
@@ -248,10 +234,10 @@ public class VpnManager : System.MarshalByRefObject
                     }
                 }
 
-                this.VpnGateway = vpnServerIP;
+                this.vpnGateway = vpnServerIP;
 
                 // Create the VPN process.
-                this.vpnProcess = CreateVPNProcess(protocol, providerName, this.VpnGateway, vpnServerUserName,
+                this.vpnProcess = CreateVPNProcess(protocol, providerName, this.vpnGateway, vpnServerUserName,
                     vpnServerPassword, vpnEntryName, vpnPath,
                     useP2P, openVPNPort, openVPNConfigPath, dnsLeak, customConfig);
                 this.vpnProcess.SetReconnect(
@@ -500,11 +486,11 @@ public class VpnManager : System.MarshalByRefObject
         var customServers = new Events.CustomVpnServer[0];
         try
         {
-            var cvpnServerStore = SettingsStore.GetAbsValue<string>("CustomVpnServers", "", true);
+            var customServerStore = SettingsStore.GetAbsValue<string>("CustomVpnServers", "", true);
 
-            if (!StringUtils.IsEmpty(cvpnServerStore))
+            if (!StringUtils.IsEmpty(customServerStore))
             {
-                customServers = JsonStorage.Deserialize<Events.CustomVpnServer[]>(cvpnServerStore);
+                customServers = JsonStorage.Deserialize<Events.CustomVpnServer[]>(customServerStore);
             }
         }
         catch (System.Exception)
@@ -527,10 +513,10 @@ public class VpnManager : System.MarshalByRefObject
     /// <summary>
     /// Adds the custom VPN server.
     /// </summary>
-    /// <param name="cvpnServer">Custom VPN server to add.</param>
-    public void AddCustomServer(Events.CustomVpnServer cvpnServer)
+    /// <param name="customServer">Custom VPN server to add.</param>
+    public void AddCustomServer(Events.CustomVpnServer customServer)
     {
-        var customServers = SequenceExtensions.Prepend(this.GetCustomServers(), cvpnServer).ToArray();
+        var customServers = SequenceExtensions.Prepend(this.GetCustomServers(), customServer).ToArray();
 
         SettingsStore.SetAbsValue("CustomVpnServers", JsonStorage.Serialize(customServers, false));
     }
