@@ -16,7 +16,7 @@ public partial class VpnConnection
         {
             this.WriteLog(LogType.Log, LogFormatter.Format(error.Message));
         }
-        this.stateChanged?.Invoke(this, new StateEventArgs(newState));
+        this.StateChange?.Invoke(this, new StateEventArgs(newState));
     }
 }
 

@@ -3,110 +3,23 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Threading;
 using NConnectivity.VPN;
 using NConnectivity.VPN.Base;
 using OpenVPNUtils;
 
 public partial class VpnConnection : IDisposable, IVpnConnection
 {
-    private EventHandler<StateEventArgs> stateChanged;
-    private EventHandler<LogEventArgs> log;
-    private Action<string> output;
     private VpnConnectionState state;
     private bool reconnectIfDropped;
     private int maxReconnects;
     private int txTimeOutSeconds;
     private int cycleWaitTimeInSeconds;
 
-    public event EventHandler<StateEventArgs> StateChange
-    {
-        add
-        {
-            // Lock-free subscribe: the swap only succeeds if no other thread changed the delegate
-            // since it was read, otherwise it retries, so concurrent add or remove calls never
-            // lose a handler.
-            EventHandler<StateEventArgs> handler = this.stateChanged;
-            EventHandler<StateEventArgs> comparand;
-            do
-            {
-                comparand = handler;
-                EventHandler<StateEventArgs> value2 = (EventHandler<StateEventArgs>)Delegate.Combine(comparand, value);
-                handler = Interlocked.CompareExchange<EventHandler<StateEventArgs>>(ref this.stateChanged, value2, comparand);
-            }
-            while ((handler != comparand));
-        }
-        // Same compare-and-swap retry as add; removing a handler that was never added leaves the
-        // list unchanged.
-        remove
-        {
-            EventHandler<StateEventArgs> handler = this.stateChanged;
-            EventHandler<StateEventArgs> comparand;
-            do
-            {
-                comparand = handler;
-                EventHandler<StateEventArgs> value2 = (EventHandler<StateEventArgs>)Delegate.Remove(comparand, value);
-                handler = Interlocked.CompareExchange<EventHandler<StateEventArgs>>(ref this.stateChanged, value2, comparand);
-            }
-            while ((handler != comparand));
-        }
-    }
+    public event EventHandler<StateEventArgs> StateChange;
 
-    public event EventHandler<LogEventArgs> Log
-    {
-        add
-        {
-            EventHandler<LogEventArgs> handler = this.log;
-            EventHandler<LogEventArgs> comparand;
-            do
-            {
-                comparand = handler;
-                EventHandler<LogEventArgs> value2 = (EventHandler<LogEventArgs>)Delegate.Combine(comparand, value);
-                handler = Interlocked.CompareExchange<EventHandler<LogEventArgs>>(ref this.log, value2, comparand);
-            }
-            while ((handler != comparand));
-        }
-        remove
-        {
-            EventHandler<LogEventArgs> handler = this.log;
-            EventHandler<LogEventArgs> comparand;
-            do
-            {
-                comparand = handler;
-                EventHandler<LogEventArgs> value2 = (EventHandler<LogEventArgs>)Delegate.Remove(comparand, value);
-                handler = Interlocked.CompareExchange<EventHandler<LogEventArgs>>(ref this.log, value2, comparand);
-            }
-            while ((handler != comparand));
-        }
-    }
+    public event EventHandler<LogEventArgs> Log;
 
-    public event Action<string> Output
-    {
-        add
-        {
-            Action<string> action = this.output;
-            Action<string> action2;
-            do
-            {
-                action2 = action;
-                Action<string> value2 = (Action<string>)Delegate.Combine(action2, value);
-                action = Interlocked.CompareExchange<Action<string>>(ref this.output, value2, action2);
-            }
-            while ((action != action2));
-        }
-        remove
-        {
-            Action<string> action = this.output;
-            Action<string> action2;
-            do
-            {
-                action2 = action;
-                Action<string> value2 = (Action<string>)Delegate.Remove(action2, value);
-                action = Interlocked.CompareExchange<Action<string>>(ref this.output, value2, action2);
-            }
-            while ((action != action2));
-        }
-    }
+    public event Action<string> Output;
 
     public VpnConnectionState State
     {
@@ -144,9 +57,9 @@ public partial class VpnConnection : IDisposable, IVpnConnection
         this.protocol = protocol;
         this.preSharedKey = preSharedKey;
         this.transportClient = new TransportClient();
-        this.transportClient.DotRasProcessExited += new EventHandler<ConnectionEventArgs>(this.OnClientDisconnected);
-        this.transportClient.OpenVpnProcessExited += new EventHandler<ConnectionEventArgs>(this.OnClientDisconnected);
-        this.transportClient.ErrorEvent += new EventHandler<ErrorEventArgs>(this.OnClientError);
+        this.transportClient.DotRasProcessExited += this.OnClientDisconnected;
+        this.transportClient.OpenVpnProcessExited += this.OnClientDisconnected;
+        this.transportClient.ErrorEvent += this.OnClientError;
         this.transportClient.OpenVpnOnly = true;
     }
 
@@ -193,7 +106,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
             {
                 // SingleOrDefault throws if several active connections share the entry name, which
                 // ends up as the Error state.
-                RasConnection rasConnection = RasConnection.GetActiveConnections().SingleOrDefault(new Func<RasConnection, bool>(this.IsOwnConnection));
+                RasConnection rasConnection = RasConnection.GetActiveConnections().SingleOrDefault(this.IsOwnConnection);
                 if (rasConnection != null)
                 {
                     rasConnection.HangUp();
@@ -217,9 +130,9 @@ public partial class VpnConnection : IDisposable, IVpnConnection
                 Credentials = credentials,
                 DisconnectTimeout = this.cycleWaitTimeInSeconds * 1000
             };
-            this.dialSession.ConnectCompleted += new EventHandler<StatusEventArgs>(this.OnDialStatus);
-            this.dialSession.ErrorEvent += new EventHandler<ErrorEventArgs>(this.OnDialError);
-            this.dialSession.TraceMessage += new EventHandler<ConnectionInfoEventArgs>(this.OnTraceMessage);
+            this.dialSession.ConnectCompleted += this.OnDialStatus;
+            this.dialSession.ErrorEvent += this.OnDialError;
+            this.dialSession.TraceMessage += this.OnTraceMessage;
             // The credentials are stored with the entry before the one dial; its results are
             // reported through the handlers attached above, not by a return value.
             item.SetCredentials(credentials, true);
@@ -280,12 +193,12 @@ public partial class VpnConnection : IDisposable, IVpnConnection
 
     private void WriteLog(LogType logType, string logMessage)
     {
-        if (this.log != null)
+        if (this.Log != null)
         {
             // The timestamp is whole seconds since the Unix epoch in UTC, with the fraction
             // truncated, for example 90.7 seconds gives 90.
             TimeSpan timeSpan = DateTime.UtcNow - new DateTime(1970, 1, 1);
-            this.log(this, new LogEventArgs(logType, logMessage, (long)timeSpan.TotalSeconds));
+            this.Log(this, new LogEventArgs(logType, logMessage, (long)timeSpan.TotalSeconds));
         }
     }
 
@@ -330,7 +243,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
         try
         {
             this.ChangeState(VpnConnectionState.Disconnecting, null);
-            RasConnection rasConnection = RasConnection.GetActiveConnections().FirstOrDefault(new Func<RasConnection, bool>(this.IsOwnConnection));
+            RasConnection rasConnection = RasConnection.GetActiveConnections().FirstOrDefault(this.IsOwnConnection);
             if (rasConnection != null)
             {
                 rasConnection.HangUp();
@@ -358,7 +271,7 @@ public partial class VpnConnection : IDisposable, IVpnConnection
     {
         // Returns null when no interface is named after the entry, for example when the tunnel is
         // not up. SingleOrDefault throws if several interfaces share that name.
-        NetworkInterface networkInterface = NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(new Func<NetworkInterface, bool>(this.IsOwnInterface));
+        NetworkInterface networkInterface = NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(this.IsOwnInterface);
         if (networkInterface == null)
         {
             return null;
