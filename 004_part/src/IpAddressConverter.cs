@@ -3,20 +3,20 @@ using System.ComponentModel;
 using System.Net;
 
 internal class IpAddressConverter : TypeConverter {
-    public override bool CanConvertFrom(System.ComponentModel.ITypeDescriptorContext context, Type sourceType) {
+    public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) {
         return sourceType == typeof(IPv4Address) || sourceType == typeof(string) ||
 				sourceType == typeof(IPv6Address) || sourceType == typeof(IPAddressValue) ||
 				base.CanConvertFrom(context, sourceType);
     }
 
-	public override bool CanConvertTo(System.ComponentModel.ITypeDescriptorContext context, Type destinationType) 
+	public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType) 
 	{
 		return destinationType == typeof(IPv4Address) || destinationType == typeof(IPv6Address) ||
 				destinationType == typeof(IPAddressValue) ||
 				base.CanConvertTo(context, destinationType);
 	}
 
-	public override object ConvertFrom (System.ComponentModel.ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
+	public override object ConvertFrom (ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
 	{
 		if (value is string)
 			return IPAddress.Parse((string)value);
@@ -26,22 +26,22 @@ internal class IpAddressConverter : TypeConverter {
 			return new IPAddress(((IPv6Address)value).Ip);
 		else if (value is IPAddressValue) {
 			// A family other than IPv4 or IPv6 gives null rather than an exception.
-			IPAddressValue ifAddress = (IPAddressValue)value;
-			if (ifAddress.AddressClass == AddressFamilyKind.IPv4) {
+			IPAddressValue addressValue = (IPAddressValue)value;
+			if (addressValue.AddressClass == AddressFamilyKind.IPv4) {
 				byte[] ip = new byte[4];
 				// Only the first four bytes carry an IPv4 address; the buffer itself may be
 				// longer.
-				Array.Copy (ifAddress.Ip, 0, ip, 0, 4);
+				Array.Copy (addressValue.Ip, 0, ip, 0, 4);
 				return new IPAddress (ip);
-			} else if (ifAddress.AddressClass == AddressFamilyKind.IPv6)
-				return new IPAddress (ifAddress.Ip);
+			} else if (addressValue.AddressClass == AddressFamilyKind.IPv6)
+				return new IPAddress (addressValue.Ip);
 			else
 				return null;
 		} else
 			return base.ConvertFrom (context, culture, value);
 	}
 	
-	public override object ConvertTo (System.ComponentModel.ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
+	public override object ConvertTo (ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
 	{
 		// A value that is not an IPAddress throws InvalidCastException here.
 		IPAddress ip = (IPAddress) value;
