@@ -11,7 +11,7 @@ public class UpdaterTests
     private static string RunUpdater(string dir)
     {
         File.Delete(StandInLog);
-        var updater = Path.Combine(StandIns.Repo, "001_Updater", "bin", "Debug", "net48");
+        var updater = Path.Combine(StandIns.Repo, "Updater", "bin", "Debug", "net48");
         using (var p = StandIns.Start("mono", "Updater.exe dir:" + dir, updater))
         {
             Assert.True(p.WaitForExit(120000));
