@@ -10,7 +10,7 @@ using Xunit;
 
 public class HelperTests
 {
-    private static readonly string HelperDir = Path.Combine(StandIns.Repo, "002_part", "bin", "Debug", "net48");
+    private static readonly string HelperDir = Path.Combine(StandIns.Repo, "Helper", "bin", "Debug", "net48");
     private static readonly Type Host = typeof(MainForm).Assembly.GetType("CommandLineHost");
 
     private static Tuple<int, string> RunHelper(params string[] args)
