@@ -14,7 +14,7 @@ using System.Threading;
 public sealed class StandIns : IDisposable
 {
     public static readonly string Repo = FindRepo();
-    public static readonly string ServiceDir = Path.Combine(Repo, "004_part", "service", "bin", "Debug", "net48");
+    public static readonly string ServiceDir = Path.Combine(Repo, "VpnLibrary", "service", "bin", "Debug", "net48");
     private static bool channelRegistered;
     private readonly Process web;
     private readonly Process service;
