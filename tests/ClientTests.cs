@@ -137,7 +137,7 @@ public class ClientTests
                 graphics.Clear(Color.White);
                 var marker = new Marker();
                 marker.SetLocation(place);
-                PositionRenderer.DrawBearing(new Anchor { CanvasGraphics = graphics, upper_left_point = new Point(10, 535), MyPlace = marker });
+                PositionRenderer.DrawBearing(new Anchor { CanvasGraphics = graphics, LensLocation = new Point(10, 535), MyPlace = marker });
                 Assert.Contains(new[] { -1, 0, 1 }.SelectMany(dx => new[] { -1, 0, 1 }.Select(dy => bitmap.GetPixel(place.X + dx, place.Y + dy))),
                     pixel => pixel.ToArgb() != Color.White.ToArgb());
             }

@@ -15,13 +15,13 @@ public class Anchor
 
     /// <summary>
     /// The map's shift (in map units), scale and marker zoom: a marker is drawn at
-    /// (location + LonShift) * LatShift * MarkerSize.
+    /// (location + MarkerOffset) * MarkerScale * MarkerZoom.
     /// </summary>
-    public PointF LonShift { get; set; }
+    public PointF MarkerOffset { get; set; }
 
-    public float LatShift { get; set; } = 1f;
+    public float MarkerScale { get; set; } = 1f;
 
-    public float MarkerSize { get; set; } = 1f;
+    public float MarkerZoom { get; set; } = 1f;
 
     public float MapScale { get; set; } = 1f;
 
@@ -37,15 +37,15 @@ public class Anchor
     /// <summary>
     /// The lens: its top-left corner, the place at its centre, a second place, and its scale.
     /// </summary>
-    public Point upper_left_point { get; set; }
+    public Point LensLocation { get; set; }
 
     public IDrawable MyPlace { get; set; }
 
     public IDrawable RemotePlace { get; set; }
 
-    public float ppk { get; set; } = 1f;
+    public float LensScale { get; set; } = 1f;
 
-    public PointF PointToReturn { get; set; }
+    public PointF LensOffset { get; set; }
 
     public VpnConnectionState State { get; set; }
 
@@ -59,7 +59,7 @@ public class Anchor
     /// </summary>
     public ServerConfig CurrentConfig { get; set; }
 
-    public ServerConfig UpConfig { get; set; }
+    public ServerConfig HoveredConfig { get; set; }
 
     public class ServerConfig
     {

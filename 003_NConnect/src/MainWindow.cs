@@ -701,15 +701,15 @@ public class MainWindow : Form
             CanvasGraphics = graphics,
             ClipRectangle = ClientRectangle,
             MouseLocation = mouse,
-            LatShift = mapScale,
+            MarkerScale = mapScale,
             MapScale = mapScale,
             State = state,
             PendingVpnServer = pendingServer,
             CurrentConfig = selected == null ? null : new Anchor.ServerConfig { ConfigId = selected.Id },
-            UpConfig = hovered == null ? null : new Anchor.ServerConfig { ConfigId = hovered.Id },
-            upper_left_point = new Point(10, ClientSize.Height - 165),
+            HoveredConfig = hovered == null ? null : new Anchor.ServerConfig { ConfigId = hovered.Id },
+            LensLocation = new Point(10, ClientSize.Height - 165),
             MyPlace = userPlace,
-            ppk = mapScale,
+            LensScale = mapScale,
         };
     }
 

@@ -17,15 +17,15 @@ public static class PositionRenderer
 
     public static void DrawTargets(Anchor where, System.Collections.Generic.IEnumerable<IDrawable> polyObjects)
     {
-        // PointToReturn is set only while this call runs. The outer finally always clears it, even
+        // LensOffset is set only while this call runs. The outer finally always clears it, even
         // when drawing throws.
         try
         {
             var gfx = where.CanvasGraphics;
-            var c = where.upper_left_point;
+            var c = where.LensLocation;
             var center = where.MyPlace;
             var other = where.RemotePlace;
-            float dp = where.ppk;
+            float dp = where.LensScale;
 
             // This is the inner rim rectangle. It also bounds the clip circle for objects, so they
             // never spill past the ring.
@@ -39,7 +39,7 @@ public static class PositionRenderer
 
             gfx.DrawImage(z, c);
 
-            where.PointToReturn = GeometryExtensions.OffsetFrom(center.Location, c, dp);
+            where.LensOffset = GeometryExtensions.OffsetFrom(center.Location, c, dp);
 
             var ListOfCat1 = polyObjects;
 
@@ -91,7 +91,7 @@ public static class PositionRenderer
         }
         finally
         {
-            where.PointToReturn = PointF.Empty;
+            where.LensOffset = PointF.Empty;
         }
     }
     
@@ -105,9 +105,9 @@ public static class PositionRenderer
     {
 
         Graphics gfx = where.CanvasGraphics;
-        Point left = where.upper_left_point;
+        Point left = where.LensLocation;
         IDrawable center = where.MyPlace;
-        float dp = where.ppk;
+        float dp = where.LensScale;
 
         // This is the pixel distance from the lens centre (upper-left plus 75) to the scaled own
         // position. At zero, the angle below becomes NaN.

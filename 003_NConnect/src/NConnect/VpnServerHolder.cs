@@ -76,7 +76,7 @@ namespace NConnect
                 pen   = new Pen( Color.DarkOrange, 1.6f);
                 brush = Brushes.Yellow;
             }
-            else if(c.UpConfig?.ConfigId == Id) { brush = Brushes.LimeGreen; }
+            else if(c.HoveredConfig?.ConfigId == Id) { brush = Brushes.LimeGreen; }
 
             // A negative ping marks the server as unreachable and greys the marker; a null ping
             // keeps the state colour.
@@ -90,7 +90,7 @@ namespace NConnect
                 brush = Brushes.Red;
             }
 
-            var rect   = GeometryExtensions.GetBounds(this, c.LonShift, c.LatShift, c.MarkerSize, 0);
+            var rect   = GeometryExtensions.GetBounds(this, c.MarkerOffset, c.MarkerScale, c.MarkerZoom, 0);
             // The shadow is offset by two pixels and grown by one, so it shows below and to the
             // right of the marker.
             var shadow = new Rectangle(rect.X + 2, rect.Y + 2, rect.Width + 1, rect.Height + 1);
