@@ -10,88 +10,86 @@ public static class PositionRenderer
     /// Must be called before the first draw, because the background builder enumerates these
     /// entries and a null array throws there.
     /// </summary>
-    public static void SetShapes(CountryMap[] gisEntries)
+    public static void SetShapes(CountryMap[] countries)
     {
-        GISEntries = gisEntries;
+        PositionRenderer.countries = countries;
     }
 
-    public static void DrawTargets(Anchor where, System.Collections.Generic.IEnumerable<IDrawable> polyObjects)
+    public static void DrawTargets(Anchor anchor, System.Collections.Generic.IEnumerable<IDrawable> polyObjects)
     {
         // LensOffset is set only while this call runs. The outer finally always clears it, even
         // when drawing throws.
         try
         {
-            var gfx = where.CanvasGraphics;
-            var c = where.LensLocation;
-            var center = where.MyPlace;
-            var other = where.RemotePlace;
-            float dp = where.LensScale;
+            var gfx = anchor.CanvasGraphics;
+            var lens = anchor.LensLocation;
+            var center = anchor.MyPlace;
+            var other = anchor.RemotePlace;
+            float lensScale = anchor.LensScale;
 
             // This is the inner rim rectangle. It also bounds the clip circle for objects, so they
             // never spill past the ring.
-            Rectangle rect = new Rectangle(c.X + 1, c.Y + 1,147,147);
+            Rectangle rect = new Rectangle(lens.X + 1, lens.Y + 1,147,147);
 
-            Bitmap z = GetMapBackgroundBitmap(center.Location.X, center.Location.Y, dp);
+            Bitmap background = GetMapBackgroundBitmap(center.Location.X, center.Location.Y, lensScale);
 
-            using SolidBrush backgroundB = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
+            using SolidBrush backgroundBrush = new SolidBrush(Color.FromArgb(100, 50, 50, 50));
 
-            gfx.FillEllipse(backgroundB,c.X + 1, c.Y + 1,151,151);
+            gfx.FillEllipse(backgroundBrush,lens.X + 1, lens.Y + 1,151,151);
 
-            gfx.DrawImage(z, c);
+            gfx.DrawImage(background, lens);
 
-            where.LensOffset = GeometryExtensions.OffsetFrom(center.Location, c, dp);
+            anchor.LensOffset = GeometryExtensions.OffsetFrom(center.Location, lens, lensScale);
 
-            var ListOfCat1 = polyObjects;
-
-            GraphicsPath mygp = new GraphicsPath();
+            GraphicsPath clipPath = new GraphicsPath();
 
             // Clip returns a copy of the region. It is put back before the rim strokes so the
             // circle clip does not cut them.
-            var cl = gfx.Clip;
+            var clip = gfx.Clip;
             try
             {
-                mygp.AddEllipse(rect);
+                clipPath.AddEllipse(rect);
                 
-                gfx.SetClip(mygp);
+                gfx.SetClip(clipPath);
 
-                foreach (var cat1 in ListOfCat1)
+                foreach (var item in polyObjects)
                 {
-                    if (GeometryExtensions.IsNear(cat1, center, dp))
+                    if (GeometryExtensions.IsNear(item, center, lensScale))
                     {
-                        ComponentAttacher.Attach(where, cat1);
+                        ComponentAttacher.Attach(anchor, item);
                     }
                 }
 
-                gfx.Clip = cl;
+                gfx.Clip = clip;
                 
-                using (Pen p = new Pen(Color.Gray, 1.6f))
-                    using (Pen pm = new Pen(Color.LightGray, 1.6f))
+                using (Pen outerPen = new Pen(Color.Gray, 1.6f))
+                    using (Pen innerPen = new Pen(Color.LightGray, 1.6f))
                     {
-                        gfx.DrawEllipse(p, c.X - 1, c.Y - 1, 151, 151);
+                        gfx.DrawEllipse(outerPen, lens.X - 1, lens.Y - 1, 151, 151);
 
-                        gfx.DrawEllipse(pm, rect);
+                        gfx.DrawEllipse(innerPen, rect);
 
-                        gfx.DrawEllipse(Pens.White, c.X, c.Y, 149, 149);
+                        gfx.DrawEllipse(Pens.White, lens.X, lens.Y, 149, 149);
 
                         // The remote point is drawn after the clip is restored, so unlike the
                         // objects it can extend past the rim.
                         if (other != null)
-                            if (GeometryExtensions.IsNear(other, center, dp))
+                            if (GeometryExtensions.IsNear(other, center, lensScale))
                             {
-                                ComponentAttacher.Attach(where, other);
+                                ComponentAttacher.Attach(anchor, other);
                             }
 
                     }
             }
             finally
             {
-                mygp?.Dispose();
+                clipPath?.Dispose();
             }
             
         }
         finally
         {
-            where.LensOffset = PointF.Empty;
+            anchor.LensOffset = PointF.Empty;
         }
     }
     
@@ -99,28 +97,28 @@ public static class PositionRenderer
     /// This is a single-entry cache holding the key and its bitmap. The bitmap is owned here and
     /// disposed when replaced, so callers must not dispose it or keep it across calls.
     /// </summary>
-    private static System.Tuple<string, Bitmap> tuple = new System.Tuple<string, Bitmap>(null, null);
+    private static System.Tuple<string, Bitmap> cachedBackground = new System.Tuple<string, Bitmap>(null, null);
 
-    public static void DrawBearing(Anchor where)
+    public static void DrawBearing(Anchor anchor)
     {
 
-        Graphics gfx = where.CanvasGraphics;
-        Point left = where.LensLocation;
-        IDrawable center = where.MyPlace;
-        float dp = where.LensScale;
+        Graphics gfx = anchor.CanvasGraphics;
+        Point left = anchor.LensLocation;
+        IDrawable center = anchor.MyPlace;
+        float lensScale = anchor.LensScale;
 
         // This is the pixel distance from the lens centre (upper-left plus 75) to the scaled own
         // position. At zero, the angle below becomes NaN.
-        double distance = Math.Sqrt(Math.Pow((left.X + 75 - center.Location.X * dp),2) + Math.Pow((left.Y + 75 - center.Location.Y * dp),2));
+        double distance = Math.Sqrt(Math.Pow((left.X + 75 - center.Location.X * lensScale),2) + Math.Pow((left.Y + 75 - center.Location.Y * lensScale),2));
 
-        float sustmx = center.Location.X * dp - (left.X + 75);
+        float dx = center.Location.X * lensScale - (left.X + 75);
 
-        double cos = sustmx / distance;
+        double cos = dx / distance;
 
         double angle = Math.Asin(cos) / Math.PI * 180;
 
         // Asin only covers -90..90 degrees, so this folds in positions above the centre.
-        if (left.Y + 75 > center.Location.Y * dp)
+        if (left.Y + 75 > center.Location.Y * lensScale)
         {
             angle = 180 - angle;
         }
@@ -149,41 +147,41 @@ public static class PositionRenderer
         // Point type 1 is a line point, and FillPath closes the triangle.
         byte[] types = new byte[] { 1, 1, 1 };
 
-        using (Brush mraw = new SolidBrush(Color.FromArgb(50, 50, 50, 50)))
+        using (Brush wedgeBrush = new SolidBrush(Color.FromArgb(50, 50, 50, 50)))
         using (GraphicsPath planePath = new GraphicsPath(plane, types))
         {
-            gfx.FillPath(mraw, planePath);
+            gfx.FillPath(wedgeBrush, planePath);
         }
 
         // This resets to identity, so a transform set before the call is not restored.
         gfx.ResetTransform();
     }
 
-    private static CountryMap[] GISEntries;
+    private static CountryMap[] countries;
 
 
-    static Bitmap GetMapBackgroundBitmap(float Lat, float Lon, float zoom)
+    static Bitmap GetMapBackgroundBitmap(float x, float y, float zoom)
     {
         // {0:0} rounds, so the background is rebuilt only when the rounded position or a zoom
         // changes. For example, 12.4 and 7.6 with LensZoom 2 and zoom 1 give "12-8-2-1".
-        string block_ID = string.Format("{0:0}-{1:0}-{2}-{3}", Lat, Lon, AppConstants.LensZoom, zoom);
+        string key = string.Format("{0:0}-{1:0}-{2}-{3}", x, y, AppConstants.LensZoom, zoom);
 
-        if (tuple.Item1 != null && tuple.Item1 == block_ID)
-            return tuple.Item2;
+        if (cachedBackground.Item1 != null && cachedBackground.Item1 == key)
+            return cachedBackground.Item2;
 
-        // This is a 150-pixel square centred on the scaled position. For example, Lat 10, LensZoom
+        // This is a 150-pixel square centred on the scaled position. For example, x 10, LensZoom
         // 2 and zoom 5 give X = 100 - 75 = 25.
         Rectangle rect = new Rectangle(
-            (int)(Lat * AppConstants.LensZoom * zoom) - 150 / 2,
-            (int)(Lon * AppConstants.LensZoom * zoom) - 150 / 2,
+            (int)(x * AppConstants.LensZoom * zoom) - 150 / 2,
+            (int)(y * AppConstants.LensZoom * zoom) - 150 / 2,
             150,
             150);
 
-        using (Bitmap bm = new Bitmap(rect.Width, rect.Height))
+        using (Bitmap square = new Bitmap(rect.Width, rect.Height))
         {
-            using (Pen p = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f))
-            using (Brush b = new SolidBrush(Color.FromArgb(245, 245, 245)))
-            using (Graphics g = Graphics.FromImage(bm))
+            using (Pen outline = new Pen(Color.FromArgb(255, 94, 94, 94), 1.4f))
+            using (Brush fill = new SolidBrush(Color.FromArgb(245, 245, 245)))
+            using (Graphics g = Graphics.FromImage(square))
             {
 
                 g.SmoothingMode = SmoothingMode.HighQuality;
@@ -192,13 +190,13 @@ public static class PositionRenderer
 
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
-                g.FillRectangle(Brushes.White,0,0,bm.Width,bm.Height);
+                g.FillRectangle(Brushes.White,0,0,square.Width,square.Height);
 
-                foreach (var RElement in GISEntries)
-                foreach (double[][] DoubleArrayList in RElement.Shapes)
+                foreach (var country in countries)
+                foreach (double[][] shape in country.Shapes)
                 {
                     // Subtracting the rect origin puts the own position at pixel (75, 75).
-                    PointF[] pointFs = DoubleArrayList
+                    PointF[] pointFs = shape
                         .Select(element =>
                             new PointF((float)element[0] * zoom * AppConstants.LensZoom - rect.X,
                                 (float)element[1] * zoom * AppConstants.LensZoom - rect.Y)).ToArray();
@@ -207,16 +205,16 @@ public static class PositionRenderer
 
                     // The outline is drawn before the fill, so the fill covers the stroke's inner
                     // half.
-                    g.DrawPath(p, path);
+                    g.DrawPath(outline, path);
 
-                    g.FillPath(b, path);
+                    g.FillPath(fill, path);
 
 
                 }
 
             }
 
-            using TextureBrush textureBrush = new TextureBrush(bm);
+            using TextureBrush textureBrush = new TextureBrush(square);
 
             Bitmap result = new Bitmap(rect.Width, rect.Height);
 
@@ -227,9 +225,9 @@ public static class PositionRenderer
                 // corners stay transparent.
                 g.FillEllipse(textureBrush, 0, 0, rect.Width, rect.Height);
 
-                tuple?.Item2?.Dispose();
+                cachedBackground?.Item2?.Dispose();
 
-                tuple = new System.Tuple<string, Bitmap>(block_ID, result);
+                cachedBackground = new System.Tuple<string, Bitmap>(key, result);
 
                 return result;
             }
