@@ -30,10 +30,10 @@ public static class GeometryExtensions
         return new Point((int)xOffs, (int)yOffs);
     }
 
-    public static Rectangle GetBoundsRelativeTo(this IDrawable vpnsrv, Point origin, IDrawable centered, float minimapScale, int pad = 0)
+    public static Rectangle GetBoundsRelativeTo(this IDrawable item, Point origin, IDrawable centered, float minimapScale, int pad = 0)
     {
         var orig = centered.Location.OffsetFrom(origin, minimapScale);
-        var rect = vpnsrv.GetBounds(orig, minimapScale, AppConstants.LensZoom, pad);
+        var rect = item.GetBounds(orig, minimapScale, AppConstants.LensZoom, pad);
         return rect;
     }
 
@@ -67,12 +67,12 @@ public static class GeometryExtensions
         return pos.X >= x && pos.X <= x2 && pos.Y >= y && pos.Y <= y2;
     }
 
-    public static PointF OffsetFrom(this PointF pt, Point p, float mmscale)
+    public static PointF OffsetFrom(this PointF pt, Point p, float lensScale)
     {
-        var x2 = -pt.X + (75f / AppConstants.LensZoom / mmscale);
-        var y2 = -pt.Y + (75f / AppConstants.LensZoom / mmscale);
-        x2 += p.X / AppConstants.LensZoom / mmscale;
-        y2 += p.Y / AppConstants.LensZoom / mmscale;
+        var x2 = -pt.X + (75f / AppConstants.LensZoom / lensScale);
+        var y2 = -pt.Y + (75f / AppConstants.LensZoom / lensScale);
+        x2 += p.X / AppConstants.LensZoom / lensScale;
+        y2 += p.Y / AppConstants.LensZoom / lensScale;
         return new PointF(x2, y2);
     }
 

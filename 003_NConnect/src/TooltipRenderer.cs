@@ -7,12 +7,12 @@ internal static class TooltipRenderer
 {
     const int TOOLTIP_POINTER_SIZE = 10;
 
-    public static void DrawTooltip(Anchor cvArgs, IDrawable toolTip, bool useScroll = true)
+    public static void DrawTooltip(Anchor anchor, IDrawable toolTip, bool useScroll = true)
     {
-        var graph = cvArgs.CanvasGraphics;
+        var graph = anchor.CanvasGraphics;
         // The bounds are computed with the regular caption font for all text. The title drawn here
         // uses CaptionFont instead.
-        var rect = GetTooltipBounds(cvArgs, toolTip, useScroll);
+        var rect = GetTooltipBounds(anchor, toolTip, useScroll);
 
         using var brush = CreateSolidBrush(Color.FromArgb(190, Color.White));
 
@@ -45,11 +45,11 @@ internal static class TooltipRenderer
         ShadowPainter.DrawShadow(graph, rect);
     }
 
-    public static Rectangle GetTooltipBounds(Anchor cvArgs, IDrawable toolTip, bool useScroll = true)
+    public static Rectangle GetTooltipBounds(Anchor anchor, IDrawable toolTip, bool useScroll = true)
     {
         var text = toolTip.Text.Trim();
-        var rect = cvArgs.IsRelative ? GeometryExtensions.GetBoundsRelativeTo(toolTip, cvArgs.ScrollLocation, cvArgs.RelativeTo, useScroll ? cvArgs.MapScale : 1f, 0) : GeometryExtensions.GetBounds(toolTip, useScroll ? cvArgs.MapScale : 1f, 0);
-        var textSize = MeasureText(cvArgs.CanvasGraphics, text, AppConstants.CaptionRegularFont);
+        var rect = anchor.IsRelative ? GeometryExtensions.GetBoundsRelativeTo(toolTip, anchor.ScrollLocation, anchor.RelativeTo, useScroll ? anchor.MapScale : 1f, 0) : GeometryExtensions.GetBounds(toolTip, useScroll ? anchor.MapScale : 1f, 0);
+        var textSize = MeasureText(anchor.CanvasGraphics, text, AppConstants.CaptionRegularFont);
         var textLines = text.Split('\n').Length;
         // For more than four lines, one extra pixel is added for each line after the first.
         // Example: 6 lines add 5 px to the measured height.
@@ -74,9 +74,9 @@ internal static class TooltipRenderer
 
         // The clip rectangle's Width is treated as the right edge of the canvas. A tooltip that
         // would overflow is shifted left so it ends 10 px inside that edge.
-        if (rectTextPointer.X + rectTextPointer.Width > cvArgs.ClipRectangle.Width - TOOLTIP_POINTER_SIZE)
+        if (rectTextPointer.X + rectTextPointer.Width > anchor.ClipRectangle.Width - TOOLTIP_POINTER_SIZE)
         {
-            rectTextPointer = new Rectangle(new Point(cvArgs.ClipRectangle.Width - rectTextPointer.Width - 10, rectTextPointer.Y), rectTextPointer.Size);
+            rectTextPointer = new Rectangle(new Point(anchor.ClipRectangle.Width - rectTextPointer.Width - 10, rectTextPointer.Y), rectTextPointer.Size);
         }
 
         return rectTextPointer;

@@ -6,12 +6,12 @@ using System.Windows.Forms;
 
 internal static class PanelRenderer
 {
-    public static void DrawPanel(Anchor cvArgs, ItemPanel mapObj)
+    public static void DrawPanel(Anchor anchor, ItemPanel panel)
     {
-        if (!mapObj.IsOpen)
+        if (!panel.IsOpen)
             return;
 
-        var graph = cvArgs.CanvasGraphics;
+        var graph = anchor.CanvasGraphics;
         // The incoming clip is saved so that the finally block can restore it even if drawing
         // throws.
         var clipRegion = GetClip(graph);
@@ -20,41 +20,41 @@ internal static class PanelRenderer
         {
             // Clipping to the panel bounds keeps rows and overflowing text from painting outside
             // the panel.
-            using (var panelRegion = CreateRegion(mapObj.Bounds)) SetClip(graph, panelRegion);
+            using (var panelRegion = CreateRegion(panel.Bounds)) SetClip(graph, panelRegion);
 
-            using (var overlayBrush = CreateBrush(mapObj.OverlayColor)) graph.FillRectangle(overlayBrush, mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, mapObj.Size.Height);
+            using (var overlayBrush = CreateBrush(panel.OverlayColor)) graph.FillRectangle(overlayBrush, panel.Location.X, panel.Location.Y, panel.Size.Width, panel.Size.Height);
 
-            var trafficBox = mapObj as TrafficBoxControl;
+            var trafficBox = panel as TrafficBoxControl;
             if (trafficBox != null)
             {
-                TrafficBoxRenderer.DrawTrafficBox(cvArgs, trafficBox);
+                TrafficBoxRenderer.DrawTrafficBox(anchor, trafficBox);
             }
 
-            using (var borderPen = new Pen(mapObj.BorderColor))
+            using (var borderPen = new Pen(panel.BorderColor))
             {
-                graph.DrawRectangle(borderPen, mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, mapObj.Size.Height);
+                graph.DrawRectangle(borderPen, panel.Location.X, panel.Location.Y, panel.Size.Width, panel.Size.Height);
                 // The header band is a fixed 22 px high. The title, the close cross and the row
                 // layout all assume that height.
-                graph.DrawRectangle(borderPen, mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, 22);
+                graph.DrawRectangle(borderPen, panel.Location.X, panel.Location.Y, panel.Size.Width, 22);
 
-                var titleSize = graph.MeasureString(mapObj.Title, AppConstants.TitleFont);
-                var headerRect = new RectangleF(mapObj.Location.X, mapObj.Location.Y, mapObj.Size.Width, 22f);
+                var titleSize = graph.MeasureString(panel.Title, AppConstants.TitleFont);
+                var headerRect = new RectangleF(panel.Location.X, panel.Location.Y, panel.Size.Width, 22f);
 
-                if (mapObj.IsExpandable && mapObj.IsHeaderHovered)
+                if (panel.IsExpandable && panel.IsHeaderHovered)
                 {
                     using (var hoverBrush = new SolidBrush(Color.FromArgb(40, Color.Gray))) graph.FillRectangle(hoverBrush, headerRect);
                 }
 
-                var rectTitleScaled = mapObj.TextAlignment == HorizontalAlignment.Center ?
-                    new RectangleF(mapObj.Location.X + (mapObj.Size.Width - titleSize.Width) / 2f, mapObj.Location.Y + (22f - titleSize.Height) / 2f + 2f, mapObj.Size.Width, 22f) :
-                    new RectangleF(mapObj.Location.X + 10, mapObj.Location.Y + (22f - titleSize.Height) / 2f + 2f, mapObj.Size.Width, 22f);
+                var rectTitleScaled = panel.TextAlignment == HorizontalAlignment.Center ?
+                    new RectangleF(panel.Location.X + (panel.Size.Width - titleSize.Width) / 2f, panel.Location.Y + (22f - titleSize.Height) / 2f + 2f, panel.Size.Width, 22f) :
+                    new RectangleF(panel.Location.X + 10, panel.Location.Y + (22f - titleSize.Height) / 2f + 2f, panel.Size.Width, 22f);
 
                 // Draw title text
-                using (var titleBrush = new SolidBrush(AppConstants.DefaultTextColor)) graph.DrawString(mapObj.Title, AppConstants.TitleFont, titleBrush, rectTitleScaled);
+                using (var titleBrush = new SolidBrush(AppConstants.DefaultTextColor)) graph.DrawString(panel.Title, AppConstants.TitleFont, titleBrush, rectTitleScaled);
 
                 // Draw Close Button
-                var obox = mapObj.IsToggleHovered ? Color.Red : Color.DimGray;
-                using (var pen = new Pen(obox, mapObj.IsToggleHovered ? 2f : 1f))
+                var crossColor = panel.IsToggleHovered ? Color.Red : Color.DimGray;
+                using (var pen = new Pen(crossColor, panel.IsToggleHovered ? 2f : 1f))
                 {
                     var buffer = 7;
                     // The close cross sits in the rightmost 22 px square, inset 7 px on each side,
@@ -65,13 +65,13 @@ internal static class PanelRenderer
 
                     // Rows whose Timestamp falls within the last 5 seconds count as recently
                     // changed and blink below.
-                    var syst = DateTime.Now.Subtract(new TimeSpan(0, 0, 5)); // s that ago
+                    var blinkSince = DateTime.Now.Subtract(new TimeSpan(0, 0, 5));
 
-                    if (mapObj.Buttons != null)
+                    if (panel.Buttons != null)
                     {
-                        for (int itx = 0; itx < mapObj.Buttons.Length; itx++)
+                        for (int index = 0; index < panel.Buttons.Length; index++)
                         {
-                            InfoRow row = mapObj.Buttons[itx];
+                            InfoRow row = panel.Buttons[index];
                             // A null slot is skipped, but its index still counts toward GetRowRect
                             // positions.
                             if (row is null)
@@ -79,7 +79,7 @@ internal static class PanelRenderer
                             }
                             else
                             {
-                                var widgetRect = mapObj.GetRowRect(itx);
+                                var widgetRect = panel.GetRowRect(index);
                                 var label = row.Label;
                                 if (label != null)
                                 {
@@ -88,7 +88,7 @@ internal static class PanelRenderer
                                     // Drawing stops once a row starts within 10 px of the panel's
                                     // bottom. Later rows are not drawn and their PreferredSize is
                                     // not updated.
-                                    if (widgetRect.Y >= (mapObj.Location.Y + mapObj.Size.Height - 10))
+                                    if (widgetRect.Y >= (panel.Location.Y + panel.Size.Height - 10))
                                     {
                                         break;
                                     }
@@ -96,7 +96,7 @@ internal static class PanelRenderer
                                     TextFormatFlags extraFlags = TextFormatFlags.VerticalCenter | TextFormatFlags.WordEllipsis;
 
                                     var alignment = row.Alignment;
-                                    var mouseHover = GeometryExtensions.Contains(cvArgs.MouseLocation, mapObj.GetButtonRect(itx));
+                                    var mouseHover = GeometryExtensions.Contains(anchor.MouseLocation, panel.GetButtonRect(index));
                                     // The hover colour and underline apply only to emphasized
                                     // rows.
                                     var allowHover = row.IsEmphasized && mouseHover;
@@ -105,8 +105,8 @@ internal static class PanelRenderer
                                     if (alignment == StringAlignment.Center && split.Length == 2)
                                     {
                                         TextFormatFlags rightFlags = extraFlags | TextFormatFlags.Right;
-                                        var leftRect = mapObj.GetLeftPart(itx);
-                                        var rightRect = mapObj.GetRightPart(itx);
+                                        var leftRect = panel.GetLeftPart(index);
+                                        var rightRect = panel.GetRightPart(index);
 
                                         // Label text is drawn with row.BackgroundColor as its text
                                         // colour.
@@ -114,19 +114,19 @@ internal static class PanelRenderer
 
                                         TextFormatFlags restFlags = extraFlags | TextFormatFlags.Default;
 
-                                        var colr = allowHover ? AppConstants.AccentColor : row.ValueColor;
-                                        TextRenderer.DrawText(graph, split[1], AppConstants.SubtitleFont, rightRect, colr, restFlags);
+                                        var valueColor = allowHover ? AppConstants.AccentColor : row.ValueColor;
+                                        TextRenderer.DrawText(graph, split[1], AppConstants.SubtitleFont, rightRect, valueColor, restFlags);
                                         var sz = TextRenderer.MeasureText(graph, split[1], AppConstants.SubtitleFont, rightRect.Size, restFlags);
                                         // PreferredSize is set from the measured value text on
                                         // every paint, for use outside this method.
                                         row.PreferredSize = sz;
                                         if (allowHover)
                                         {
-                                            using (var pen2 = new Pen(colr))
+                                            using (var underlinePen = new Pen(valueColor))
                                             {
                                                 // The underline sits 3 px above the bottom of the
                                                 // measured text height and spans its width.
-                                                graph.DrawLine(pen2, rightRect.X, rightRect.Y + sz.Height - 3, rightRect.X + sz.Width, rightRect.Y + sz.Height - 3);
+                                                graph.DrawLine(underlinePen, rightRect.X, rightRect.Y + sz.Height - 3, rightRect.X + sz.Width, rightRect.Y + sz.Height - 3);
                                             }
                                         }
                                     }
@@ -145,20 +145,20 @@ internal static class PanelRenderer
                                             // hidden for the first half of each second, which
                                             // makes it blink. This depends on the panel being
                                             // repainted often enough.
-                                            if (!(row.Timestamp > syst) || DateTime.Now.Millisecond > 500)
+                                            if (!(row.Timestamp > blinkSince) || DateTime.Now.Millisecond > 500)
                                             {
-                                                var fm = allowHover ? AppConstants.AccentColor : row.ValueColor;
-                                                TextRenderer.DrawText(graph, split[1], AppConstants.SubtitleFont, widgetRect, fm, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.WordEllipsis);
+                                                var valueColor = allowHover ? AppConstants.AccentColor : row.ValueColor;
+                                                TextRenderer.DrawText(graph, split[1], AppConstants.SubtitleFont, widgetRect, valueColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.WordEllipsis);
                                                 var sz = TextRenderer.MeasureText(graph, split[1], AppConstants.SubtitleFont, widgetRect.Size, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.WordEllipsis);
                                                 row.PreferredSize = sz;
                                                 if (allowHover)
                                                 {
-                                                    using (var pen3 = new Pen(fm))
+                                                    using (var underlinePen = new Pen(valueColor))
                                                     {
                                                         // Because the value is right-aligned, the underline
                                                         // runs from the right edge leftward by the measured
                                                         // width.
-                                                        graph.DrawLine(pen3, widgetRect.X + widgetRect.Width - sz.Width, widgetRect.Y + sz.Height - 3, widgetRect.X + widgetRect.Width, widgetRect.Y + sz.Height - 3);
+                                                        graph.DrawLine(underlinePen, widgetRect.X + widgetRect.Width - sz.Width, widgetRect.Y + sz.Height - 3, widgetRect.X + widgetRect.Width, widgetRect.Y + sz.Height - 3);
                                                     }
                                                 }
                                             }
@@ -169,11 +169,11 @@ internal static class PanelRenderer
                         }
                     }
 
-                    if (mapObj.Subtitle != null)
+                    if (panel.Subtitle != null)
                     {
                         // The subtitle uses the area of five rows, starting from row 0, inset by 1
                         // px at the sides and moved up 5 px.
-                        var firstRect = mapObj.GetRowRect(0);
+                        var firstRect = panel.GetRowRect(0);
                         firstRect.Height *= 5;
                         firstRect.X += 1;
                         firstRect.Y -= 5;
@@ -182,21 +182,21 @@ internal static class PanelRenderer
 
                         // Multi-line subtitles are left-aligned. A single line is centered
                         // horizontally.
-                        var extraFlags = mapObj.Subtitle.Contains("\n") ? TextFormatFlags.Default : TextFormatFlags.HorizontalCenter;
+                        var extraFlags = panel.Subtitle.Contains("\n") ? TextFormatFlags.Default : TextFormatFlags.HorizontalCenter;
                         TextFormatFlags flags = extraFlags | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.WordEllipsis;
-                        TextRenderer.DrawText(graph, mapObj.Subtitle, AppConstants.SubtitleFont, firstRect, AppConstants.SecondaryColor, flags);
+                        TextRenderer.DrawText(graph, panel.Subtitle, AppConstants.SubtitleFont, firstRect, AppConstants.SecondaryColor, flags);
                     }
 
-                    if (mapObj.HasRows)
+                    if (panel.HasRows)
                     {
-                        foreach (var button in mapObj.Rows)
+                        foreach (var button in panel.Rows)
                         {
                             // Only selected rows get their image and centered text drawn.
                             if (!button.IsSelected)
                             {
                                 continue;
                             }
-                            var buttonRect = mapObj.GetRowLayout(button);
+                            var buttonRect = panel.GetRowLayout(button);
                             // Rows with no layout (null) are skipped.
                             if (buttonRect.HasValue)
                             {
@@ -211,37 +211,37 @@ internal static class PanelRenderer
                         }
                     }
 
-                    if (mapObj.SelectedIndex.HasValue)
+                    if (panel.SelectedIndex.HasValue)
                     {
                         // Highlight
                         using (SolidBrush brushRows = new SolidBrush(Color.FromArgb(60, Color.Gray)))
                         {
-                            var optStartRectCast = mapObj.GetRowRect(mapObj.SelectedIndex.Value);
+                            var highlightRect = panel.GetRowRect(panel.SelectedIndex.Value);
                             // The highlight covers ColumnCount row heights starting at the
                             // selected index and spans the panel's inner width.
-                            optStartRectCast.Height *= mapObj.ColumnCount;
-                            optStartRectCast.Width = mapObj.Size.Width - 2;
-                            optStartRectCast.X = mapObj.Location.X + 1;
+                            highlightRect.Height *= panel.ColumnCount;
+                            highlightRect.Width = panel.Size.Width - 2;
+                            highlightRect.X = panel.Location.X + 1;
 
-                            graph.FillRectangle(brushRows, optStartRectCast);
+                            graph.FillRectangle(brushRows, highlightRect);
                         }
                     }
 
-                    if (mapObj.IsResizing)
+                    if (panel.IsResizing)
                     {
-                        var rectMin = mapObj.GetGripBounds();
-                        var penMin = Pens.Black;
+                        var grip = panel.GetGripBounds();
+                        var gripPen = Pens.Black;
                         // Two diagonal strokes form the resize grip in the grip's bottom-right
                         // corner.
-                        graph.DrawLine(penMin, rectMin.X + rectMin.Width * 0.3f, rectMin.Y + rectMin.Height, rectMin.X + rectMin.Width, rectMin.Y + rectMin.Width * 0.3f);
-                        graph.DrawLine(penMin, rectMin.X + rectMin.Width * 0.6f, rectMin.Y + rectMin.Height, rectMin.X + rectMin.Width, rectMin.Y + rectMin.Width * 0.6f);
+                        graph.DrawLine(gripPen, grip.X + grip.Width * 0.3f, grip.Y + grip.Height, grip.X + grip.Width, grip.Y + grip.Width * 0.3f);
+                        graph.DrawLine(gripPen, grip.X + grip.Width * 0.6f, grip.Y + grip.Height, grip.X + grip.Width, grip.Y + grip.Width * 0.6f);
                     }
 
                     // The clip is restored before the entries are drawn, so attached components
                     // can paint outside the panel bounds.
                     graph.Clip = clipRegion;
 
-                    ComponentAttacher.AttachAll(cvArgs, mapObj.Entries);
+                    ComponentAttacher.AttachAll(anchor, panel.Entries);
                 }
             }
         }
@@ -253,7 +253,7 @@ internal static class PanelRenderer
 
         // The shadow is drawn after the clip is restored, because it lies outside the panel
         // rectangle.
-        ShadowPainter.DrawShadow(graph, new Rectangle(mapObj.Location, mapObj.Size));
+        ShadowPainter.DrawShadow(graph, new Rectangle(panel.Location, panel.Size));
     }
 
     internal static SolidBrush CreateBrush(Color color)
@@ -279,7 +279,7 @@ internal static class PanelRenderer
 
 internal static class ComponentAttacher
 {
-    public static void AttachAll(Anchor cvArgs, IEnumerable<IDrawable> tooltips)
+    public static void AttachAll(Anchor anchor, IEnumerable<IDrawable> tooltips)
     {
         // The list is materialized once so that the sequence is not enumerated twice.
         var tooltipList = tooltips.ToList();
@@ -288,19 +288,19 @@ internal static class ComponentAttacher
         // drawn again in the second loop, along with the rest.
         foreach (var animatedTooltip in animatedTooltips)
         {
-            animatedTooltip.CvAssets = cvArgs;
+            animatedTooltip.CvAssets = anchor;
             animatedTooltip.Animate();
         }
-        foreach (var toolTipOption in tooltipList)
+        foreach (var tooltip in tooltipList)
         {
-            toolTipOption.CvAssets = cvArgs;
-            toolTipOption.Draw();
+            tooltip.CvAssets = anchor;
+            tooltip.Draw();
         }
     }
 
-    public static void Attach(Anchor cvArgs, IDrawable tooltip)
+    public static void Attach(Anchor anchor, IDrawable tooltip)
     {
-        tooltip.CvAssets = cvArgs;
+        tooltip.CvAssets = anchor;
         // For a single drawable, CvAssets is set before Animate runs, then the drawable is drawn.
         var animatedTooltip = tooltip as IAnimatedDrawable;
         if (animatedTooltip != null)
