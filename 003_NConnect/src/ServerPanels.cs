@@ -12,139 +12,21 @@ using NConnectivity.VPN;
 /// </summary>
 public class ServerListPanel : ItemPanel
 {
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private Action<VpnServerHolder> onSelected;
-
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private Action<VpnServerHolder> onDoubleClicked;
-
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private Action onRefresh;
-
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private Action<VpnServerHolder> onPing;
-
     private VpnServerHolder[] serverList;
     private VpnServerHolder current;
 
-    private VpnServerHolder ping;
+    private VpnServerHolder pinned;
 
-    public event Action<VpnServerHolder> ServerSelected
-    {
-        add
-        {
-            Action<VpnServerHolder> action = this.onSelected;
-            Action<VpnServerHolder> action2;
-            // Lock-free subscribe: retry until the field still holds the delegate the new
-            // combination was built from, so concurrent add/remove calls are not lost.
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Combine(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onSelected, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-        remove
-        {
-            Action<VpnServerHolder> action = this.onSelected;
-            Action<VpnServerHolder> action2;
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Remove(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onSelected, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-    }
+    public event Action<VpnServerHolder> ServerSelected;
 
-    public event Action<VpnServerHolder> ServerMenuRequested
-    {
-        add
-        {
-            Action<VpnServerHolder> action = this.onDoubleClicked;
-            Action<VpnServerHolder> action2;
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Combine(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onDoubleClicked, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-        remove
-        {
-            Action<VpnServerHolder> action = this.onDoubleClicked;
-            Action<VpnServerHolder> action2;
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Remove(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onDoubleClicked, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-    }
+    public event Action<VpnServerHolder> ServerMenuRequested;
 
-    public event Action Refreshed
-    {
-        add
-        {
-            Action action = this.onRefresh;
-            Action action2;
-            do
-            {
-                action2 = action;
-                Action value2 = (Action)Delegate.Combine(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action>(ref this.onRefresh, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-        remove
-        {
-            Action action = this.onRefresh;
-            Action action2;
-            do
-            {
-                action2 = action;
-                Action value2 = (Action)Delegate.Remove(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action>(ref this.onRefresh, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-    }
+    public event Action Refreshed;
 
-    public event Action<VpnServerHolder> PinnedChanged
-    {
-        add
-        {
-            Action<VpnServerHolder> action = this.onPing;
-            Action<VpnServerHolder> action2;
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Combine(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onPing, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-        remove
-        {
-            Action<VpnServerHolder> action = this.onPing;
-            Action<VpnServerHolder> action2;
-            do
-            {
-                action2 = action;
-                Action<VpnServerHolder> value2 = (Action<VpnServerHolder>)Delegate.Remove(action2, value);
-                action = System.Threading.Interlocked.CompareExchange<Action<VpnServerHolder>>(ref this.onPing, value2, action2);
-            }
-            while ((object)action != (object)action2);
-        }
-    }
+    public event Action<VpnServerHolder> PinnedChanged;
 
-    private readonly Marker firstMarker;
-    private readonly Marker secondMarker;
+    private readonly Marker refreshMarker;
+    private readonly Marker pinMarker;
 
     /// <summary>
     /// REFRESH reloads the list and PIN pins the selected server; the search filter and the
@@ -155,11 +37,11 @@ public class ServerListPanel : ItemPanel
         this.Title = Localizer.Translate("VPN SERVERS");
         this.TextAlignment = HorizontalAlignment.Left;
         this.Size = new Size(AppConstants.LensSize, 300);
-        this.firstMarker = new Marker { Text = Localizer.Translate("REFRESH") };
-        this.secondMarker = new Marker { Text = Localizer.Translate("PIN") };
-        this.firstMarker.Clicked += this.OnRefreshClicked;
-        this.secondMarker.Clicked += this.OnPingClicked;
-        this.Entries = new[] { this.firstMarker, this.secondMarker };
+        this.refreshMarker = new Marker { Text = Localizer.Translate("REFRESH") };
+        this.pinMarker = new Marker { Text = Localizer.Translate("PIN") };
+        this.refreshMarker.Clicked += this.OnRefreshClicked;
+        this.pinMarker.Clicked += this.OnPinClicked;
+        this.Entries = new[] { this.refreshMarker, this.pinMarker };
         this.LocationChanged += point => this.PlaceMarkers();
         this.SizeChanged += size => this.PlaceMarkers();
         this.PlaceMarkers();
@@ -167,8 +49,8 @@ public class ServerListPanel : ItemPanel
 
     private void PlaceMarkers()
     {
-        this.firstMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 11, this.Location.Y + 5));
-        this.secondMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 4, this.Location.Y + 5));
+        this.refreshMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 11, this.Location.Y + 5));
+        this.pinMarker.SetLocation(new PointF(this.Location.X + this.Size.Width - 26 - 8 * 4, this.Location.Y + 5));
     }
 
     public void SetServers(
@@ -184,7 +66,7 @@ public class ServerListPanel : ItemPanel
         {
             // Only servers matching the search are kept; the order step below then works on this
             // reduced set.
-            this.serverList = servers.Where(o => o.MatchesSearch(filter)).ToArray<VpnServerHolder>();
+            this.serverList = servers.Where(o => o.MatchesSearch(filter)).ToArray();
         }
         if (this.serverList.Length != 0)
         {
@@ -197,7 +79,7 @@ public class ServerListPanel : ItemPanel
                 // which may be empty.
                 int index = Array.IndexOf<string>(order, o.Name);
                 return index < 0 ? int.MaxValue : index;
-            }).ToArray<VpnServerHolder>();
+            }).ToArray();
             this.serverList = array;
         }
         this.FormatContent();
@@ -225,12 +107,12 @@ public class ServerListPanel : ItemPanel
                 if (this.current == null || !(vpnServerHolder.Name == this.current.Name))
                 {
                     // The pinned server stays at its sorted position and is only drawn in black.
-                    if (this.ping != null && vpnServerHolder.Name == this.ping.Name)
+                    if (this.pinned != null && vpnServerHolder.Name == this.pinned.Name)
                     {
-                        list.Add(new InfoRow(this.ping.Name
-                            + "\t" + this.ping.CountryCode,
+                        list.Add(new InfoRow(this.pinned.Name
+                            + "\t" + this.pinned.CountryCode,
                             Color.Black, StringAlignment.Near));
-                        list.Add(new InfoRow(this.ping.IP,
+                        list.Add(new InfoRow(this.pinned.IP,
                             Color.Black, StringAlignment.Far));
                     }
                     else
@@ -263,7 +145,7 @@ public class ServerListPanel : ItemPanel
                     // Each server takes two rows (name row, then IP row), so an odd index is
                     // snapped back to its pair's even name row; e.g. hovering row 5 selects row 4.
                     int value = (i % 2 == 0) ? i : (i - 1);
-                    this.SelectedIndex = new int?(value);
+                    this.SelectedIndex = value;
                     return;
                 }
             }
@@ -275,7 +157,7 @@ public class ServerListPanel : ItemPanel
     public override void HandleMouseDown(MouseEventArgs e)
     {
         base.HandleMouseDown(e);
-        if (this.SelectedIndex != null && this.onSelected != null)
+        if (this.SelectedIndex != null && this.ServerSelected != null)
         {
             // SelectedIndex is always an even name row, whose label is "Name\tCountryCode"; the
             // text before the first tab is the server name used for lookup.
@@ -291,14 +173,14 @@ public class ServerListPanel : ItemPanel
                 .FirstOrDefault(o => o.Name == name);
             if (vpnServerHolder != null)
             {
-                this.onSelected(vpnServerHolder);
+                this.ServerSelected(vpnServerHolder);
             }
         }
     }
 
     public override void HandleHoverEmpty(Point e)
     {
-        if (this.SelectedIndex != null && this.onDoubleClicked != null)
+        if (this.SelectedIndex != null && this.ServerMenuRequested != null)
         {
             string name = this.Buttons[this.SelectedIndex.Value].Label;
             name = name.Substring(0, name.IndexOf('\t'));
@@ -312,7 +194,7 @@ public class ServerListPanel : ItemPanel
                 .FirstOrDefault(o => o.Name == name);
             if (vpnServerHolder != null)
             {
-                this.onDoubleClicked(vpnServerHolder);
+                this.ServerMenuRequested(vpnServerHolder);
             }
         }
     }
@@ -323,9 +205,9 @@ public class ServerListPanel : ItemPanel
         this.FormatContent();
     }
 
-    public void SetPinnedServer(VpnServerHolder ping)
+    public void SetPinnedServer(VpnServerHolder pinned)
     {
-        this.ping = ping;
+        this.pinned = pinned;
         this.FormatContent();
     }
 
@@ -340,7 +222,7 @@ public class ServerListPanel : ItemPanel
         {
             return null;
         }
-        return array.FirstOrDefault<VpnServerHolder>();
+        return array.FirstOrDefault();
     }
 
     public override IEnumerable<IDrawable> Entries
@@ -354,7 +236,7 @@ public class ServerListPanel : ItemPanel
 
     private void OnRefreshClicked()
     {
-        Action action = this.onRefresh;
+        Action action = this.Refreshed;
         if (action == null)
         {
             return;
@@ -362,15 +244,15 @@ public class ServerListPanel : ItemPanel
         action();
     }
 
-    private void OnPingClicked()
+    private void OnPinClicked()
     {
-        Action<VpnServerHolder> action = this.onPing;
+        Action<VpnServerHolder> action = this.PinnedChanged;
         if (action == null)
         {
             return;
         }
         // Passes the pinned server as it stands, which may be null.
-        action(this.ping);
+        action(this.pinned);
     }
 }
 /// <summary>
@@ -399,7 +281,7 @@ public class ServerInfoPanel : ItemPanel
         };
         // Mouse moves re-run the state update so the 3 second enable takes effect without a new
         // state report.
-        this.MouseMove += new MouseEventHandler(this.ServerInfoPanel_MouseMove);
+        this.MouseMove += this.ServerInfoPanel_MouseMove;
     }
 
     private VpnConnectionState state;
@@ -436,7 +318,7 @@ public class ServerInfoPanel : ItemPanel
         }
         // True once the current state has lasted at least 3 seconds; the Connecting and
         // Disconnecting cases use it to enable and highlight the button.
-        bool flag = (DateTime.Now - this.stateChangeTimeStamp).TotalSeconds >= 3.0;
+        bool settled = (DateTime.Now - this.stateChangeTimeStamp).TotalSeconds >= 3.0;
         this.connect.IsHighlighted = false;
         switch (vpnConnectionState)
         {
@@ -457,14 +339,14 @@ public class ServerInfoPanel : ItemPanel
                 this.connect.IsAlternate = false;
                 // For the first 3 seconds of a transition the button is disabled; after that it
                 // becomes clickable and highlighted.
-                this.connect.IsDisabled = !flag;
-                this.connect.IsHighlighted = flag;
+                this.connect.IsDisabled = !settled;
+                this.connect.IsHighlighted = settled;
                 return;
             case VpnConnectionState.Disconnecting:
                 this.connect.Text = Localizer.Translate("DISCONNECTING", 27, new object[0]);
                 this.connect.IsAlternate = false;
-                this.connect.IsDisabled = !flag;
-                this.connect.IsHighlighted = flag;
+                this.connect.IsDisabled = !settled;
+                this.connect.IsHighlighted = settled;
                 return;
             case VpnConnectionState.Exteranl:
                 this.connect.Text = Localizer.Translate("CONNECT", 24, new object[0]);
@@ -486,12 +368,10 @@ public class ServerInfoPanel : ItemPanel
 
     public void RefreshPing()
     {
-        long? num = this.ping;
-        // Requires ShowServer to have been called with a non-null server first.
-        long? ping = this.serverHolder.Ping;
-        // Compares two nullable values: they differ if their values differ or exactly one is null.
-        // The label is only rewritten on a change.
-        if (num.GetValueOrDefault() != ping.GetValueOrDefault() | num == null != (ping == null))
+        // Requires ShowServer to have been called with a non-null server first. Two nullable
+        // values differ if their values differ or exactly one is null; the label is only rewritten
+        // on a change.
+        if (this.ping != this.serverHolder.Ping)
         {
             this.ping = this.serverHolder.Ping;
             this.UpdatePing(this.serverHolder.Ping);
@@ -507,10 +387,8 @@ public class ServerInfoPanel : ItemPanel
         }
         else
         {
-            long? num = ping;
-            long num2 = 0L;
             // A negative ping marks a timeout; null means no result yet and shows "...".
-            if (num.GetValueOrDefault() < num2 && num != null)
+            if (ping < 0)
             {
                 text = Localizer.Translate("Timeout", 503, new object[0]);
             }
