@@ -65,25 +65,25 @@ public class MessageDialog : ItemPanel
 
         button1 = button1 ?? Localizer.Translate("OK", 1, new object[0]);
 
-        InitButton1(button1, button2, button1Action, button2Action);
+        InitButtons(button1, button2, button1Action, button2Action);
     }
 
-    private void InitButton1(string Button1, string Button2, Action OnButton1Click, Action OnButton2Click)
+    private void InitButtons(string button1, string button2, Action button1Action, Action button2Action)
     {
-        var but1 = new ImageButton {Text = Button1};
+        var but1 = new ImageButton {Text = button1};
         but1.Clicked += (ImageButton button) => {
             // The dialog collapses before the caller's action runs, so an action that opens
             // another panel is not hidden behind this one.
             Collapse();
 
-            OnButton1Click?.Invoke();
+            button1Action?.Invoke();
         };
 
-        if (Button2 != null) {
-            var but2 = new ImageButton {Text = Button2, IsAlternate = true};
+        if (button2 != null) {
+            var but2 = new ImageButton {Text = button2, IsAlternate = true};
             but2.Clicked += (ImageButton button) => {
                 Collapse();
-                OnButton2Click?.Invoke();
+                button2Action?.Invoke();
             };
             Rows = new ImageButton[]
                 {but1, but2};
@@ -107,18 +107,18 @@ public class VpnProtocolDialog : ItemPanel
 
         Title = "VPN PROTOCOL";
         Subtitle = "Please select the VPN protocol type";
-        if (IsSupportMe("SSTP"))
+        if (IsSupported("SSTP"))
             Subtitle += "\r\n(SSTP is recommended)";
-        else if (IsSupportMe("OpenVPN"))
+        else if (IsSupported("OpenVPN"))
             Subtitle += "\r\n(OpenVPN is recommended)";
-        else if (IsSupportMe("L2TP"))
+        else if (IsSupported("L2TP"))
             Subtitle += "\r\n(L2TP is recommended)";
         Rows = new ImageButton[]
             {
-                new ImageButton(customWidth :70) { Text = "SSTP"    , IsSelected = IsSupportMe("SSTP") },
-                new ImageButton(customWidth :70) { Text = "OpenVPN" , IsSelected = IsSupportMe("OpenVPN") },
-                new ImageButton(customWidth :70) { Text = "L2TP"    , IsSelected = IsSupportMe("L2TP") },
-                new ImageButton(customWidth :70) { Text = "PPTP"    , IsSelected = IsSupportMe("PPTP") }
+                new ImageButton(customWidth :70) { Text = "SSTP"    , IsSelected = IsSupported("SSTP") },
+                new ImageButton(customWidth :70) { Text = "OpenVPN" , IsSelected = IsSupported("OpenVPN") },
+                new ImageButton(customWidth :70) { Text = "L2TP"    , IsSelected = IsSupported("L2TP") },
+                new ImageButton(customWidth :70) { Text = "PPTP"    , IsSelected = IsSupported("PPTP") }
             };
         OverlayColor = Color.White;
         Size = new Size(400, 85);
@@ -127,10 +127,10 @@ public class VpnProtocolDialog : ItemPanel
     /// <summary>
     /// The comparison ignores case, so "openvpn" matches "OpenVPN".
     /// </summary>
-    private bool IsSupportMe(string Protocol)
+    private bool IsSupported(string protocol)
     {
         foreach (var item in VPNProtocols) {
-            if (item.ToUpper() == Protocol.ToUpper())
+            if (item.ToUpper() == protocol.ToUpper())
                 return true;
         }
         return false;
@@ -145,9 +145,9 @@ public class LocationPanel : ItemPanel
 {
     private GeoLocation location;
 
-    private CancellationTokenSource upgradeTokenSource;
+    private CancellationTokenSource refreshTokenSource;
 
-    private DateTime? UpgradeStartSeconds { get; set; }
+    private DateTime? RefreshStart { get; set; }
 
     public LocationPanel() : base("YOUR LOCATION")
     {
@@ -191,14 +191,14 @@ public class LocationPanel : ItemPanel
     /// The token source doubles as the refreshing flag. CancelRefresh clears it, and so does
     /// BeginRefresh(null).
     /// </summary>
-    public bool IsRefreshing => upgradeTokenSource != null;
+    public bool IsRefreshing => refreshTokenSource != null;
 
     public void CancelRefresh()
     {
-        if (upgradeTokenSource == null) return;
+        if (refreshTokenSource == null) return;
 
-        upgradeTokenSource.Cancel();
-        upgradeTokenSource = null;
+        refreshTokenSource.Cancel();
+        refreshTokenSource = null;
     }
 
     /// <summary>
@@ -254,11 +254,11 @@ public class LocationPanel : ItemPanel
     public void BeginRefresh(CancellationTokenSource TokenSource)
     {
         if (TokenSource != null) {
-            UpgradeStartSeconds = DateTime.Now;
+            RefreshStart = DateTime.Now;
         } else {
-            UpgradeStartSeconds = null;
+            RefreshStart = null;
         }
-        upgradeTokenSource = TokenSource;
+        refreshTokenSource = TokenSource;
 
         UpdateButtonRefreshTextAndClick();
     }
@@ -267,13 +267,13 @@ public class LocationPanel : ItemPanel
     {
         // Both fields are copied once so the check and the use see the same values if another call
         // changes them meanwhile.
-        var UpgradeStartSeconds = this.UpgradeStartSeconds;
-        var upgradeTokenSource = this.upgradeTokenSource;
+        var refreshStart = this.RefreshStart;
+        var refreshTokenSource = this.refreshTokenSource;
 
-        if (upgradeTokenSource != null && UpgradeStartSeconds.HasValue) {
+        if (refreshTokenSource != null && refreshStart.HasValue) {
             // For the first two seconds the button is disabled and reads REFRESHING. After that it
             // becomes highlighted, and hovering shows ABORT through the Text getter.
-            var isLongRunning = (DateTime.Now - UpgradeStartSeconds.Value).TotalSeconds > 2;
+            var isLongRunning = (DateTime.Now - refreshStart.Value).TotalSeconds > 2;
 
             if (isLongRunning) {
                 // The text is left as REFRESHING here. The red idle look and the hover caption
