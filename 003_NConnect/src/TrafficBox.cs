@@ -195,14 +195,14 @@ public class TrafficHistory
     DateTime lastHour;
 
     Thread capture;
-    bool busy;
+    bool paused;
 
     public TrafficHistory(ManualResetEvent stopRequest)
     {
         this.stopRequest = stopRequest;
     }
 
-    public bool IsPaused { get => busy; set => busy = value; }
+    public bool IsPaused { get => paused; set => paused = value; }
 
     /// <summary>
     /// Returns whichever array matches the current saved resolution; the others may be stale or
@@ -324,10 +324,10 @@ public class TrafficHistory
 
         // First run loads the whole window; later runs re-query from two seconds before the
         // previous tick to catch late-arriving rows.
-        var to = firstSecond == true ? now.AddSeconds(-TICKS) : lastSecond.AddSeconds(-2);
+        var from = firstSecond == true ? now.AddSeconds(-TICKS) : lastSecond.AddSeconds(-2);
         lastSecond = now;
         firstSecond = false;
-        var elements = LicenseService.GetAll(to, DateTime.Now, TextMatcher.Resolution.GetSeconds());
+        var elements = LicenseService.GetAll(from, DateTime.Now, TextMatcher.Resolution.GetSeconds());
 
         // Row layout: 0 ticks, 1 address bytes, 2 port, 3 process path, 4 description, 5 upload, 6
         // download.
@@ -385,11 +385,11 @@ public class TrafficHistory
             }
         }
 
-        var to = firstMinute == true ? now.AddMinutes(-TICKS) : lastMinute.AddMinutes(-2);
+        var from = firstMinute == true ? now.AddMinutes(-TICKS) : lastMinute.AddMinutes(-2);
         lastMinute = now;
         firstMinute = false;
-        var to2 = DateTime.Now;
-        var elements = LicenseService.GetAll(to, to2, TextMatcher.Resolution.GetMinutes());
+        var to = DateTime.Now;
+        var elements = LicenseService.GetAll(from, to, TextMatcher.Resolution.GetMinutes());
 
         var itemsByKeyByGroup = elements.Select(i => new TrafficElement(
             TextMatcher.TicksToDateTime((long)i[0]),
@@ -442,19 +442,19 @@ public class TrafficHistory
             }
         }
 
-        var to = firstHour == true ? now.AddHours(-TICKS) : lastHour.AddHours(-2);
+        var from = firstHour == true ? now.AddHours(-TICKS) : lastHour.AddHours(-2);
         lastHour = now;
         firstHour = false;
-        var to2 = DateTime.Now;
+        var to = DateTime.Now;
         // Backfill overrides the range: first call queries 100 to 0 hours back, next 200 to 100,
         // and so on up to 1000.
         if (forTicks <= TICKS)
         {
-            to = now.AddHours(-forTicks);
-            to2 = now.AddHours(-forTicks + move);
+            from = now.AddHours(-forTicks);
+            to = now.AddHours(-forTicks + move);
             forTicks += move;
         }
-        var elements = LicenseService.GetAll(to, to2, TextMatcher.Resolution.GetHours());
+        var elements = LicenseService.GetAll(from, to, TextMatcher.Resolution.GetHours());
 
         var itemsByKeyByGroup = elements.Select(i => new TrafficElement(
             TextMatcher.TicksToDateTime((long)i[0]),

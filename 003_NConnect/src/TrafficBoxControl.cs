@@ -82,7 +82,7 @@ public class TrafficBoxControl : ItemPanel
         MouseUp += sliderClicked;
         LocationChanged += point => PlaceMarkers();
         SizeChanged += size => PlaceMarkers();
-        UpdateTrafficBoxResolutionSeconds();
+        UpdateTrafficBoxResolution();
         UpdateTrafficBoxInfoText();
         linkScalesMarker.Highlighted = SettingsStore.GetAbsValue("LinkScalesTrafficBox", false, true);
         splitMarker.Highlighted = SettingsStore.GetAbsValue("SplitTrafficBox", false, true);
@@ -104,7 +104,7 @@ public class TrafficBoxControl : ItemPanel
         }
     }
 
-    void UpdateTrafficBoxResolutionSeconds()
+    void UpdateTrafficBoxResolution()
     {
         trafficBoxResolutionSeconds.Highlighted = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Second);
         trafficBoxResolutionMinutes.Highlighted = SettingsStore.GetAbsValue<Resolution>("TrafficBoxResolution", Resolution.Second, true).Equals(Resolution.Minute);
@@ -210,8 +210,8 @@ public class TrafficBoxControl : ItemPanel
         // Converts a screen X into a sample index counted from the right edge of the body, so the
         // rightmost pixel maps to index 0, the newest sample. With X 10 and width 200, a click at
         // x 209 gives 0 and one at x 10 gives 199.
-        int to = BodyBounds.X + BodyBounds.Width - x - 1;
-        return GetSamplesInRange(to, to);
+        int index = BodyBounds.X + BodyBounds.Width - x - 1;
+        return GetSamplesInRange(index, index);
     }
 
     public List<TrafficBucket> GetSamplesInRange(int from, int to)
@@ -287,15 +287,15 @@ public class TrafficBoxControl : ItemPanel
             // GetSamplesInRange takes the two in either order.
             SelectionEnd = BodyBounds.X + BodyBounds.Width - e.X - 1;
 
-            var to = GetSamplesInRange(SelectionStart.Value, SelectionEnd.Value);
-            if (to != null)
+            var selection = GetSamplesInRange(SelectionStart.Value, SelectionEnd.Value);
+            if (selection != null)
             {
                 if (!IsEnabled)
                 {
                     IsEnabled = true;
                 }
 
-                SetTrafficBoxData(to);
+                SetTrafficBoxData(selection);
             }
         }
     }
@@ -323,7 +323,7 @@ public class TrafficBoxControl : ItemPanel
 
     private void trafficBoxResolutionChanged(string s, object sender)
     {
-        UpdateTrafficBoxResolutionSeconds();
+        UpdateTrafficBoxResolution();
     }
 
     private void trafficBoxInfoTextVisibleChanged(string s, object sender)
@@ -345,12 +345,12 @@ public class TrafficBoxControl : ItemPanel
     {
         // The inverted setting is stored before the event is raised, so handlers that read the
         // store see the new value.
-        var to = !SettingsStore.GetAbsValue<bool>("LinkScalesTrafficBox", false, true);
-        SettingsStore.SetAbsValue<bool>("LinkScalesTrafficBox", to);
+        var linked = !SettingsStore.GetAbsValue<bool>("LinkScalesTrafficBox", false, true);
+        SettingsStore.SetAbsValue<bool>("LinkScalesTrafficBox", linked);
 
         if (LinkScalesChanged != null)
         {
-            LinkScalesChanged(to);
+            LinkScalesChanged(linked);
         }
     }
 

@@ -24,16 +24,16 @@ internal static class TrafficBoxRenderer
       {
         var mouseX = anchor.MouseLocation.X;
         DrawCursorLine(anchor, control, mouseX);                 
-        var ips = control.GetSelectionAtX(mouseX);
-        DrawInfoBox(anchor, control, ips, mouseX);                             
+        var buckets = control.GetSelectionAtX(mouseX);
+        DrawInfoBox(anchor, control, buckets, mouseX);                             
       }
       else if (!selectionStart.HasValue && SettingsStore.GetAbsValue<bool>("TrafficBoxInfoTextVisible", false, true))
       {
         var mouseX = control.Location.X + control.Size.Width - 1;
         DrawCursorLine(anchor, control, mouseX);
         
-        var ips = control.GetSelectionAtX(mouseX);
-        DrawInfoBox(anchor, control, ips, mouseX);       
+        var buckets = control.GetSelectionAtX(mouseX);
+        DrawInfoBox(anchor, control, buckets, mouseX);       
       }
     }
 
