@@ -192,10 +192,10 @@ public static class IpAddressFinder
     {
         // Only the first match is tried. If it fails to parse, null is returned even when a later
         // match would parse.
-        var ipMath = Regex.Match(source);
-        if (ipMath.Success)
+        var ipMatch = Regex.Match(source);
+        if (ipMatch.Success)
         {
-            if (System.Net.IPAddress.TryParse(ipMath.Value, out var ip))
+            if (System.Net.IPAddress.TryParse(ipMatch.Value, out var ip))
                 return ip;
         }
 

@@ -21,11 +21,11 @@ public class ImageButton
     {
         // While highlighted and hovered, the caption reads ABORT instead of the stored text.
         // Setting Text never changes that.
-        get { return IsHighlighted && IsHovered ? Localizer.Translate("ABORT", 3, new object[0]) : Text_; }
-        set { Text_ = value; }
+        get { return IsHighlighted && IsHovered ? Localizer.Translate("ABORT", 3, new object[0]) : text; }
+        set { text = value; }
     }
 
-    private string Text_;
+    private string text;
 
     public event Action<ImageButton> Clicked;
 

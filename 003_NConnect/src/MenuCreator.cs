@@ -14,15 +14,15 @@ public static class MenuCreator
         protoAsk.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "");
         var protoSSTP = new ToolStripMenuItem("SSTP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "SSTP" };
         protoSSTP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "SSTP");
-        var protoCisco = new ToolStripMenuItem("OpenVPN") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "OpenVPN" };
-        protoCisco.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "OpenVPN");
+        var protoOpenVPN = new ToolStripMenuItem("OpenVPN") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "OpenVPN" };
+        protoOpenVPN.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "OpenVPN");
         var protoL2TP = new ToolStripMenuItem("L2TP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "L2TP" };
         protoL2TP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "L2TP");
         var protoPPTP = new ToolStripMenuItem("PPTP") { Checked = SettingsStore.GetAbsValue<string>("PreferredVPN", "OpenVPN", true) == "PPTP" };
         protoPPTP.Click += (a, b) => SettingsStore.SetAbsValue<string>("PreferredVPN", "PPTP");
         preferredVPNItem.DropDownItems.Add(protoAsk);
         preferredVPNItem.DropDownItems.Add("-");
-        preferredVPNItem.DropDownItems.AddRange(new ToolStripItem[] { protoSSTP, protoCisco, protoL2TP, protoPPTP });
+        preferredVPNItem.DropDownItems.AddRange(new ToolStripItem[] { protoSSTP, protoOpenVPN, protoL2TP, protoPPTP });
         ret.Items.Add(preferredVPNItem);
 
         var preferredOvpnItem = new ToolStripMenuItem("Preferred OpenVPN Port");

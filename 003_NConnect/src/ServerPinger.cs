@@ -70,7 +70,7 @@ public class ServerPinger
         try
         {
             args.VpnServer = vpnsrv;
-            args.UploadLimit = vpnsrv.Ping;
+            args.PreviousPing = vpnsrv.Ping;
             PingReply reply = pingSender.Send(vpnsrv.IP, 3000);
             if (reply == null
                 || reply.Status != IPStatus.Success)
@@ -88,7 +88,7 @@ public class ServerPinger
         }
         finally
         {
-            args.DownloadLimit = vpnsrv.Ping;
+            args.Ping = vpnsrv.Ping;
             this.PingCompleted?.Invoke(args);
         }
     }

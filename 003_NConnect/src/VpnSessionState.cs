@@ -1,11 +1,11 @@
 /// <summary>
-/// Null limits leave the corresponding direction unlimited; holds the chosen server with them.
+/// A server with its ping before and after one ping; null where it had none yet.
 /// </summary>
 public class VpnSessionState
 {
     public NConnect.VpnServerHolder VpnServer { get; set; }
 
-    public long? UploadLimit { get; set; }
+    public long? PreviousPing { get; set; }
 
-    public long? DownloadLimit { get; set; }
+    public long? Ping { get; set; }
 }
