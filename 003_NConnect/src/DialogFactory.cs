@@ -32,8 +32,8 @@ public static class DialogFactory
 		}
 		handler.LoginDialog = new LoginDialog();
 		// Only the first row of the login dialog is wired to the login action.
-		handler.LoginDialog.Rows[0].Clicked += new Action<ImageButton>(handler.OnLoginClicked);
-		handler.LoginDialog.Collapsed += new Action(handler.OnCancelled);
+		handler.LoginDialog.Rows[0].Clicked += handler.OnLoginClicked;
+		handler.LoginDialog.Collapsed += handler.OnCancelled;
 		return handler.LoginDialog;
 	}
 
@@ -47,7 +47,7 @@ public static class DialogFactory
 			: FormatWithArg(Translate("Please wait, you are still disconnecting from {0}.", 2404, new object[0]), serverName);
 		// The first action (WAIT) is null, so that button just closes the panel. FORCE EXIT
 		// disconnects and then calls onComplete.
-		return new MessageDialog(Translate("EXIT", 12, new object[0]), text, Translate("WAIT", 2405, new object[0]), Translate("FORCE EXIT", 2406, new object[0]), null, new Action(handler.DisconnectThenComplete));
+		return new MessageDialog(Translate("EXIT", 12, new object[0]), text, Translate("WAIT", 2405, new object[0]), Translate("FORCE EXIT", 2406, new object[0]), null, handler.DisconnectThenComplete);
 	}
 
 	public static ItemPanel CreateServerLoadingDialog(Rectangle bounds)
@@ -71,10 +71,10 @@ public static class DialogFactory
 		// update" shows " Please update". With no colon, IndexOf returns -1, the start becomes 0
 		// and the whole message is shown. The download-page action is created once and cached in a
 		// static field, so later dialogs reuse the same delegate.
-		MessageDialog dialog = new MessageDialog(Translate("UPDATE REQUIRED", 2409, new object[0]), SubstringFrom(message, IndexOfText(message, ":", StringComparison.InvariantCulture) + 1), Translate("UPDATE", 2410, new object[0]), Translate("EXIT", 12, new object[0]), UpdateActions.ExitAction ?? (UpdateActions.ExitAction = new Action(UpdateActions.Instance.OpenDownloadPage)), new Action(Application.Exit));
+		MessageDialog dialog = new MessageDialog(Translate("UPDATE REQUIRED", 2409, new object[0]), SubstringFrom(message, IndexOfText(message, ":", StringComparison.InvariantCulture) + 1), Translate("UPDATE", 2410, new object[0]), Translate("EXIT", 12, new object[0]), UpdateActions.ExitAction ?? (UpdateActions.ExitAction = UpdateActions.Instance.OpenDownloadPage), Application.Exit);
 		// Closing the panel any other way also exits, so the program cannot continue on an
 		// outdated build.
-		dialog.Collapsed += new Action(Application.Exit);
+		dialog.Collapsed += Application.Exit;
 		return dialog;
 	}
 
@@ -87,9 +87,9 @@ public static class DialogFactory
 		// the modal report form to close first. Otherwise the second button only closes the panel.
 		if (exitAfter)
 		{
-			return new MessageDialog(Translate("ERROR", 142, new object[0]), ConcatenateThree(message, "\r\n", Translate("Would you like to send a bug report?", 2411, new object[0])), Translate("SEND REPORT", 2412, new object[0]), Translate("EXIT", 12, new object[0]), new Action(handler.ShowReportAndExit), new Action(Application.Exit));
+			return new MessageDialog(Translate("ERROR", 142, new object[0]), ConcatenateThree(message, "\r\n", Translate("Would you like to send a bug report?", 2411, new object[0])), Translate("SEND REPORT", 2412, new object[0]), Translate("EXIT", 12, new object[0]), handler.ShowReportAndExit, Application.Exit);
 		}
-		else return new MessageDialog(Translate("ERROR", 142, new object[0]), ConcatenateThree(message, "\r\n", Translate("Would you like to send a bug report?", 2411, new object[0])), Translate("SEND REPORT", 2412, new object[0]), Translate("CLOSE", 9, new object[0]), new Action(handler.ShowReport), null);
+		else return new MessageDialog(Translate("ERROR", 142, new object[0]), ConcatenateThree(message, "\r\n", Translate("Would you like to send a bug report?", 2411, new object[0])), Translate("SEND REPORT", 2412, new object[0]), Translate("CLOSE", 9, new object[0]), handler.ShowReport, null);
 	}
 
 	public static ItemPanel CreateNetworkErrorDialog(WebException error, VpnService service, Action onRepaired, Action<ItemPanel> onDialog, Control owner, Rectangle bounds, string reportDetails)
@@ -102,7 +102,7 @@ public static class DialogFactory
 		handler.Owner = owner;
 		handler.Error = error;
 		handler.ReportDetails = reportDetails;
-		return new MessageDialog(Translate("NETWORK ERROR", 2413, new object[0]), Translate("Something wrong happened with your network. Lets try to repair it!", 2414, new object[0]), Translate("REPAIR", 2415, new object[0]), Translate("CLOSE", 9, new object[0]), new Action(handler.StartRepair), null);
+		return new MessageDialog(Translate("NETWORK ERROR", 2413, new object[0]), Translate("Something wrong happened with your network. Lets try to repair it!", 2414, new object[0]), Translate("REPAIR", 2415, new object[0]), Translate("CLOSE", 9, new object[0]), handler.StartRepair, null);
 	}
 
 	public static ItemPanel CreateWaitDialog(string text, Rectangle bounds)
@@ -127,7 +127,7 @@ public static class DialogFactory
 		handler.RunOnUiThread = runOnUiThread;
 		handler.InvokeOnUi = invokeOnUi;
 		handler.OnExit = onExit;
-		return new MessageDialog(Translate("EXIT", 12, new object[0]), Translate("Disconnect VPN and exit?", 2420, new object[0]), Translate("DISCONNECT", 2421, new object[0]), Translate("CANCEL", 2, new object[0]), new Action(handler.OnDisconnectConfirmed), null);
+		return new MessageDialog(Translate("EXIT", 12, new object[0]), Translate("Disconnect VPN and exit?", 2420, new object[0]), Translate("DISCONNECT", 2421, new object[0]), Translate("CANCEL", 2, new object[0]), handler.OnDisconnectConfirmed, null);
 	}
 
 	public static ItemPanel CreateActivationDialog(Action<ItemPanel> onDialog, Action onActivate)
@@ -135,7 +135,7 @@ public static class DialogFactory
 		ActivationHandler handler = new ActivationHandler();
 		handler.OnDialog = onDialog;
 		handler.OnActivate = onActivate;
-		return new MessageDialog(Translate("ACTIVATION", 2423, new object[0]), Translate("Would you like to buy an activation code now? (click ACTIVATE if you already have it)", 2424, new object[0]), Translate("BUY", 2425, new object[0]), Translate("ACTIVATE", 2426, new object[0]), new Action(handler.OpenPricingPage), new Action(handler.OnActivateClicked));
+		return new MessageDialog(Translate("ACTIVATION", 2423, new object[0]), Translate("Would you like to buy an activation code now? (click ACTIVATE if you already have it)", 2424, new object[0]), Translate("BUY", 2425, new object[0]), Translate("ACTIVATE", 2426, new object[0]), handler.OpenPricingPage, handler.OnActivateClicked);
 	}
 
 	/// <summary>
@@ -147,7 +147,7 @@ public static class DialogFactory
 		handler.OnCancel = onCancel;
 		handler.OnStart = onStart;
 		handler.OnStarted = onStarted;
-		return new MessageDialog(Translate("SERVICE STOPPED", 2427, new object[0]), Translate("Cannot connect to the service. Try to start it now?", 2428, new object[0]), Translate("TRY TO START", 2429, new object[0]), Translate("EXIT", 12, new object[0]), new Action(handler.OnTryStart), new Action(Application.Exit));
+		return new MessageDialog(Translate("SERVICE STOPPED", 2427, new object[0]), Translate("Cannot connect to the service. Try to start it now?", 2428, new object[0]), Translate("TRY TO START", 2429, new object[0]), Translate("EXIT", 12, new object[0]), handler.OnTryStart, Application.Exit);
 	}
 
 	public static ItemPanel CreateConnectDialog(string currentServerName, VpnServerHolder server, Action<Action> runner, Action<VpnServerHolder> onConnect)
@@ -156,7 +156,7 @@ public static class DialogFactory
 		handler.Runner = runner;
 		handler.OnConnect = onConnect;
 		handler.Server = server;
-		return new MessageDialog(Translate("CONNECT", 24, new object[0]), FormatWithTwoArgs("Disconnect from {0} and connect to {1}?", currentServerName, handler.Server.Name), Translate("CONNECT", 24, new object[0]), Translate("CANCEL", 2, new object[0]), new Action(handler.OnConnectClicked), null);
+		return new MessageDialog(Translate("CONNECT", 24, new object[0]), FormatWithTwoArgs("Disconnect from {0} and connect to {1}?", currentServerName, handler.Server.Name), Translate("CONNECT", 24, new object[0]), Translate("CANCEL", 2, new object[0]), handler.OnConnectClicked, null);
 	}
 
 	internal static string GetControlText(Control control) => control.Text;
@@ -267,7 +267,7 @@ public static class DialogFactory
 		/// The connect delegate is built on the first click and reused after that. Runner decides
 		/// where and when OnConnect runs.
 		/// </summary>
-		internal void OnConnectClicked() => Runner.Invoke(CachedConnectAction ?? (CachedConnectAction = new Action(InvokeConnect)));
+		internal void OnConnectClicked() => Runner.Invoke(CachedConnectAction ?? (CachedConnectAction = InvokeConnect));
 
 		internal void InvokeConnect() => OnConnect.Invoke(Server);
 	}
@@ -330,7 +330,7 @@ public static class DialogFactory
 		/// Repair runs on a thread-pool thread so the UI stays responsive. The callback is cached
 		/// so repeated clicks reuse it, but each click queues a new run.
 		/// </summary>
-		internal void StartRepair() => QueueWork(CachedWorker ?? (CachedWorker = new WaitCallback(RepairWorker)));
+		internal void StartRepair() => QueueWork(CachedWorker ?? (CachedWorker = RepairWorker));
 
 		/// <summary>
 		/// Runs off the UI thread, so OnDialog must be able to marshal to the UI itself. Any
@@ -382,10 +382,10 @@ public static class DialogFactory
 			// The exit delegate is built once and cached, so repeated clicks reuse the same
 			// instance. OnExit itself runs through InvokeOnUi, which is meant to put it on the UI
 			// thread.
-			RunOnUiThread.Invoke(CachedExitAction ?? (CachedExitAction = new Action(ExitOnUi)));
+			RunOnUiThread.Invoke(CachedExitAction ?? (CachedExitAction = ExitOnUi));
 		}
 
-		internal void ExitOnUi() => InvokeOnUi.Invoke(new MethodInvoker(OnExit.Invoke));
+		internal void ExitOnUi() => InvokeOnUi.Invoke(OnExit.Invoke);
 
 		internal static string TranslateText(string text, int id, object[] args) => Localizer.Translate(text, id, args);
 
