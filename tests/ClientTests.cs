@@ -99,7 +99,7 @@ public class ClientTests
         {
             connection.Open();
             var command = connection.CreateCommand();
-            command.CommandText = File.ReadAllText(Path.Combine(StandIns.Repo, "003_NConnect", "traffic.sql"));
+            command.CommandText = File.ReadAllText(Path.Combine(StandIns.Repo, "NConnect", "traffic.sql"));
             command.ExecuteNonQuery();
             foreach (var row in new[] { new long[] { hour + 5, 100, 1000 }, new long[] { hour + 6, 50, 10 }, new long[] { hour + 70, 1, 2 } })
             {

@@ -249,7 +249,7 @@ public class MainWindowTests
         {
             connection.Open();
             var command = connection.CreateCommand();
-            command.CommandText = File.ReadAllText(Path.Combine(StandIns.Repo, "003_NConnect", "traffic.sql")) +
+            command.CommandText = File.ReadAllText(Path.Combine(StandIns.Repo, "NConnect", "traffic.sql")) +
                 "INSERT INTO traffic VALUES (" + TextMatcher.DateTimeToTicks(DateTime.Now.AddSeconds(-3)) + ", NULL, NULL, '/usr/bin/app', 'app', 700, 900);";
             command.ExecuteNonQuery();
         }
@@ -368,7 +368,7 @@ public class ServiceStoppedTests
         StandIns.Run("pkill", "-f SeriousBit.NetBalancer.Service.exe");
         StandIns.WaitFor(() => !File.Exists("/tmp/NetBalancerConnect"), 10);
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(StandIns.Repo, "003_NConnect", "bin", "Debug", "net48") + ":" + path);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(StandIns.Repo, "NConnect", "bin", "Debug", "net48") + ":" + path);
         var window = new MainWindow();
         try
         {
