@@ -17,7 +17,7 @@ public class VpnManager : System.MarshalByRefObject
     /// <summary>
     /// Name + object URL of marshalled object.
     /// </summary>
-    public const string ServiceUri = "ipc://NetBalancerConnect/Connectivity";
+    public const string ServiceUri = "ipc://" + PortName + "/" + marshalledObjectUri;
 
     private System.DateTime lastStateChange;
     public System.DateTime LastStateChange { get { return this.lastStateChange; } set { this.lastStateChange = value; } }
@@ -26,7 +26,6 @@ public class VpnManager : System.MarshalByRefObject
     private NConnectivity.VPN.VpnConnectionState vpnState;
     public NConnectivity.VPN.VpnConnectionState State { get { return this.vpnState; } set { this.vpnState = value; } }
 
-    private System.Runtime.Remoting.ObjRef _ref;
     private System.Runtime.Remoting.Channels.Ipc.IpcServerChannel server;
     private IVpnConnection vpnProcess;
     private string vpnGateway;
@@ -69,7 +68,7 @@ public class VpnManager : System.MarshalByRefObject
         System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(this.server, false);
 
         // Expose an object for remote calls:
-        this._ref = System.Runtime.Remoting.RemotingServices.Marshal(this, marshalledObjectUri);
+        System.Runtime.Remoting.RemotingServices.Marshal(this, marshalledObjectUri);
     }
                 
     public void StopIpcServer()
